@@ -89,7 +89,7 @@ namespace NativeUIMaker
         private List<NativeOption> _allOptions = new List<NativeOption>();
         private List<NativeArrow> _allArrows = new List<NativeArrow>();
         private List<NativeInput> _allInputs = new List<NativeInput>();
-        private ButtonStyle _selectedCreateStyle = ButtonStyle.Icon;
+        private ButtonStyle _selectedCreateStyle = ButtonStyle.IconButton;
         private string[] _styleNames = new string[] { "图标按钮", "纯文字按钮", "小型按钮" };
         private string _toggleTextsInput = "选项1,选项2,选项3";
         private string _iconPathInput = "";
@@ -612,7 +612,7 @@ namespace NativeUIMaker
             GUILayout.Label(UILocale.Get("选择按钮样式:"));
             _selectedCreateStyle = (ButtonStyle)GUILayout.Toolbar((int)_selectedCreateStyle, new[] { UILocale.Get("图标按钮"), UILocale.Get("纯文字按钮"), UILocale.Get("小型按钮") });
 
-            if (_selectedCreateStyle == ButtonStyle.Icon)
+            if (_selectedCreateStyle == ButtonStyle.IconButton)
             {
                 GUILayout.Label(UILocale.Get("图标文件路径 (绝对或相对路径，留空则不设置):"));
                 _iconPathInput = GUILayout.TextField(_iconPathInput);
@@ -633,7 +633,7 @@ namespace NativeUIMaker
 
                     // The icon is loaded only for the icon style with a non-empty path. A failed
                     // load leaves the button without an icon.
-                    if (_selectedCreateStyle == ButtonStyle.Icon && !string.IsNullOrEmpty(_iconPathInput))
+                    if (_selectedCreateStyle == ButtonStyle.IconButton && !string.IsNullOrEmpty(_iconPathInput))
                     {
                         Sprite loadedSprite = NativeButton.LoadSpriteFromFile(_iconPathInput);
                         if (loadedSprite != null)

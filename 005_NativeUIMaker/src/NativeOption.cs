@@ -315,6 +315,22 @@ namespace NativeUIMaker
             return descText?.text ?? "";
         }
 
+        public void SetFontSize(int size)
+        {
+            if (size <= 0) return;
+            if (labelText != null)
+            {
+                // Best fit would otherwise override the fixed size.
+                labelText.resizeTextForBestFit = false;
+                labelText.fontSize = size;
+            }
+            if (valueText != null)
+            {
+                valueText.resizeTextForBestFit = false;
+                valueText.fontSize = size;
+            }
+        }
+
         // 设置选项列表（左右切换的选项）
         public void SetOptions(string[] newOptions, int defaultIndex = 0)
         {

@@ -31,16 +31,16 @@ namespace NativeUIMaker
                 throw new ArgumentException("configPath cannot be null or empty");
             _configPath = configPath;
 
-            if (UIManagerEx.IsUIReady)
+            if (UIManagerEx.IsUIReady || NativeUIMakerMod.TemplatesReady)
             {
                 DoInitialize();
             }
             else
             {
-                // Each call made before the UI is ready queues another handler and overwrites
-                // _configPath. The first handler to run initializes with the last stored path, and
-                // the rest stop at the guard in DoInitialize.
-                UIManagerEx.OnUIReady += () => DoInitialize();
+                // Each call made before the title menu's templates exist queues another handler
+                // and overwrites _configPath. The first handler to run initializes with the last
+                // stored path, and the rest stop at the guard in DoInitialize.
+                NativeUIMakerMod.OnTemplatesReady += () => DoInitialize();
             }
         }
 

@@ -12,6 +12,9 @@ namespace NativeUIMaker
     {
         public static NativeUIMakerMod Instance { get; private set; }
         public static string PluginDirectory { get; private set; }
+        /// <summary>Set once the title menu's templates are cloned; layouts can be built from then on.</summary>
+        public static bool TemplatesReady { get; private set; }
+        public static event System.Action OnTemplatesReady;
 
         private void Awake()
         {
@@ -59,6 +62,8 @@ namespace NativeUIMaker
 
             PrefabMenuObjects.Initialize();
             DebugWindow.Create();
+            TemplatesReady = true;
+            OnTemplatesReady?.Invoke();
 
             // 检查是否存在 MenuChangerMod 类型
             System.Type mcType = System.Type.GetType("MenuChanger.MenuChangerMod, MenuChanger");

@@ -24,9 +24,8 @@ namespace NativeUIMaker
             if (ui == null)
             {
                 ModLog.Error("[PrefabMenuObjects] 无法找到 UIManager，使用后备");
-                // This path creates no StandardLabel entry, so Get("StandardLabel") logs an error
-                // and returns null.
                 CreateFallbackPrefabs();
+                CreateFallbackLabelPrefab();
                 CreateFallbackSliderPrefab();
                 CreateFallbackOptionPrefab();
                 return;
