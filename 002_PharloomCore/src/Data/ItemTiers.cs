@@ -71,9 +71,9 @@ namespace PharloomCore.Data
                     return AbilitiesData.All.TryGetValue(item.AbilityId, out var a)
                         ? (a.Key.StartsWith("perm:") ? a.Key : "ability:" + a.Key)
                         : null;
-                // This produces keys such as "perm:hasDash_L"; it matches a table entry only if
-                // PermissionId takes that form.
-                case ItemKind.Permission: return "perm:" + item.PermissionId;
+                // Permission ids read "Dash_L"; the table keys carry the state-key "has" prefix,
+                // so this gives "perm:hasDash_L".
+                case ItemKind.Permission: return "perm:has" + item.PermissionId;
                 case ItemKind.Cold: return "ability:ColdResist";
                 case ItemKind.NamedItem:
                     switch (item.ItemName)

@@ -33,15 +33,13 @@ namespace PharloomCore.Logic
             _analyzer = new ReachabilityAnalyzer(regions, roomGraph, strictRoomGating);
             // The constructor appends grants; SetStartingGrants replaces them.
             if (startingGrants != null) _analyzer.StartingGrants.AddRange(startingGrants);
+            // An existing List is reused without copying, so later changes to the caller's list
+            // are visible to the analyzer. The door solver sizes its term table from these slots.
+            if (allSlots != null) _analyzer.AllSlots = allSlots as List<ItemSlot> ?? new List<ItemSlot>(allSlots);
             if (strictRoomGating && roomGraph != null && allSlots != null)
-            {
-                // An existing List is reused without copying, so later changes to the caller's
-                // list are visible to the analyzer.
-                _analyzer.AllSlots = allSlots as List<ItemSlot> ?? new List<ItemSlot>(allSlots);
                 _analyzer.RoomGates = RoomGateIndex.Build(roomGraph, _analyzer.AllSlots);
-            }
 
-            _gaps = RoomGapSet.Compute(roomGraph, regions);
+            _gaps = RoomGapSet.Compute(roomGraph, regions, allSlots as IReadOnlyCollection<ItemSlot>);
         }
 
         /// <summary>门图。</summary>

@@ -75,7 +75,7 @@ namespace PharloomCore.Logic {
                     return "V" + gate.Level;
                 case GateKind.Horizontal: {
                     // Every side other than Left prints as HR.
-                    string side = gate.PermissionSide == Side.Left ? "HL" : "HR";
+                    string side = gate.PermissionSide == PermissionSide.Left ? "HL" : "HR";
                     return side + gate.Level;
                 }
                 case GateKind.Never:

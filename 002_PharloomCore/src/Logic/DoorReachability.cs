@@ -64,7 +64,23 @@ namespace PharloomCore.Logic
                 _cacheTier = allowedTechniqueTier;
                 SolverBuilds++;
             }
-            return _cache.Compute(assignment, fullRandomMode, grants);
+            var result = _cache.Compute(assignment, fullRandomMode, grants);
+            RollUpRegions(result, graph, regions);
+            return result;
+        }
+
+        /// <summary>
+        /// 区域汇总：区域 id 作为房间（区域汇总节点所在的房间）可达即到达该区域；
+        /// 图里有该区域的节点却未达则记为未达区域。
+        /// </summary>
+        private static void RollUpRegions(ReachabilityResult r, DoorLogicGraph graph, Region[] regions)
+        {
+            if (regions == null) return;
+            foreach (var reg in regions)
+            {
+                if (r.State.ReachableRooms.Contains(reg.Id)) r.ReachedRegionIds.Add(reg.Id);
+                else if (graph.RoomNodes.ContainsKey(reg.Id)) r.UnreachedRegionIds.Add(reg.Id);
+            }
         }
 
         /// <summary>临时加入 grants 后 open 中可摆的槽数；缓存的求解器不可用时返回 -1。</summary>
@@ -166,7 +182,7 @@ namespace PharloomCore.Logic
                 foreach (var kv in assignment)
                 {
                     GateTerms.Collect(kv.Key.AccessGate, table, kindsUsed);
-                    var rid = kv.Key.Region != null ? kv.Key.Region.Id : null;
+                    var rid = !string.IsNullOrEmpty(kv.Key.RoomId) ? kv.Key.RoomId : (kv.Key.Region != null ? kv.Key.Region.Id : null);
                     if (!string.IsNullOrEmpty(rid)) roomSet.Add(rid);
                 }
 
@@ -222,9 +238,7 @@ namespace PharloomCore.Logic
                 if (t != null && t.Name != null && t.Name.StartsWith("item:", StringComparison.Ordinal) && prog.Has(t.Id))
                     state.OwnedItems.Add(t.Name.Substring("item:".Length));
 
-            if (regions != null)
-                foreach (var reg in regions)
-                    if (state.ReachableRooms.Contains(reg.Id)) r.ReachedRegionIds.Add(reg.Id);
+            RollUpRegions(r, graph, regions);
             foreach (var rid in state.ReachableRooms) r.ReachedRoomIds.Add(rid);
             r.ReachedRoomIds.Sort(StringComparer.Ordinal);
             // Unreached rooms come only from RoomNodes keys, so a room known only from doors or
@@ -256,10 +270,10 @@ namespace PharloomCore.Logic
                 {
                     var slot = kv.Key;
                     if (slot.AccessGate == null) continue;
-                    var rid = slot.Region != null ? slot.Region.Id : null;
-                    // A slot is reported only when its room is reachable and its access gate
-                    // fails. Slots without a region or in unreached rooms are not listed. The id
-                    // falls back to SourceKey, then "?".
+                    var rid = !string.IsNullOrEmpty(slot.RoomId) ? slot.RoomId : (slot.Region != null ? slot.Region.Id : null);
+                    // A slot is reported only when its room (RoomId first) is reachable and its
+                    // access gate fails. Slots without a room or in unreached rooms are not
+                    // listed. The id falls back to SourceKey, then "?".
                     if (rid != null && state.ReachableRooms.Contains(rid)
                         && !GateEvaluator.Satisfied(slot.AccessGate, state))
                         r.BlockedSlotIds.Add(slot.Id ?? slot.SourceKey ?? "?");

@@ -116,7 +116,7 @@ namespace PharloomCore.Logic
                     if (s == null)
                         continue;
                     GateTerms.Collect(s.AccessGate, _table, freeTerms);
-                    string r = s.Region != null ? s.Region.Id : null;
+                    string r = !string.IsNullOrEmpty(s.RoomId) ? s.RoomId : (s.Region != null ? s.Region.Id : null);
                     if (!string.IsNullOrEmpty(r))
                         _roomKeys.Add(r);
                 }
@@ -345,9 +345,9 @@ namespace PharloomCore.Logic
                     // A slot without a gate is never reported as blocked.
                     if (slot.AccessGate == null)
                         continue;
-                    string room = slot.Region != null ? slot.Region.Id : null;
-                    // Blocked means the slot's region is reached but its gate fails against
-                    // PlayerState. Slots without a region are not reported.
+                    string room = !string.IsNullOrEmpty(slot.RoomId) ? slot.RoomId : (slot.Region != null ? slot.Region.Id : null);
+                    // Blocked means the slot's room (RoomId first, as in SlotEntry) is reached but
+                    // its gate fails against PlayerState. Slots without a room are not reported.
                     if (room != null && state.ReachableRooms.Contains(room) && !GateEvaluator.Satisfied(slot.AccessGate, state))
                         result.BlockedSlotIds.Add(slot.Id ?? slot.SourceKey ?? "?");
                 }

@@ -508,6 +508,10 @@ namespace PharloomCore.Logic
 
         private Gate ResolvePrefixed(string t)
         {
+            // room:<scene> — the room has been entered (TravelUnlocks writes these tokens).
+            if (t.StartsWith("room:", StringComparison.OrdinalIgnoreCase))
+                return Gate.RoomGate(t.Substring(5).Trim());
+
             if (t.StartsWith("item:", StringComparison.OrdinalIgnoreCase))
             {
                 var key = t.Substring(5).Trim();

@@ -494,9 +494,9 @@ namespace PharloomCore.Logic
             return slot;
         }
 
-        /// <summary>偏强物品判定：MainItem / Cold / Permission。</summary>
+        /// <summary>偏强物品判定：Ability / Cold / Permission。</summary>
         private static bool IsMajorItem(Item item) =>
-            item != null && (item.Kind == ItemKind.MainItem || item.Kind == ItemKind.Cold ||
+            item != null && (item.Kind == ItemKind.Ability || item.Kind == ItemKind.Cold ||
                              item.Kind == ItemKind.Permission);
 
         /// <summary>槽的放置轮次（未记录视为 maxSphere）。</summary>

@@ -34,6 +34,14 @@ namespace PharloomCore.Model
         MelodyLibrarian,
         MelodyArchitect,
         SilkHeart,
-        Journal
+        Journal,
+        CrestBeast,
+        CrestWitch,
+        CrestArchitect,
+        CrestReaper,
+        CrestWanderer,
+        CrestHunter,
+        LedgeGrab,
+        ActThree
     }
 }

@@ -14,6 +14,10 @@ namespace PharloomCore.Model
         Horizontal,
         Cold,
         Item,
-        Never
+        Never,
+        Room,
+        Node,
+        Event,
+        Technique
     }
 }

@@ -10,6 +10,17 @@ namespace PharloomCore.Model
     }
 
     /// <summary>
+    /// One sided permission, e.g. "Dash_L", bound to the ability it belongs to.
+    /// </summary>
+    public class Permission
+    {
+        public string Id { get; set; }
+        public AbilityId BoundAbility { get; set; }
+        public PermissionSide Side { get; set; }
+        public bool SidesSplit { get; set; }
+    }
+
+    /// <summary>
     /// Permission base names; RegionsData uses the same literal strings, so they must match these
     /// values.
     /// </summary>
