@@ -621,7 +621,7 @@ namespace NativeUIMaker
             GUILayout.Label(UILocale.Get("切换文字序列（逗号分隔）:"));
             _toggleTextsInput = GUILayout.TextField(_toggleTextsInput);
 
-            if (GUILayout.Button(string.Format(UILocale.Get("创建 {0}"), _styleNames[(int)_selectedCreateStyle])))
+            if (GUILayout.Button(string.Format(UILocale.Get("创建 {0}"), UILocale.Get(_styleNames[(int)_selectedCreateStyle]))))
             {
                 var btn = NativeButton.Create(GetCurrentParent(), _selectedCreateStyle);
                 if (btn != null)
@@ -1848,6 +1848,7 @@ namespace NativeUIMaker
                 cfg.titleOffset = btn.GetTitleOffset();
                 cfg.descOffset = btn.GetDescOffset();
                 cfg.style = (int)btn.Style;
+                cfg.fontSize = btn.ExpectedFontSize;
                 // A toggle index is stored only when the button has a toggle sequence.
                 if (btn.toggleTexts != null && btn.toggleTexts.Length > 0)
                 {
@@ -1882,6 +1883,8 @@ namespace NativeUIMaker
                 cfg.sliderWidth = sld.GetSliderWidth();
                 cfg.labelXOffset = sld.GetLabelXOffset();
                 cfg.valueXOffset = sld.GetValueXOffset();
+                cfg.fontSize = sld.labelText?.fontSize ?? 0;
+                cfg.sliderGap = sld.GetBarGap();
             }
             else if (ctrl is NativeOption opt)
             {
@@ -1893,6 +1896,7 @@ namespace NativeUIMaker
                 cfg.description = opt.GetDescription();
                 cfg.options = opt.GetOptions();
                 cfg.optionIndex = opt.GetCurrentIndex();
+                cfg.fontSize = opt.labelText?.fontSize ?? 0;
                 cfg.draggable = opt.IsDraggable();
             }
             else if (ctrl is NativeArrow arr)
@@ -1913,6 +1917,7 @@ namespace NativeUIMaker
                 // Input size is read from sizeDelta, not through a GetSize call.
                 cfg.size = inp.rectTransform.sizeDelta;
                 cfg.inputText = inp.GetText();
+                cfg.fontSize = inp.inputField.textComponent?.fontSize ?? 0;
                 var ph = inp.inputField.placeholder as Text;
                 cfg.placeholderText = ph != null ? ph.text : "";
             }
@@ -1966,7 +1971,7 @@ namespace NativeUIMaker
 
         /// <summary>
         /// Finds the first object named cfg.name under the page and applies the saved state if it
-        /// has the component for cfg.type.
+        /// carries a control of cfg.type (found in that type's AllInstances).
         /// </summary>
         private void ApplyConfigToControlInPage(UIControlConfig cfg)
         {
@@ -1978,7 +1983,7 @@ namespace NativeUIMaker
 
             if (cfg.type == "Button")
             {
-                var btn = targetGO.GetComponent<NativeButton>();
+                var btn = NativeButton.AllInstances.Find(c => c.gameObject == targetGO);
                 if (btn != null)
                 {
                     // The style is changed before position and size, so the layout is applied to
@@ -2010,7 +2015,7 @@ namespace NativeUIMaker
             }
             else if (cfg.type == "Label")
             {
-                var lbl = targetGO.GetComponent<NativeLabel>();
+                var lbl = NativeLabel.AllInstances.Find(c => c.gameObject == targetGO);
                 if (lbl != null)
                 {
                     lbl.SetPosition(cfg.position);
@@ -2024,7 +2029,7 @@ namespace NativeUIMaker
             }
             else if (cfg.type == "Slider")
             {
-                var sld = targetGO.GetComponent<NativeSlider>();
+                var sld = NativeSlider.AllInstances.Find(c => c.gameObject == targetGO);
                 if (sld != null)
                 {
                     if (!string.IsNullOrEmpty(cfg.labelText)) sld.SetLabel(cfg.labelText.Trim());
@@ -2048,7 +2053,7 @@ namespace NativeUIMaker
             }
             else if (cfg.type == "Option")
             {
-                var opt = targetGO.GetComponent<NativeOption>();
+                var opt = NativeOption.AllInstances.Find(c => c.gameObject == targetGO);
                 if (opt != null)
                 {
                     opt.SetPosition(cfg.position);
@@ -2062,7 +2067,7 @@ namespace NativeUIMaker
             }
             else if (cfg.type == "Arrow")
             {
-                var arr = targetGO.GetComponent<NativeArrow>();
+                var arr = NativeArrow.AllInstances.Find(c => c.gameObject == targetGO);
                 if (arr != null)
                 {
                     arr.SetPosition(cfg.position);
@@ -2073,7 +2078,7 @@ namespace NativeUIMaker
             }
             else if (cfg.type == "Input")
             {
-                var inp = targetGO.GetComponent<NativeInput>();
+                var inp = NativeInput.AllInstances.Find(c => c.gameObject == targetGO);
                 if (inp != null)
                 {
                     inp.SetPosition(cfg.position);
@@ -2224,6 +2229,7 @@ namespace NativeUIMaker
                         config.titleOffset = btn.GetTitleOffset();
                         config.descOffset = btn.GetDescOffset();
                         config.style = (int)btn.Style;
+                        config.fontSize = btn.ExpectedFontSize;
                         if (btn.toggleTexts != null && btn.toggleTexts.Length > 0)
                         {
                             config.toggleTexts = btn.toggleTexts;
@@ -2253,6 +2259,8 @@ namespace NativeUIMaker
                         config.sliderWidth = sld.GetSliderWidth();
                         config.labelXOffset = sld.GetLabelXOffset();
                         config.valueXOffset = sld.GetValueXOffset();
+                        config.fontSize = sld.labelText?.fontSize ?? 0;
+                        config.sliderGap = sld.GetBarGap();
                     }
                     else if (item is NativeOption opt)
                     {
@@ -2262,6 +2270,7 @@ namespace NativeUIMaker
                         config.description = opt.GetDescription();
                         config.options = opt.GetOptions();
                         config.optionIndex = opt.GetCurrentIndex();
+                        config.fontSize = opt.labelText?.fontSize ?? 0;
                         config.draggable = opt.IsDraggable();
                     }
                     else if (item is NativeArrow arr)
@@ -2278,6 +2287,7 @@ namespace NativeUIMaker
                         config.position = inp.GetPosition();
                         config.size = inp.rectTransform.sizeDelta;
                         config.inputText = inp.GetText();
+                        config.fontSize = inp.inputField.textComponent?.fontSize ?? 0;
                         var ph = inp.inputField.placeholder as Text;
                         config.placeholderText = ph != null ? ph.text : "";
                     }
@@ -2329,10 +2339,11 @@ namespace NativeUIMaker
                     if (target == null)
                     {
                         // Strips a trailing "_<digits>" added by name de-duplication. Example:
-                        // "Arrow_2" becomes "Arrow". A matching arrow is renamed to the saved name
-                        // so the next lookup finds it.
+                        // "Arrow_2" becomes "Arrow". The first arrow of that name is left for the
+                        // entry without a suffix, so the next one is taken. It is renamed to the
+                        // saved name so the next lookup finds it.
                         string baseName = Regex.Replace(cfg.name, @"_\d+$", "");
-                        var arr = _externalArrows.Find(a => a.gameObject.name == baseName);
+                        var arr = _externalArrows.Where(a => a.gameObject.name == baseName).Skip(1).FirstOrDefault();
                         if (arr != null)
                         {
                             arr.gameObject.name = cfg.name;

@@ -47,6 +47,7 @@ namespace NativeUIMaker
 
         public void OnDrag(PointerEventData eventData)
         {
+            if (DebugWindow.CurrentlySelectedForDrag != gameObject) return;
             // The canvas is looked up only once, in Awake. A control with no parent Canvas never
             // moves.
             if (canvas == null) return;

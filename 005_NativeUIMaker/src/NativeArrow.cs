@@ -369,7 +369,8 @@ namespace NativeUIMaker
         /// </summary>
         public bool IsClickable()
         {
-            return nativeButton != null && nativeButton.GetListenerCount() > 0;
+            // The button's own listeners include the event bus, so only this method's handler counts.
+            return nativeButton != null && _currentClickHandler != null;
         }
 
         /// <summary>

@@ -527,6 +527,7 @@ namespace NativeUIMaker
             Sprite iconSprite = HasIcon() ? iconImage.sprite : null;
             string[] texts = toggleTexts;
             int savedToggleIndex = currentToggleIndex;
+            string name = gameObject.name;
 
             // 销毁当前按钮
             UnityEngine.Object.Destroy(gameObject);
@@ -538,6 +539,7 @@ namespace NativeUIMaker
             // 恢复状态
             if (newBtn != null)
             {
+                newBtn.gameObject.name = name;
                 newBtn.SetPosition(position);
                 newBtn.SetSize(size.x, size.y);
                 newBtn.SetTitle(title);

@@ -474,7 +474,9 @@ namespace NativeUIMaker
                     return;
 
                 int current = (int)opt.selectedIndexField.GetValue(opt.nativeOptionComponent);
-                if (current != lastIndex)
+                // Compared with the wrapper's own index, so SetValueWithoutNotify and SetOptions,
+                // which write both, raise nothing.
+                if (current != opt.currentIndex)
                 {
                     lastIndex = current;
                     // The index is stored and the event fires before any bounds check, so

@@ -92,6 +92,26 @@ namespace NativeUIMaker
             // by UpdateValueDisplay below, and the label stays empty until SetLabel.
             foreach (var t in root.GetComponentsInChildren<Text>(true)) t.text = "";
 
+            ns.valueText = ns.FindValueText(root.transform);
+            if (ns.valueText != null) ns.valueRect = ns.valueText.rectTransform;
+
+            // The exact child name is tried first. The fallback takes the first active Text in the
+            // hierarchy.
+            ns.labelText = root.transform.Find("Menu Option Label")?.GetComponent<Text>();
+            if (ns.labelText == null)
+            {
+                foreach (var t in root.GetComponentsInChildren<Text>())
+                {
+                    if (t != ns.valueText) { ns.labelText = t; break; }
+                }
+            }
+            if (ns.labelText != null) ns.labelRect = ns.labelText.rectTransform;
+
+            // GetComponentInChildren also checks the root, so sliderRect may be the card itself.
+            // ApplyOffsets picks its layout mode from that.
+            ns.slider = root.GetComponentInChildren<Slider>();
+            if (ns.slider != null) ns.sliderRect = ns.slider.GetComponent<RectTransform>();
+
             // Only direct children are checked. Bar parts are kept, and any other child named like
             // a cursor, or whose x lies more than 320 from its anchor, is hidden.
             foreach (Transform child in root.transform)
@@ -111,26 +131,6 @@ namespace NativeUIMaker
                     child.gameObject.SetActive(false);
                 }
             }
-
-            // The exact child name is tried first. The fallback takes the first active Text in the
-            // hierarchy.
-            ns.labelText = root.transform.Find("Menu Option Label")?.GetComponent<Text>();
-            if (ns.labelText == null)
-            {
-                foreach (var t in root.GetComponentsInChildren<Text>())
-                {
-                    if (t != ns.valueText) { ns.labelText = t; break; }
-                }
-            }
-            if (ns.labelText != null) ns.labelRect = ns.labelText.rectTransform;
-
-            // GetComponentInChildren also checks the root, so sliderRect may be the card itself.
-            // ApplyOffsets picks its layout mode from that.
-            ns.slider = root.GetComponentInChildren<Slider>();
-            if (ns.slider != null) ns.sliderRect = ns.slider.GetComponent<RectTransform>();
-
-            ns.valueText = ns.FindValueText(root.transform);
-            if (ns.valueText != null) ns.valueRect = ns.valueText.rectTransform;
 
             // Positions are captured before the root is re-anchored and resized. ApplyOffsets does
             // nothing until hasRecordedOriginal is set.

@@ -88,12 +88,12 @@ namespace NativeUIMaker
         {
             // Pages are matched by GameObject name, and with duplicate names the first listed
             // wins. The control search is depth-first from the page root, includes inactive
-            // children and stops at the first name match. It returns null if that object lacks the
-            // requested component.
+            // children and stops at the first name match. The wrappers are not components, so the
+            // control is the one in AllInstances on that object, or null if there is none.
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, buttonName)?.GetComponent<NativeButton>();
+            return FindChildByName(page.gameObject.transform, buttonName) is GameObject go ? NativeButton.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         /// <summary>获取指定页面的文本标签</summary>
@@ -102,7 +102,7 @@ namespace NativeUIMaker
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, labelName)?.GetComponent<NativeLabel>();
+            return FindChildByName(page.gameObject.transform, labelName) is GameObject go ? NativeLabel.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         /// <summary>获取指定页面的滑块控件</summary>
@@ -111,7 +111,7 @@ namespace NativeUIMaker
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, sliderName)?.GetComponent<NativeSlider>();
+            return FindChildByName(page.gameObject.transform, sliderName) is GameObject go ? NativeSlider.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         /// <summary>获取指定页面的选项控件</summary>
@@ -120,7 +120,7 @@ namespace NativeUIMaker
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, optionName)?.GetComponent<NativeOption>();
+            return FindChildByName(page.gameObject.transform, optionName) is GameObject go ? NativeOption.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         /// <summary>获取指定页面的箭头控件</summary>
@@ -129,7 +129,7 @@ namespace NativeUIMaker
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, arrowName)?.GetComponent<NativeArrow>();
+            return FindChildByName(page.gameObject.transform, arrowName) is GameObject go ? NativeArrow.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         /// <summary>获取指定页面的输入框控件</summary>
@@ -138,7 +138,7 @@ namespace NativeUIMaker
             var page = System.Linq.Enumerable.FirstOrDefault(NativePage.AllInstances,
                 p => p.gameObject.name == pageName);
             if (page == null) return null;
-            return FindChildByName(page.gameObject.transform, inputName)?.GetComponent<NativeInput>();
+            return FindChildByName(page.gameObject.transform, inputName) is GameObject go ? NativeInput.AllInstances.Find(c => c.gameObject == go) : null;
         }
 
         // ──────────── 便捷操作 ────────────
@@ -230,6 +230,9 @@ namespace NativeUIMaker
         {
             // Rebuilds from the path stored at initialization.
             if (!_initialized) throw new InvalidOperationException("Not initialized");
+            // The old pages go with their controls; ResetUI lets InitializeUI run again.
+            foreach (var p in NativePage.AllInstances) if (p?.gameObject != null) UnityEngine.Object.Destroy(p.gameObject);
+            UIManagerEx.ResetUI();
             UIManagerEx.InitializeUI(_configPath);
         }
 
