@@ -1,5 +1,5 @@
-// The job tests' harness: each scenario runs in a new host process, started in a fresh folder that links to
-// the test output (the host's plug-ins and stand-ins), so each game starts anew with its own BepInEx tree.
+// The job tests' harness: each scenario runs in a new host process, started in a fresh copy of the test output
+// (the host's plug-ins and stand-ins), so each game starts anew with its own BepInEx tree.
 // Rule tests run in the test process itself.
 using System;
 using System.Diagnostics;
@@ -52,13 +52,7 @@ namespace Tests
             Directory.CreateDirectory(folder);
             try
             {
-                foreach (var entry in Directory.EnumerateFileSystemEntries(source))
-                {
-                    string name = Path.GetFileName(entry);
-                    if (name == "BepInEx" || leaveOut.Contains(name)) continue;
-                    if (Directory.Exists(entry)) Directory.CreateSymbolicLink(Path.Combine(folder, name), entry);
-                    else File.CreateSymbolicLink(Path.Combine(folder, name), entry);
-                }
+                Copy(source, folder, leaveOut.Concat(new[] { "BepInEx", "PageConfigs", "NativeUIMaker_Config.json" }).ToArray());
                 var psi = new ProcessStartInfo("dotnet")
                 {
                     WorkingDirectory = folder,
@@ -81,6 +75,16 @@ namespace Tests
             {
                 try { Directory.Delete(folder, true); } catch (IOException) { }
             }
+        }
+
+        /// <summary>A copy, not links: the runtime resolves links, and the game must see its own folder.</summary>
+        private static void Copy(string from, string to, string[] skip)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.EnumerateFiles(from))
+                if (!skip.Contains(Path.GetFileName(file))) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.EnumerateDirectories(from))
+                if (!skip.Contains(Path.GetFileName(dir))) Copy(dir, Path.Combine(to, Path.GetFileName(dir)), skip);
         }
 
         private static string Name(MethodInfo m) => m.DeclaringType.FullName + "." + m.Name;

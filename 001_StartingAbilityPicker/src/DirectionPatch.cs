@@ -219,7 +219,7 @@ namespace StartingAbilityPicker
             }
 
             Plugin.Log.LogInfo($"全随机模式 {(enabled ? "开启" : "关闭")}");
-            ItemRandomizer.RefreshPool();
+            SilksongItemRandomizer.ItemRandomizer.RefreshPool();
         }
 
         /// <summary>
@@ -246,12 +246,12 @@ namespace StartingAbilityPicker
         }
 
         /// <summary>
-        /// An earlier prefix that already cancelled the call is respected. Blocking sets both
-        /// __runOriginal and the return value.
+        /// An earlier prefix that already cancelled the call is respected. Blocking returns false,
+        /// which skips the original.
         /// </summary>
         [HarmonyPatch(typeof(HeroController), "DoAttack")]
         [HarmonyPrefix]
-        private static bool Prefix_DoAttack(HeroController __instance, ref bool __runOriginal)
+        private static bool Prefix_DoAttack(HeroController __instance, bool __runOriginal)
         {
             try
             {
@@ -321,7 +321,7 @@ namespace StartingAbilityPicker
         /// </summary>
         [HarmonyPatch(typeof(HeroController), "HeroDash")]
         [HarmonyPrefix]
-        private static bool Prefix_HeroDash(HeroController __instance, ref bool __runOriginal)
+        private static bool Prefix_HeroDash(HeroController __instance, bool __runOriginal)
         {
             if (!FullRandomMode) return true;
             bool facingRight = FacingRightGetter != null ? (bool)FacingRightGetter(__instance) : __instance.transform.localScale.x > 0;

@@ -85,5 +85,6 @@ namespace StartingAbilityPicker
 
         public static bool SkillTriggerEnabled = true;
         public static bool EnemyRandomEnabled = false;
+        public static int Difficulty = 0;
     }
 }

@@ -1067,6 +1067,7 @@ namespace AssetChainFixer
                 instance.SetActive(true);
                 Plugin.Log?.LogInfo($"[F5Demo] 实例化成功: {instance.name}");
                 Plugin.Log?.LogInfo("[F5Demo] " + ReportSpriteState(instance));
+                if (Plugin.ManualPlayEnabled) StartManualPlay(instance); else StartNativeClipPlay(instance);
             }
             catch (Exception ex)
             {
@@ -1310,9 +1311,9 @@ namespace AssetChainFixer
             {
                 crestSR.sprite = glowFilledSprite;
             }
-            // Burst emission was disabled earlier. Play() is called here and the system is stopped
-            // and cleared right after the flash.
-            if (burstPS != null) burstPS.Play();
+            // Burst emission was disabled earlier, so it is switched back on before Play(). The
+            // system is stopped and cleared right after the flash.
+            if (burstPS != null) { var burstEmission = burstPS.emission; burstEmission.enabled = true; burstPS.Play(); }
 
             // 白色闪光：0.07s 上升 → 0.15s 衰减
             if (flashSR != null)

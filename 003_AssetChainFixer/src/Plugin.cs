@@ -1,5 +1,6 @@
 using UnityEngine;
 using BepInEx;
+using NativeUIMaker;
 
 namespace AssetChainFixer
 {

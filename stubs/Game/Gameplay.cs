@@ -24,6 +24,7 @@ public static class GameScenes
         SceneManager.SceneContent[Title] = () => { GameManager.Ensure().GameState = GameState.MAIN_MENU; UIManager.BuildTitle(); };
         SceneManager.SceneContent[Opening] = () => new GameObject("OpeningSequence").AddComponent<OpeningSequence>();
         SceneManager.SceneContent[FirstRoom] = () => GameManager.instance.BuildRoom();
+        GameBundles.Register();
     }
 }
 

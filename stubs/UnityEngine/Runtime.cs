@@ -86,6 +86,7 @@ namespace UnityEngine
         private readonly MonoBehaviour m_owner;
         private object m_wait;
         private float m_until;
+        private int m_frame = -1;
         internal bool m_done;
 
         private Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_routine = routine; m_stack.Push(routine); }
@@ -122,7 +123,8 @@ namespace UnityEngine
             {
                 if (co.m_done) continue;
                 if (co.m_owner == null || !co.m_owner.gameObject.activeInHierarchy) { co.Stop(); continue; }
-                if ((co.m_wait is WaitForEndOfFrame) != endOfFrame || !co.Ready()) continue;
+                // A coroutine started or resumed in this frame's pass waits for the next frame (yield null).
+                if ((co.m_wait is WaitForEndOfFrame) != endOfFrame || !co.Ready() || (!endOfFrame && co.m_frame == Time.frameCount)) continue;
                 co.Step();
             }
         }
@@ -142,6 +144,7 @@ namespace UnityEngine
         private void Step()
         {
             m_wait = null;
+            m_frame = Time.frameCount;
             while (!m_done)
             {
                 IEnumerator top = m_stack.Peek();

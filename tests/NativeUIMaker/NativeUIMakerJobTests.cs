@@ -18,7 +18,7 @@ namespace Tests.NativeUIMaker
         /// <summary>A layout with one control of each kind on two pages; titles in Chinese, as layouts ship.</summary>
         internal static string WriteLayout()
         {
-            string path = Path.Combine(Paths.ConfigPath, "TestLayout.json");
+            string path = Path.Combine(Directory.CreateDirectory(Paths.ConfigPath).FullName, "TestLayout.json");
             File.WriteAllText(path, @"{""controls"":[
  {""name"":""Btn"",""type"":""Button"",""page"":""PageA"",""style"":1,""title"":""经典模式"",""size"":{""x"":300,""y"":80},""toggleTexts"":[""关"",""开""],""toggleIndex"":1,""fontSize"":33},
  {""name"":""Lbl"",""type"":""Label"",""page"":""PageA"",""labelText"":""房间随机"",""fontSize"":28,""color"":{""r"":1,""g"":0,""b"":0,""a"":1},""size"":{""x"":200,""y"":40}},
