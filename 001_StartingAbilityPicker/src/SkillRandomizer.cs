@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -35,6 +36,15 @@ namespace StartingAbilityPicker
             ["hasSuperJump"] = PowerUpGetMsg.PowerUps.SuperJump, ["hasBrolly"] = PowerUpGetMsg.PowerUps.Brolly,
         };
 
+        /// <summary>全随机模式下左右分开解锁的方向技能：字段名 → 当前左/右许可。</summary>
+        private static readonly Dictionary<string, Func<(bool left, bool right)>> SplitSides = new Dictionary<string, Func<(bool left, bool right)>>
+        {
+            ["hasDash"] = () => (Plugin.AllowDashLeft, Plugin.AllowDashRight),
+            ["hasHarpoonDash"] = () => (Plugin.AllowHarpoonLeft, Plugin.AllowHarpoonRight),
+            ["hasBrolly"] = () => (Plugin.AllowFloatLeft, Plugin.AllowFloatRight),
+            ["hasWalljump"] = () => (Plugin.AllowWallJumpLeft, Plugin.AllowWallJumpRight),
+        };
+
         private static readonly System.Random _rng = new System.Random();
 
         public static void GiveSkill(string skillField, bool nativePopup)
@@ -47,15 +57,38 @@ namespace StartingAbilityPicker
             }
             pd.SetBool(skillField, true);
             Plugin.Log.LogInfo($"[技能发放] 获得 {GetDisplayName(skillField)} ({skillField})");
+            ShowPopup(skillField, nativePopup);
         }
 
-        /// <summary>丝之心：丝线再生上限加一。</summary>
+        /// <summary>
+        /// 获得弹窗：全随机模式下只开了一侧的方向技能弹 LEFT/RIGHT 分裂弹窗；
+        /// 其余技能在 nativePopup 且有原生分支时弹游戏原生技能弹窗，否则弹官方物品弹窗（技能名与图标），物品弹窗不可用时回退技能弹窗。
+        /// </summary>
+        private static void ShowPopup(string skillField, bool nativePopup)
+        {
+            var sides = DirectionPatch.FullRandomMode && SplitSides.TryGetValue(skillField, out var get) ? get() : (left: false, right: false);
+            if (sides.left != sides.right)
+            {
+                DirectionPopupHelper.ShowDirectionSplit(skillField, sides.left);
+                return;
+            }
+            var power = GetPowerUpEnum(skillField);
+            string itemValue = skillField.StartsWith("has") ? skillField.Substring(3) : skillField;
+            if (nativePopup && power.HasValue || !UiMsgBannerHelper.Show(itemValue, GetIcon(skillField), GetDisplayName(skillField)))
+            {
+                var prefab = Resources.FindObjectsOfTypeAll<PowerUpGetMsg>().FirstOrDefault();
+                if (power.HasValue && prefab != null) PowerUpGetMsg.Spawn(prefab, power.Value, null);
+            }
+        }
+
+        /// <summary>丝之心：丝线再生上限加一，并弹出官方丝之心弹窗。</summary>
         public static void GiveSilkHeart(Sprite icon)
         {
             var pd = PlayerData.instance;
             if (pd == null) return;
             pd.SetInt("silkRegenMax", pd.GetInt("silkRegenMax") + 1);
             Plugin.Log.LogInfo($"[技能发放] 获得丝之心，再生上限 {pd.GetInt("silkRegenMax")}");
+            OfficialMsgHelper.ShowSilkHeart(icon);
         }
 
         public static void GiveRandomSkill()

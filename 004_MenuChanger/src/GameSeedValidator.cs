@@ -313,7 +313,7 @@ namespace MenuChanger {
             foreach (var ab in AbilitiesData.All.Values)
                 if (ab.Key == rp) return new Item { Kind = ItemKind.Ability, AbilityId = ab.Id };
             // 其余按真实物品处理
-            return new Item { Kind = ItemKind.RealItem, ItemName = rp };
+            return new Item { Kind = ItemKind.NamedItem, ItemName = rp };
         }
 
         /// <summary>按能力键在 AbilitiesData 中反查能力；找不到返回 null。</summary>
@@ -327,9 +327,9 @@ namespace MenuChanger {
         private static Item BuildPermission(string skillField, PermissionSide side) {
             string skill;
             switch (skillField) {
-                case "upward": return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.Claw };
-                case "left":   return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.Aerialdash };
-                case "right":  return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.BackDash };
+                case "upward": return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.AttackUp };
+                case "left":   return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.AttackLeft };
+                case "right":  return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.AttackRight };
                 case "heal":   return new Item { Kind = ItemKind.Ability, AbilityId = AbilityId.Heal };      // heal=治疗权限
                 // Only these four fields become plain abilities and ignore the side; any other
                 // field loses a leading "has" before the table below is consulted.
@@ -342,10 +342,10 @@ namespace MenuChanger {
             AbilityId ability;
             switch (skill) {
                 case "Dash":           ability = AbilityId.Dash; break;
-                case "HarpoonDash":    ability = AbilityId.Gurglenaunt; break;
-                case "Brolly":         ability = AbilityId.Prophat; break;
-                case "Walljump":       ability = AbilityId.WallGrap; break;
-                case "SuperJump":      ability = AbilityId.Jump; break;
+                case "HarpoonDash":    ability = AbilityId.HarpoonDash; break;
+                case "Brolly":         ability = AbilityId.Brolly; break;
+                case "Walljump":       ability = AbilityId.Walljump; break;
+                case "SuperJump":      ability = AbilityId.SuperJump; break;
                 // Any skill not listed here yields null, which IsGameLive counts as a reward parse
                 // failure.
                 default: return null;

@@ -260,7 +260,7 @@ public class NativeConfigPanel
         var repeatPage = NativePage.AllInstances.FirstOrDefault(p => p.gameObject.name == "RepeatLimitPage");
         if (repeatPage == null) return;
 
-        _repeatLimitInputs = repeatPage.gameObject.GetComponentsInChildren<NativeInput>(true).ToList();
+        _repeatLimitInputs = NativeInput.AllInstances.Where(i => i.gameObject.transform.IsChildOf(repeatPage.gameObject.transform)).ToList();
 
         if (_repeatLimitInputs.Count == 0)
         {
@@ -402,7 +402,7 @@ public class NativeConfigPanel
 
         _uiEventHandler = (sender, args) =>
         {
-            if (args.EventType == NativeUIEventType.ButtonClicked)
+            if (args.EventType == NativeUIEventType.Click)
                 HandleClickEvent(args);
             else if (args.EventType == NativeUIEventType.ValueChanged)
                 HandleValueChangedEvent(args);
@@ -488,6 +488,7 @@ public class NativeConfigPanel
             if (int.TryParse(args.ControlName.Substring("DifficultyBtn".Length), out int idx))
             {
                 SilksongItemRandomizerAPI.SetDifficulty(idx);
+                StartingAbilityPicker.SharedRuntimeSettings.Difficulty = idx;
                 UpdateDifficultyUI();
             }
             return;
@@ -549,8 +550,8 @@ public class NativeConfigPanel
                     SilksongItemRandomizerAPI.SetTrapMovementEnabled(newTrapMovement);
                     break;
                 case "SkillTriggerBtn":
-                    bool newSkillTrigger = !StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerRandomEnabled;
-                    StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerRandomEnabled = newSkillTrigger;
+                    bool newSkillTrigger = !StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerEnabled;
+                    StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerEnabled = newSkillTrigger;
                     SilksongItemRandomizerAPI.SetSkillTriggerRandomEnabled(newSkillTrigger);
                     break;
                 case "EnemyScaleRandomBtn":
@@ -1147,6 +1148,13 @@ public class NativeConfigPanel
                         SilksongItemRandomizerAPI.SetCurrencyThresholds(StartingAbilityPicker.SharedRuntimeSettings.CurrencyFirstThreshold, second);
                     }
                     break;
+                case "SilkSpearPityInput":
+                    if (int.TryParse(text, out int pity))
+                    {
+                        StartingAbilityPicker.SharedRuntimeSettings.SilkSpearPityCount = pity;
+                        SilksongItemRandomizer.SilksongItemRandomizerAPI.SetSilkSpearPityCount(pity);
+                    }
+                    break;
                 case "SeedInput":
                     // A typed number stops any running search, locks the seed as user provided and
                     // marks it ready. Text that is not a valid int, such as a number above
@@ -1288,7 +1296,7 @@ public class NativeConfigPanel
         SyncButtonState("FullRandomBtn", StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode);
         SyncButtonState("RandomModeMainBtn", StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode);  // 随机模式二选一的第一个
         SyncButtonState("TrapMovementBtn", StartingAbilityPicker.SharedRuntimeSettings.TrapMovementEnabled);
-        SyncButtonState("SkillTriggerBtn", StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerRandomEnabled);
+        SyncButtonState("SkillTriggerBtn", StartingAbilityPicker.SharedRuntimeSettings.SkillTriggerEnabled);
         SyncButtonState("ShowRoomNameBtn", StartingAbilityPicker.SharedRuntimeSettings.ShowSceneLabel);
         SyncButtonState("ShowRoomSeedBtn", StartingAbilityPicker.SharedRuntimeSettings.ShowSeedLabel);
         var roomModeBtn = GetCachedButton("RoomModeBtn");
@@ -1341,6 +1349,8 @@ public class NativeConfigPanel
         if (firstInput != null) firstInput.SetText(StartingAbilityPicker.SharedRuntimeSettings.CurrencyFirstThreshold.ToString());
         var secondInput = GetCachedInput("CurrencySecondThresholdInput");
         if (secondInput != null) secondInput.SetText(StartingAbilityPicker.SharedRuntimeSettings.CurrencySecondThreshold.ToString());
+        var silkPityInput = GetCachedInput("SilkSpearPityInput");
+        if (silkPityInput != null) silkPityInput.SetText(StartingAbilityPicker.SharedRuntimeSettings.SilkSpearPityCount.ToString());
 
         var seedLabel2 = GetCachedLabel("CurrentSeedValue");
         if (seedLabel2 != null) seedLabel2.SetText(StartingAbilityPicker.SharedRuntimeSettings.Seed.ToString());

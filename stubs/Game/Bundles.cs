@@ -23,6 +23,7 @@ public static partial class GameBundles
         "UI_tool_slot_extra_sockets_single", "UI_tool_slot_extra_sockets_0000_filled_tiny",
         "UI_tool_slot_extra_sockets_0000_filled_glow", "hornet_prompts_tool_sockets_0001_explorer_socket",
         "UI_tool_slot_icon_glow", "UI_msg_white_flash", "UI_msg_backdrop",
+        "UI_msg_item_icon",
     };
 
     private static Texture2D s_atlas;
@@ -34,6 +35,7 @@ public static partial class GameBundles
         Ship(Textures, () => new Dictionary<string, Object> { ["Assets/Sprites/UI/" + Atlas.name + ".png"] = Atlas });
         Ship(Sprites, SpriteAssets, Textures);
         Ship(Prompts, PromptAssets, Sprites, Textures);
+        RegisterPopups();
     }
 
     /// <summary>The pop-up bundle's assets by asset path: one line per prefab.</summary>
@@ -41,6 +43,9 @@ public static partial class GameBundles
     {
         var assets = new Dictionary<string, Object>();
         AddCrestEvolve(assets);
+        AddGetItem(assets);
+        AddMelody(assets);
+        AddToolCrest(assets);
         return assets;
     }
 

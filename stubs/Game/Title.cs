@@ -122,6 +122,7 @@ public partial class UIManager : MonoBehaviour
 
     public void UIGoToMainMenu() => ShowScreen(mainMenuScreen);
     public void UIGoToProfileMenu() => ShowScreen(saveProfileScreen);
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UIGoToPlayModeMenu() => ShowScreen(playModeMenuScreen);
     public void UIGoBackToSaveProfiles() => ShowScreen(saveProfileScreen);
     public void UIGoToOptionsMenu() => ShowScreen(optionsMenuScreen);

@@ -16,6 +16,8 @@ public class PlayMakerFSM : MonoBehaviour
     public FsmState[] FsmStates => Fsm.States.ToArray();
     public string ActiveStateName => Fsm.ActiveState?.Name;
 
+    /// <summary>Enters the start state once enabled with one (a copy of a prefab at once, so it takes events), else at Start.</summary>
+    private void OnEnable() => Start();
     private void Start() { if (Fsm.ActiveState == null && Fsm.StartState != null) SetState(Fsm.StartState); }
 
     public void SetState(string stateName) => Fsm.Enter(Fsm.GetState(stateName), this);

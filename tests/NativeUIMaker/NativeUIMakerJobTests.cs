@@ -47,7 +47,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void ALayoutGivenBeforeTheTitleBecomesHiddenPagesOfNamedTranslatedControls() => Scenario.Run(LayoutPages, LayoutBeforeStart);
+        public void ALayoutGivenBeforeTheTitleBecomesHiddenPagesOfNamedTranslatedControls() => Scenario.Run(LayoutPages, LayoutBeforeStart, "MenuChanger.dll");
 
         private static void LayoutBeforeStart() => NativeUIMakerAPI.Initialize(WriteLayout());
 
@@ -68,7 +68,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void EveryControlKindRaisesItsEventOnTheBus() => Scenario.Run(ControlEvents);
+        public void EveryControlKindRaisesItsEventOnTheBus() => Scenario.Run(ControlEvents, null, "MenuChanger.dll");
 
         private static void ControlEvents(HostSession host)
         {

@@ -30,7 +30,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void EachControlTypeTakesItsOwnLayoutFields() => Scenario.Run(TypeFields);
+        public void EachControlTypeTakesItsOwnLayoutFields() => Scenario.Run(TypeFields, null, "MenuChanger.dll");
 
         private static void TypeFields(HostSession host)
         {

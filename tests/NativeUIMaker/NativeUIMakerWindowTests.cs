@@ -12,7 +12,8 @@ namespace Tests.NativeUIMaker
 {
     /// <summary>
     /// The F9 window, its layout files, and the API and scanner that other mods call, each through a new host
-    /// process; the window is driven by its labels in English, as it starts.
+    /// process; the window is driven by its labels in English, as it starts without MenuChanger (which builds its own
+    /// layout and starts the window hidden).
     /// </summary>
     public class NativeUIMakerWindowTests
     {
@@ -32,7 +33,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void TheWindowMakesEditsDragsPinsAndDeletesEachKindAndScansOtherMods() => Scenario.Run(Window);
+        public void TheWindowMakesEditsDragsPinsAndDeletesEachKindAndScansOtherMods() => Scenario.Run(Window, null, "MenuChanger.dll");
 
         private static void Window(HostSession host)
         {
@@ -96,7 +97,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void TheWindowSavesAndLoadsTheLayoutAndEachPage() => Scenario.Run(LayoutFiles);
+        public void TheWindowSavesAndLoadsTheLayoutAndEachPage() => Scenario.Run(LayoutFiles, null, "MenuChanger.dll");
 
         private static void LayoutFiles(HostSession host)
         {
@@ -130,7 +131,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void AnotherModFindsSetsAndReadsControlsAndRunsPagesWindowReloadAndSave() => Scenario.Run(Api);
+        public void AnotherModFindsSetsAndReadsControlsAndRunsPagesWindowReloadAndSave() => Scenario.Run(Api, null, "MenuChanger.dll");
 
         private static void Api(HostSession host)
         {
@@ -179,7 +180,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void TheScannerReportsEachUiObjectWithItsComponentsAndFields() => Scenario.Run(Scanner);
+        public void TheScannerReportsEachUiObjectWithItsComponentsAndFields() => Scenario.Run(Scanner, null, "MenuChanger.dll");
 
         private static void Scanner(HostSession host)
         {
@@ -203,7 +204,7 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void SavedNamesAreMadeUniquePerKindAndSuffixedArrowsFindTheirDuplicatesOnLoad() => Scenario.Run(Names);
+        public void SavedNamesAreMadeUniquePerKindAndSuffixedArrowsFindTheirDuplicatesOnLoad() => Scenario.Run(Names, null, "MenuChanger.dll");
 
         private static void Names(HostSession host)
         {

@@ -54,7 +54,7 @@ namespace Tests.StartingAbilityPicker
             => Resources.FindObjectsOfTypeAll<SavedItem>().Where(i => i is CollectableItem || i is ToolBase).Sum(i => pd.GetInt(i.name));
 
         [Fact]
-        public void StartBindsTheConfigPatchesTheGameAndTakesTheSavedSeed() => Scenario.Run(Start, SavedSeed);
+        public void StartBindsTheConfigPatchesTheGameAndTakesTheSavedSeed() => Scenario.Run(Start, SavedSeed, "MenuChanger.dll");
 
         private static void SavedSeed() => WriteConfig("[General]\nRandomSeed = 77\n");
 
@@ -69,7 +69,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void ALockedAttackDirectionDoesNotAttackAndAnAllowedOneDoes() => Scenario.Run(AttackLock);
+        public void ALockedAttackDirectionDoesNotAttackAndAnAllowedOneDoes() => Scenario.Run(AttackLock, null, "MenuChanger.dll");
 
         private static void AttackLock(HostSession host)
         {
@@ -86,7 +86,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void InFullRandomModeALockedSideDoesNotMove() => Scenario.Run(MovementLocks);
+        public void InFullRandomModeALockedSideDoesNotMove() => Scenario.Run(MovementLocks, null, "MenuChanger.dll");
 
         private static void MovementLocks(HostSession host)
         {
@@ -109,7 +109,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void HealingIsRefusedWhileGatedAndNotOwned() => Scenario.Run(HealGate);
+        public void HealingIsRefusedWhileGatedAndNotOwned() => Scenario.Run(HealGate, null, "MenuChanger.dll");
 
         private static void HealGate(HostSession host)
         {
@@ -132,7 +132,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void DoubleJumpColdAndSwimAreRefusedWhileGatedAndNotOwned() => Scenario.Run(OtherGates);
+        public void DoubleJumpColdAndSwimAreRefusedWhileGatedAndNotOwned() => Scenario.Run(OtherGates, null, "MenuChanger.dll");
 
         private static void OtherGates(HostSession host)
         {
@@ -161,7 +161,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void WithTheDisplayOffTheCompletionIsBlankAndNotCounted() => Scenario.Run(CompletionHidden);
+        public void WithTheDisplayOffTheCompletionIsBlankAndNotCounted() => Scenario.Run(CompletionHidden, null, "MenuChanger.dll");
 
         private static void CompletionHidden(HostSession host)
         {
@@ -187,7 +187,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void TheSettingsHubSavesItsConfigAndForwardsToTheRandomizers() => Scenario.Run(SettingsHub);
+        public void TheSettingsHubSavesItsConfigAndForwardsToTheRandomizers() => Scenario.Run(SettingsHub, null, "MenuChanger.dll");
 
         private static void SettingsHub(HostSession host)
         {
@@ -212,7 +212,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void ANewGameBeginsWithThePendingAbilitiesPerCategoryAndItems() => Scenario.Run(OpeningByCategory);
+        public void ANewGameBeginsWithThePendingAbilitiesPerCategoryAndItems() => Scenario.Run(OpeningByCategory, null, "MenuChanger.dll");
 
         private static void OpeningByCategory(HostSession host)
         {
@@ -227,7 +227,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void ANewGameBeginsWithThePendingAbilitiesInTotalAndTheResetClearsTheWorld() => Scenario.Run(OpeningInTotal);
+        public void ANewGameBeginsWithThePendingAbilitiesInTotalAndTheResetClearsTheWorld() => Scenario.Run(OpeningInTotal, null, "MenuChanger.dll");
 
         private static void OpeningInTotal(HostSession host)
         {
@@ -243,7 +243,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void TheSettingsWindowOpensOnItsKeyRollsAndApplies() => Scenario.Run(SettingsWindow, ShortcutOn);
+        public void TheSettingsWindowOpensOnItsKeyRollsAndApplies() => Scenario.Run(SettingsWindow, ShortcutOn, "MenuChanger.dll");
 
         private static void ShortcutOn() => WriteConfig("[UI]\nDisableBuiltinShortcut = false\n");
 
@@ -267,7 +267,7 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void WithTheShortcutDisabledOnlyTheApiOpensTheWindow() => Scenario.Run(ShortcutDisabled, NoShortcut);
+        public void WithTheShortcutDisabledOnlyTheApiOpensTheWindow() => Scenario.Run(ShortcutDisabled, NoShortcut, "MenuChanger.dll");
 
         private static void NoShortcut() => WriteConfig("[UI]\nDisableBuiltinShortcut = true\n");
 
