@@ -93,10 +93,7 @@ namespace StartingAbilityPicker
             _readyFor = pd;
             StartingAbilityPickerAPI.MarkGameReady();
             Log.LogInfo("[SAP] 游戏已就绪");
-            if (_pendingOpening == null) return;
-            var opening = _pendingOpening;
-            _pendingOpening = null;
-            Grant(opening);
+            if (_pendingOpening != null) GrantPending();
         }
 
         public static void SetFullRandomMode(bool enabled)
@@ -144,21 +141,15 @@ namespace StartingAbilityPicker
         /// </summary>
         public void ApplyStartingSettings()
         {
-            if (PlayerData.instance == null || PlayerData.instance != _readyFor)
-            {
-                SetPendingOpeningSettings(skillMode, skillTotal, skillV, skillH, skillS, skillA, itemCount);
-                return;
-            }
-            Grant(new StartingSettings
-            {
-                UseTypeMode = skillMode,
-                SkillTotal = skillTotal,
-                SkillVertical = skillV,
-                SkillHorizontal = skillH,
-                SkillSpecial = skillS,
-                SkillAttack = skillA,
-                StartingItemCount = itemCount,
-            });
+            SetPendingOpeningSettings(skillMode, skillTotal, skillV, skillH, skillS, skillA, itemCount);
+            if (PlayerData.instance != null && PlayerData.instance == _readyFor) GrantPending();
+        }
+
+        private void GrantPending()
+        {
+            var opening = _pendingOpening;
+            _pendingOpening = null;
+            Grant(opening);
         }
 
         private static void Grant(StartingSettings s)
