@@ -948,9 +948,9 @@ public class NativeConfigPanel
             int attempt = 0;
             while (true)
             {
-                // Cancel is read only here and at the top of each candidate. A candidate that is
-                // already running on the worker thread is waited for to its end, and its result is
-                // handled as usual.
+                // Cancel is read here, at the top of each candidate and when a candidate's worker
+                // ends; a candidate that was running when the search was canceled has its result
+                // dropped.
                 if (_seedRollCanceled)
                 {
                     statusLabel?.SetText(UILocale.Get("计算已取消，保留当前种子"));
@@ -1017,6 +1017,7 @@ public class NativeConfigPanel
                     th.IsBackground = true;
                     th.Start();
                     while (!job.Done) yield return null; // 等候选判定完成（不冻结主线程，界面期间流畅）
+                    if (_seedRollCanceled) continue;
                     double elapsed = job.ElapsedSeconds;
                     // Counts candidates that have finished, live or dead. The round label shows
                     // attempt + 1: after two full rounds it reads "3" with 40 candidates tried.
@@ -1516,7 +1517,7 @@ public class NativeConfigPanel
         // 先显示黑幕遮罩，再设置开局参数
         SilksongItemRandomizer.Plugin.BlackoutShow();
         // The blackout is shown before any setting changes, and HideBlackoutWhenPlaying removes it
-        // once loading begins.
+        // once loading begins (on the new-game fallbacks, the opening skip does).
         var picker = StartingAbilityPicker.Plugin.Instance;
         if (picker != null)
         {
@@ -1583,6 +1584,7 @@ public class NativeConfigPanel
     private void StartGameViaInitialSave(bool permaDeath)
     {
         // 初始存档开局：走 GameManager.LoadGameFromUI 加载路径，失败时回退原生新档流程
+        SkipToFirstAct.EnableSkip();
         var gm = GameManager.instance;
         if (gm == null)
         {

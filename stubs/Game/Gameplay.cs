@@ -122,6 +122,7 @@ public partial class GameManager : MonoBehaviour
     {
         var hero = new GameObject("Hero");
         hero.AddComponent<HeroController>();
+        new GameObject("GameCameras").AddComponent<GameCameras>();
         GameState = GameState.ENTERING_LEVEL;
         StartCoroutine(EnterScene());
     }

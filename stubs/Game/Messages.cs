@@ -103,5 +103,5 @@ public partial class GameCameras : MonoBehaviour
 {
     public static GameCameras instance { get; private set; }
     private void Awake() => instance = this;
-    public void HUDIn() => Debug.Log("[Game] HUD in");
+    public void HUDIn() { IsHudVisible = true; Debug.Log("[Game] HUD in"); }
 }

@@ -36,19 +36,22 @@ namespace SilksongItemRandomizer
 
         private static readonly string[] SlotKeys =
         {
-            "Tut_01_0_4_2", "Bone_11_0_11_7", "Bone_12_0_25_6", "shop:Greymoor_21_0", "lore:Shellwood_41:tablet",
-            "heart:Dock_51", "check:bell_shrine", "flea:0",
+            "Tut_01_0_4_2", "moss:Tut_02", "spool:Memory_71", "Bone_12_0_18_12", "flower:Bone_11", "shop:Greymoor_21_0",
+            "event:Greymoor_22:lever", "check:bell_shrine", "lore:Shellwood_41:tablet", "heart:Dock_51", "flea:0",
         };
 
         /// <summary>Each reward with the limit of how many times it goes into the pool.</summary>
         private static readonly (string reward, Func<int> limit)[] Rewards =
         {
-            ("reward:hasDash", () => ItemLimitConfig.LimitDash),
-            ("reward:perm:hasDash_L", () => ItemLimitConfig.LimitDashLeft),
-            ("reward:perm:hasDash_R", () => ItemLimitConfig.LimitDashRight),
-            ("reward:perm:upward", () => ItemLimitConfig.LimitUpSlash),
-            ("reward:hasHarpoonDash", () => ItemLimitConfig.LimitHarpoonDash),
             ("reward:hasWalljump", () => ItemLimitConfig.LimitWallJump),
+            ("reward:hasDoubleJump", () => ItemLimitConfig.LimitDoubleJump),
+            ("reward:hasNeedleThrow", () => ItemLimitConfig.LimitNeedleThrow),
+            ("reward:perm:hasHarpoonDash_R", () => ItemLimitConfig.LimitHarpoonRight),
+            ("reward:perm:hasDash_L", () => ItemLimitConfig.LimitDashLeft),
+            ("reward:Swim", () => ItemLimitConfig.LimitOtherItem),
+            ("reward:perm:upward", () => ItemLimitConfig.LimitUpSlash),
+            ("reward:perm:heal", () => ItemLimitConfig.LimitHeal),
+            ("reward:hasDash", () => ItemLimitConfig.LimitDash),
             ("reward:virt:rosary", () => ItemLimitConfig.LimitOtherItem),
             ("reward:Simple Key", () => ItemLimitConfig.LimitOtherItem),
         };

@@ -27,7 +27,7 @@ namespace HKSilksong_Randomizer
         public static void SetShowSeedOnScreen(bool show) => ShowSeedOnScreen = show;
         public static void SetMode(int mode) => Mode = mode;
 
-        private static readonly string[] Exits = { "Tut_01|c", "Bone_11|b1", "Bone_11|r1", "Bone_12|l1", "Bone_12|r1", "Greymoor_21|l1", "Bone_11|l1", "Shellwood_41|r1" };
+        private static readonly string[] Exits = { "Tut_01|c", "Bone_11|b1", "Bone_11|r1", "Bone_12|l1", "Bone_12|r1", "Greymoor_21|l1", "Bone_11|l1", "Shellwood_41|r1", "Dock_52|b1", "Slab_61|t1" };
 
         /// <summary>Pairs the exits in a seeded order and writes the links to roomrando_connections.txt in the plug-in folder.</summary>
         public static void RegenerateWithSeed(int seed)

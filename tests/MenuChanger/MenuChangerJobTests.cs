@@ -89,7 +89,8 @@ namespace Tests.MenuChanger
         {
             ToModeSelect(host, 2);
             host.Run("click SteelModeBtn", "frames 2");
-            Assert.Equal(("Opening_Sequence", PermadeathModes.On), (SceneManager.GetActiveScene().name, PlayerData.instance.permadeathMode));
+            Assert.Contains(host.Log, l => l.EndsWith("[Game] new game in slot 2, permadeath=On"));
+            Assert.Equal(PermadeathModes.On, PlayerData.instance.permadeathMode);
         }
 
         [Fact]
