@@ -93,9 +93,19 @@ namespace Host
             catch (BadImageFormatException) { return false; }
         }
 
+        /// <summary>Frames run at the game's pace (60 a second) when set, as fast as they can when not.</summary>
+        public bool RealTime { get; set; }
+
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineLoop.Frame();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; i < count; i++)
+            {
+                EngineLoop.Frame();
+                if (!RealTime) continue;
+                var ahead = TimeSpan.FromSeconds((i + 1) * Time.Step) - clock.Elapsed;
+                if (ahead > TimeSpan.Zero) System.Threading.Thread.Sleep(ahead);
+            }
         }
 
         /// <summary>Runs one command line; key, click and set each take one frame.</summary>
@@ -225,6 +235,7 @@ namespace Host
         {
             Console.OutputEncoding = Encoding.UTF8;
             var session = HostSession.Start();
+            session.RealTime = true;
             string line;
             while (!session.Quit && (line = Console.In.ReadLine()) != null) session.Execute(line);
         }
