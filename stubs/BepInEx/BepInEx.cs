@@ -75,7 +75,6 @@ namespace BepInEx.Logging
         {
             lock (s_gate) Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -79,8 +79,6 @@ namespace HutongGames.PlayMaker
     public class NamedVariable { public string Name { get; set; } }
     public class FsmString : NamedVariable { public string Value { get; set; } = ""; }
     public class FsmFloat : NamedVariable { public float Value { get; set; } }
-    public class FsmInt : NamedVariable { public int Value { get; set; } }
-    public class FsmBool : NamedVariable { public bool Value { get; set; } }
     public class FsmObject : NamedVariable { public UnityEngine.Object Value { get; set; } }
 
     public class FsmVariables
@@ -88,9 +86,6 @@ namespace HutongGames.PlayMaker
         public List<NamedVariable> All { get; set; } = new List<NamedVariable>();
         public T Add<T>(string name) where T : NamedVariable, new() { var v = new T { Name = name }; All.Add(v); return v; }
         public FsmString GetFsmString(string name) => All.OfType<FsmString>().FirstOrDefault(v => v.Name == name);
-        public FsmFloat GetFsmFloat(string name) => All.OfType<FsmFloat>().FirstOrDefault(v => v.Name == name);
-        public FsmInt GetFsmInt(string name) => All.OfType<FsmInt>().FirstOrDefault(v => v.Name == name);
-        public FsmBool GetFsmBool(string name) => All.OfType<FsmBool>().FirstOrDefault(v => v.Name == name);
     }
 }
 
@@ -125,11 +120,7 @@ namespace HutongGames.PlayMaker.Actions
     }
 
     /// <summary>Checks a player-data bool; the game's pop-ups use it to skip a step already done.</summary>
-    public class PlayerDataVariableTest : FsmStateAction
-    {
-        public string variableName;
-        public FsmBool isTrue;
-    }
+    public class PlayerDataVariableTest : FsmStateAction { }
 
     public class ApplyMusicCue : FsmStateAction { public FsmObject musicCue = new FsmObject(); }
 

@@ -64,7 +64,6 @@ namespace UnityEngine
         public Object LoadAsset(string name) { CheckNotScenes(); return Find(name); }
         public Object[] LoadAllAssets() { CheckNotScenes(); return m_assets.Values.ToArray(); }
         public T[] LoadAllAssets<T>() where T : Object { CheckNotScenes(); return m_assets.Values.OfType<T>().ToArray(); }
-        public string[] GetAllAssetNames() => m_assets.Keys.Select(k => k.ToLowerInvariant()).ToArray();
         public bool Contains(string name) => Find(name) != null;
 
         public void Unload(bool unloadAllLoadedObjects)

@@ -32,11 +32,9 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && !m_isAsset && m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.m_scene);
-        public bool isStatic { get; set; }
 
         public static GameObject Find(string name)
         {
@@ -83,7 +81,6 @@ namespace UnityEngine
         }
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
         public Component GetComponent(string type) => m_components.FirstOrDefault(c => c.GetType().Name == type && !c.m_destroyed);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -113,12 +110,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) result.AddRange(t.gameObject.GetComponents<T>());
-            return result.ToArray();
         }
 
         internal void RemoveComponent(Component c)
@@ -271,7 +262,6 @@ namespace UnityEngine
         public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public int GetSiblingIndex() => m_parent?.m_children.IndexOf(this) ?? 0;
         public void SetSiblingIndex(int index)
         {
             if (m_parent == null) return;
@@ -279,7 +269,6 @@ namespace UnityEngine
             m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -322,7 +311,6 @@ namespace UnityEngine
             get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
@@ -336,14 +324,11 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(s.x == 0 ? 0 : d.x / s.x, s.y == 0 ? 0 : d.y / s.y, s.z == 0 ? 0 : d.z / s.z);
         }
-        public void Translate(Vector3 d) => position += d;
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
     }
 
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
@@ -354,7 +339,6 @@ namespace UnityEngine
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
 
         private Vector2 ParentSize => m_parent is RectTransform p ? p.rect.size : new Vector2(1920f, 1080f);
 
@@ -386,15 +370,6 @@ namespace UnityEngine
             Vector2 sd = sizeDelta;
             sd[i] = size - ParentSize[i] * (anchorMax[i] - anchorMin[i]);
             sizeDelta = sd;
-        }
-
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
     }
 

@@ -88,7 +88,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options)

@@ -20,7 +20,6 @@ namespace UnityEngine
 
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -37,7 +36,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_id;
         public override string ToString() => $"{name} ({GetType().Name})";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
@@ -150,8 +148,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public class Component : Object
@@ -162,19 +158,16 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.tag == t;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
         public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessage(methodName, options);
     }
 
@@ -204,14 +197,11 @@ namespace UnityEngine
 
         public MonoBehaviour() { lock (s_all) s_all.Add(this); }
 
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
         public void StopCoroutine(IEnumerator routine) => Coroutine.StopRoutine(this, routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
 
-        public static void print(object message) => Debug.Log(message);
 
         // ---- messages ----
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
     {
@@ -55,7 +54,6 @@ namespace UnityEngine
     {
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
-        public Texture mainTexture { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public bool SetPass(int pass) => true;
     }
@@ -85,7 +83,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
-        public Material material { get; set; }
     }
 
     public class SpriteRenderer : Renderer
@@ -93,7 +90,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
     }
 
     public class MeshFilter : Component { public Mesh mesh { get; set; } }
@@ -186,6 +182,5 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerSnapshot : Object
     {
-        public void TransitionTo(float timeToReach) { }
     }
 }

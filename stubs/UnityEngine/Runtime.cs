@@ -36,7 +36,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_seconds;
@@ -55,24 +54,11 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { m_until = Time.unscaledTime + time; }
         public override bool keepWaiting => Time.unscaledTime < m_until;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
@@ -173,12 +159,8 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime => Step * timeScale;
         public static float unscaledDeltaTime => Step;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; private set; }
         internal static void Advance() { time += deltaTime; unscaledTime += Step; frameCount++; }
     }
@@ -209,11 +191,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKey(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButtonDown(int button) => s_down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => s_down.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static Vector3 mousePosition { get; set; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -229,9 +206,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
 
         private static void Write(LogType type, object message)
         {
@@ -251,12 +225,8 @@ namespace UnityEngine
         public static string RootPath { get; set; } = AppContext.BaseDirectory;
         public static string dataPath => Path.Combine(RootPath, "Game_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath => Path.Combine(RootPath, "PersistentData");
         public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static string version => "1.0";
-        public static string productName => "Game";
-        public static int targetFrameRate { get; set; } = 60;
         public static void Quit() { }
     }
 
@@ -264,13 +234,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-    }
-
-    public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static class Resources

@@ -25,9 +25,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_data = data; }
         public string name => m_data?.name;
         public int handle => m_data?.handle ?? 0;
-        public bool isLoaded => m_data != null && m_data.loaded;
         public int rootCount => m_data?.roots.Count ?? 0;
-        public int buildIndex => -1;
         public bool IsValid() => m_data != null;
         public GameObject[] GetRootGameObjects() => m_data?.roots.Where(g => g != null).ToArray() ?? Array.Empty<GameObject>();
         public static bool operator ==(Scene a, Scene b) => a.m_data == b.m_data;
@@ -51,10 +49,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData ActiveData => s_active;
-        public static int sceneCount => s_loaded.Count;
         public static Scene GetActiveScene() => new Scene(s_active);
-        public static Scene GetSceneAt(int index) => new Scene(s_loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(s_loaded.FirstOrDefault(s => s.name == name));
         public static bool SetActiveScene(Scene scene)
         {
             if (scene.m_data == null || !scene.m_data.loaded) return false;

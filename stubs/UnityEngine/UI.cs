@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract class UnityEventBase
     {
@@ -21,8 +20,6 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => m_persistent.Count;
         public void RemoveAllListeners() => m_runtime.Clear();
-        /// <summary>Stand-in only: adds a listener the way the game's own prefab carries one.</summary>
-        public void AddPersistentListener(Delegate call) => m_persistent.Add(call);
 
         protected void Add(Delegate d) => m_runtime.Add(d);
         protected void Remove(Delegate d) => m_runtime.Remove(d);
@@ -54,13 +51,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) => Raise(arg0);
     }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1) => Raise(arg0, arg1);
-    }
 }
 
 namespace UnityEngine.EventSystems
@@ -77,7 +67,6 @@ namespace UnityEngine.EventSystems
     {
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
     }
 
     public class UIBehaviour : MonoBehaviour { }
@@ -95,14 +84,13 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
     public class Font : Object { }
-    public class Camera : Behaviour { public static Camera main => Object.FindObjectOfType<Camera>(); }
+    public class Camera : Behaviour { }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -111,7 +99,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public RenderMode renderMode { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -133,7 +120,6 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => GetComponent<RectTransform>();
         public virtual void SetVerticesDirty() { }
-        public virtual void SetAllDirty() { }
     }
 
     public class MaskableGraphic : Graphic { }
@@ -151,14 +137,12 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public float lineSpacing { get; set; } = 1f;
-        public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public float preferredWidth => (text ?? "").Length * fontSize * 0.6f;
-        public float preferredHeight => fontSize * 1.2f * lineSpacing;
     }
 
     public class Image : MaskableGraphic
@@ -168,8 +152,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
     }
 
     public struct Navigation
@@ -206,7 +188,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public float value { get => m_value; set => Set(value, true); }
-        public float normalizedValue => maxValue == minValue ? 0f : (m_value - minValue) / (maxValue - minValue);
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
         private void Set(float input, bool notify)
@@ -223,7 +204,6 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
 
         private string m_text = "";
         public Text textComponent { get; set; }
@@ -231,9 +211,7 @@ namespace UnityEngine.UI
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public string text { get => m_text; set => Set(value, true); }
-        public void SetTextWithoutNotify(string input) => Set(input, false);
 
         private void Set(string input, bool notify)
         {
