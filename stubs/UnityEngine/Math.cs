@@ -1,4 +1,4 @@
-// Stand-in for the engine's math value types: Vector2/3/4, Quaternion, Color, Rect, Bounds, Matrix4x4, Mathf.
+// Stand-in for the engine's math value types: Vector2/3, Quaternion, Color, Rect, Bounds, Matrix4x4, Mathf.
 using System;
 
 namespace UnityEngine
