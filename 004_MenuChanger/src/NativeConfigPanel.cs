@@ -433,7 +433,7 @@ public class NativeConfigPanel
         }
         if (args.ControlName == "DetailBtn")
         {
-            UIManagerEx.ShowPage("Detail0");
+            ShowPage("Detail0");
             return;
         }
         // Must come before the StartsWith("BackToMainBtn") test below, because that prefix also
@@ -542,6 +542,7 @@ public class NativeConfigPanel
                     bool newFullRandom = !StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode;
                     StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode = newFullRandom;
                     StartingAbilityPicker.StartingAbilityPickerAPI.SetFullRandomMode(newFullRandom);
+                    SyncButtonState(args.ControlName == "FullRandomBtn" ? "RandomModeMainBtn" : "FullRandomBtn", newFullRandom);
                     UpdateFullRandomUI();
                     break;
                 case "TrapMovementBtn":
@@ -639,6 +640,7 @@ public class NativeConfigPanel
                     int nextDiff = (currentDiff + 1) % 3;
                     StartingAbilityPicker.SharedRuntimeSettings.TrapDifficulty = nextDiff;
                     SilksongItemRandomizerAPI.SetTrapDifficulty(nextDiff);
+                    btn.SetTitle(UILocale.Get(TrapDifficultyNames[nextDiff]));
                     if (StartingAbilityPicker.SharedRuntimeSettings.TrapEnabled)
                         SilksongItemRandomizerAPI.RegenerateTrapsNow();
                     break;
@@ -692,6 +694,11 @@ public class NativeConfigPanel
                     StartingAbilityPicker.SharedRuntimeSettings.AttackLeft = newAttack;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackRight = newAttack;
                     StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(newAttack, newAttack, newAttack);
+                    // The click's own toggle runs after this handler and turns the button to the new state.
+                    btn.SetToggleIndex(allOn ? 1 : 0);
+                    GetCachedButton("UpBtn")?.SetToggleIndex(newAttack ? 0 : 1);
+                    GetCachedButton("LeftBtn")?.SetToggleIndex(newAttack ? 0 : 1);
+                    GetCachedButton("RightBtn")?.SetToggleIndex(newAttack ? 0 : 1);
                     break;
                 case "CrestTypeBtn":
                     bool newCrest = !StartingAbilityPicker.SharedRuntimeSettings.CrestRandomEnabled;
@@ -1294,6 +1301,8 @@ public class NativeConfigPanel
         SyncButtonState("RoomBtn", StartingAbilityPicker.SharedRuntimeSettings.SceneRandomEnabled);
         SyncButtonState("ItemBtn", StartingAbilityPicker.SharedRuntimeSettings.ItemRandomEnabled);
         SyncButtonState("TrapBtn", StartingAbilityPicker.SharedRuntimeSettings.TrapEnabled);
+        SyncButtonState("EnemyBtn", StartingAbilityPicker.SharedRuntimeSettings.EnemyRandomEnabled);
+        SyncButtonState("SilkRandomBtn", StartingAbilityPicker.SharedRuntimeSettings.SilkRandomEnabled);
         SyncButtonState("FullRandomBtn", StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode);
         SyncButtonState("RandomModeMainBtn", StartingAbilityPicker.SharedRuntimeSettings.FullRandomMode);  // 随机模式二选一的第一个
         SyncButtonState("TrapMovementBtn", StartingAbilityPicker.SharedRuntimeSettings.TrapMovementEnabled);
@@ -1361,7 +1370,7 @@ public class NativeConfigPanel
         {
             int diff = StartingAbilityPicker.SharedRuntimeSettings.TrapDifficulty;
             // A trap difficulty outside 0 to 2 leaves the button title unchanged.
-            if (diff >= 0 && diff < TrapDifficultyNames.Length) trapBtn.SetTitle(TrapDifficultyNames[diff]);
+            if (diff >= 0 && diff < TrapDifficultyNames.Length) trapBtn.SetTitle(UILocale.Get(TrapDifficultyNames[diff]));
         }
 
         // Difficulty is taken from the config on each refresh, with 0 when the entry is missing,
@@ -1585,6 +1594,7 @@ public class NativeConfigPanel
     {
         // 初始存档开局：走 GameManager.LoadGameFromUI 加载路径，失败时回退原生新档流程
         SkipToFirstAct.EnableSkip();
+        UIManagerEx.ShowPage("Blank");
         var gm = GameManager.instance;
         if (gm == null)
         {
@@ -1628,7 +1638,6 @@ public class NativeConfigPanel
             if (MenuChangerMod.Instance != null)
                 MenuChangerMod.Instance.StartCoroutine(HideBlackoutWhenPlaying());
             gm.LoadGameFromUI(profile, data);
-            UIManagerEx.ShowPage("Blank");
         }
         catch (Exception ex)
         {

@@ -446,6 +446,9 @@ namespace NativeUIMaker
                 {"普通", "Normal"},
                 {"困难", "Hard"},
                 {"极限", "Extreme"},
+                {"初猎", "Easy"},
+                {"专注", "Normal"},
+                {"满溢", "Hard"},
             };
 
             // Copies the entries into EnglishTranslations, keeping the first value for each key.

@@ -25,6 +25,7 @@ namespace Tests.MenuChanger
         private static NativeButton Button(string name) => NativeButton.AllInstances.Single(b => b.gameObject.name == name);
         private static NativeSlider Slider(string name) => NativeSlider.AllInstances.Single(s => s.gameObject.name == name);
         private static NativeInput Input(string name) => NativeInput.AllInstances.Single(i => i.gameObject.name == name);
+        private static int Shown(string name) => Button(name).currentToggleIndex;
 
         /// <summary>From the title to the panel's mode choice, through the save slot, until the panel has faded in.</summary>
         private static void ToModeSelect(HostSession host, int slot) => host.Run("click StartGameButton", $"click SaveSlot{slot}", "frames 20");
@@ -90,6 +91,7 @@ namespace Tests.MenuChanger
             ToModeSelect(host, 2);
             host.Run("click SteelModeBtn", "frames 2");
             Assert.Contains(host.Log, l => l.EndsWith("[Game] new game in slot 2, permadeath=On"));
+            Assert.Equal(new[] { "Blank" }, NativePage.AllInstances.Where(p => p.isShowing).Select(p => p.gameObject.name));
             Assert.Equal(PermadeathModes.On, PlayerData.instance.permadeathMode);
         }
 
@@ -106,6 +108,7 @@ namespace Tests.MenuChanger
             Assert.Equal("Main", CurrentPage);
             Assert.Equal((false, 0, 1f), (SRS.TrapEnabled, SRS.SkillTotal, EnemyRandoAdjuster.ScaleMin));
             Assert.True(HK.ShowSceneLabel && HK.ShowSeedOnScreen);
+            Assert.Equal((0, 0), (Shown("EnemyBtn"), Shown("SilkRandomBtn")));
 
             // Each control on its page: the command, then what it must have written.
             var steps = new (string page, string command, Func<bool> written)[]
@@ -113,8 +116,8 @@ namespace Tests.MenuChanger
                 ("Main", "click RoomBtn", () => SRS.SceneRandomEnabled && HK.IsSceneRandomEnabled()),
                 ("Main", "click ItemBtn", () => !SRS.ItemRandomEnabled && !GlobalConfig.ItemRandomEnabled.Value),
                 ("Main", "click TrapBtn", () => SRS.TrapEnabled && GlobalConfig.TrapEnabled.Value),
-                ("Main", "click EnemyBtn", () => SRS.EnemyRandomEnabled && EnemyRandoAdjuster.Enabled),
-                ("Main", "click RandomModeMainBtn", () => SRS.FullRandomMode && SAP.GetFullRandomMode()),
+                ("Main", "click EnemyBtn", () => SRS.EnemyRandomEnabled && EnemyRandoAdjuster.Enabled && Shown("EnemyBtn") == 1),
+                ("Main", "click RandomModeMainBtn", () => SRS.FullRandomMode && SAP.GetFullRandomMode() && Shown("FullRandomBtn") == 1),
                 ("Main", "set ItemCountSlider 3", () => SRS.ItemCount == 3 && SAP.GetStartingItemCount() == 3),
                 ("Main", "set TotalSkillSlider 5", () => SAP.GetSkillCounts() == (5, 0, 0, 0, 0)),
                 ("Main", "set SkillModeOption 1", () => SRS.UseTypeMode && SAP.GetSkillRandomMode() && !Slider("TotalSkillSlider").gameObject.activeSelf),
@@ -128,16 +131,18 @@ namespace Tests.MenuChanger
                 ("Detail0", "click CategoryBtn3", () => SRS.FloatLeft && SAP.GetMovementPermissions().FloatRight),
                 ("Detail0", "click CategoryBtn4", () => SRS.WallJumpLeft && SAP.GetMovementPermissions().WallJumpRight),
                 ("Detail0", "click CategoryBtn5", () => SRS.AllowHeal && SAP.GetMovementPermissions().AllowHeal),
-                ("Detail0", "click CategoryBtn6", () => !SRS.AttackUp && SAP.GetAttackPermissions() == (false, false, false)),
+                ("Detail0", "click CategoryBtn6", () => !SRS.AttackUp && SAP.GetAttackPermissions() == (false, false, false)
+                                                       && (Shown("CategoryBtn6"), Shown("UpBtn"), Shown("LeftBtn"), Shown("RightBtn")) == (0, 1, 1, 1)),
                 ("Detail0", "click UpBtn", () => SRS.AttackUp && SAP.GetAttackPermissions() == (true, false, false)),
                 ("Detail0", "click LeftBtn", () => SRS.AttackLeft && SAP.GetAttackPermissions() == (true, true, false)),
                 ("Detail0", "click RightBtn", () => SRS.AttackRight && SAP.GetAttackPermissions() == (true, true, true)),
-                ("Detail0", "click FullRandomBtn", () => !SRS.FullRandomMode && !SAP.GetFullRandomMode()),
+                ("Detail0", "click FullRandomBtn", () => !SRS.FullRandomMode && !SAP.GetFullRandomMode() && Shown("RandomModeMainBtn") == 0),
                 ("Detail0", "click TrapMovementBtn", () => SRS.TrapMovementEnabled && GlobalConfig.TrapMovementEnabled.Value),
                 ("Detail0", "click TrapDifficultyBtn", () => SRS.TrapDifficulty == 1 && GlobalConfig.TrapDifficulty.Value == 1
-                                                            && host.Log.Any(l => l.EndsWith("traps regenerated at difficulty 1"))),
+                                                            && host.Log.Any(l => l.EndsWith("traps regenerated at difficulty 1"))
+                                                            && Button("TrapDifficultyBtn").GetTitle() == "Normal"),
                 ("Detail0", "click SkillTriggerBtn", () => !SRS.SkillTriggerEnabled && !GlobalConfig.SkillTriggerRandomEnabled.Value),
-                ("Detail0", "click SilkRandomBtn", () => SRS.SilkRandomEnabled && GlobalConfig.SilkRandomizerEnabled.Value),
+                ("Detail0", "click SilkRandomBtn", () => SRS.SilkRandomEnabled && GlobalConfig.SilkRandomizerEnabled.Value && Shown("SilkRandomBtn") == 1),
                 ("Detail0", "click EnemyScaleRandomBtn", () => !EnemyRandoAdjuster.ScaleRandomEnabled),
                 ("Detail0", "set EnemyScaleMinSlider 0.75", () => EnemyRandoAdjuster.ScaleMin == 0.75f),
                 ("Detail0", "set EnemyScaleMaxSlider 1.5", () => EnemyRandoAdjuster.ScaleMax == 1.5f),
@@ -171,7 +176,7 @@ namespace Tests.MenuChanger
             Panel.RefreshAllValues();
             Assert.Equal((0, 1, 1), (Button("RoomBtn").currentToggleIndex, Button("TrapBtn").currentToggleIndex, Button("CrestTypeBtn").currentToggleIndex));
             Assert.Equal((0, 0), (Button("UpBtn").currentToggleIndex, Button("ShowRoomNameBtn").currentToggleIndex));
-            Assert.Equal("满溢", Button("TrapDifficultyBtn").GetTitle());
+            Assert.Equal("Hard", Button("TrapDifficultyBtn").GetTitle());
             Assert.Equal(6f, Slider("ItemCountSlider").Value);
             Assert.Equal("9", Input("SilkSpearPityInput").GetText());
             Assert.Equal(0, NativeOption.AllInstances.Single(o => o.gameObject.name == "SkillModeOption").GetCurrentIndex());
@@ -212,7 +217,9 @@ namespace Tests.MenuChanger
             Assert.Equal(("Detail0", "2/6"), At());
             host.Run("click LeftArrow_2", "click LeftArrow");
             Assert.Equal(("DifficultyPage", "6/6"), At());
-            host.Run("click RightArrow_6", "click DetailBtn", "click RightArrow_2");
+            host.Run("click RightArrow_6", "click DetailBtn");
+            Assert.Equal(("Detail0", "2/6"), At());
+            host.Run("click RightArrow_2");
             Assert.Equal(("Detail1", "3/6"), At());
 
             host.Run("click ResetShopBtn", "click ResetPickupBtn", "click ResetFrostBlacklistBtn");
