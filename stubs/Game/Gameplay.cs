@@ -1,5 +1,6 @@
 // Stand-in for the game's process and play state: the GameManager (game state, profile, new game), PlayerData
-// (named bools and ints), the opening cutscene scene, and the first gameplay room with the hero. Plain; the
+// (named bools and ints), the opening cutscene scene, and the first gameplay room with the hero, the cameras and
+// the tutorial's state machines and music settings (HudAudio.cs). Plain; the
 // scenes are registered with the engine stand-in by GameScenes.Register, which the host calls at start.
 using System.Collections;
 using System.Collections.Generic;
@@ -117,12 +118,16 @@ public partial class GameManager : MonoBehaviour
         SceneManager.LoadScene(scene);
     }
 
-    /// <summary>The first room: the hero appears, and the game is PLAYING once the room is entered.</summary>
+    /// <summary>The first room: the hero, the cameras and the tutorial's parts appear; once the room is entered the
+    /// audio manager is there and the game is PLAYING.</summary>
     internal void BuildRoom()
     {
         var hero = new GameObject("Hero");
         hero.AddComponent<HeroController>();
-        new GameObject("GameCameras").AddComponent<GameCameras>();
+        var cameras = new GameObject("GameCameras").AddComponent<GameCameras>();
+        cameras.forceCameraAspect = cameras.gameObject.AddComponent<ForceCameraAspect>();
+        cameraCtrl = cameras.gameObject.AddComponent<CameraController>();
+        TutorialRoom.Build();
         GameState = GameState.ENTERING_LEVEL;
         StartCoroutine(EnterScene());
     }
@@ -130,6 +135,7 @@ public partial class GameManager : MonoBehaviour
     private IEnumerator EnterScene()
     {
         yield return null;
+        if (AudioManager == null) AudioManager = gameObject.AddComponent<AudioManager>();
         HasFinishedEnteringScene = true;
         GameState = GameState.PLAYING;
         Debug.Log($"[Game] PLAYING in {GetSceneNameString()}");

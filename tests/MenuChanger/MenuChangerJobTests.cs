@@ -81,6 +81,7 @@ namespace Tests.MenuChanger
             Assert.Contains(host.Log, l => l.EndsWith("[SAP] 起始技能与物品已发放"));
             Assert.True(pd.GetBool("SkillRandomMode"));
             Assert.Equal(("Blank", false), (CurrentPage, Panel.IsShowing));
+            MenuChangerSeedTests.AssertTheSkipRanThrough(host);
         }
 
         [Fact]

@@ -101,6 +101,20 @@ namespace Tests.MenuChanger
             Assert.Equal(pd.maxHealth, pd.health);
             Assert.True(GameCameras.instance.IsHudVisible && !HudGlobalHide.IsHidden);
             Assert.False(Plugin.BlackoutShown);
+            AssertTheSkipRanThrough(host);
+        }
+
+        /// <summary>The tutorial's fight state machines jumped, the hero and camera are in place, music and atmosphere are back.</summary>
+        internal static void AssertTheSkipRanThrough(HostSession host)
+        {
+            RunUntil(host, () => host.Log.Any(l => l.EndsWith("[SkipToFirstAct] 整体音乐恢复完成")));
+            var control = UnityEngine.Object.FindObjectsByType<PlayMakerFSM>(UnityEngine.FindObjectsSortMode.None).Where(f => f.FsmName == "Control");
+            Assert.Equal(new[] { "End", "Resume" }, control.Select(f => f.ActiveStateName).OrderBy(s => s));
+            var gm = GameManager.instance;
+            Assert.True(HeroController.instance.isHeroInPosition && gm.cameraCtrl.HasBeenPositionedAtHero);
+            Assert.Equal(("Moss Music", "Tut_01 Atmos"), (gm.AudioManager.CurrentMusicCue.name, gm.AudioManager.CurrentAtmosCue.name));
+            Assert.Contains(host.Log, l => l.EndsWith("[SkipToFirstAct] tut_01 教程 BGM 重放: Moss Music"));
+            Assert.DoesNotContain(host.Log, l => l.Contains("音乐恢复中止"));
         }
 
         // ---- GameSeedValidator's rules ----
