@@ -190,7 +190,7 @@ namespace StartingAbilityPicker
         private void OnGUI()
         {
             if (!ShowUI) return;
-            _windowRect = GUI.Window(0x5A9, _windowRect, DrawWindow, "起始能力设置");
+            _windowRect = GUI.Window(0x5A9, _windowRect, DrawWindow, "起始能力设置", PanelBackgroundEnabled.Value ? "window" : GUIStyle.none);
         }
 
         private void DrawWindow(int id)
@@ -208,7 +208,6 @@ namespace StartingAbilityPicker
             allowUpward = GUILayout.Toggle(allowUpward, "允许上攻击");
             allowLeft = GUILayout.Toggle(allowLeft, "允许左攻击");
             allowRight = GUILayout.Toggle(allowRight, "允许右攻击");
-            PanelBackgroundEnabled.Value = GUILayout.Toggle(PanelBackgroundEnabled.Value, "面板背景");
             if (GUILayout.Button("疯狂随机")) CrazyRandomizer.Apply();
             if (GUILayout.Button("应用")) ApplyWindow();
             GUI.DragWindow();

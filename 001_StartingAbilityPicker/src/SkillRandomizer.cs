@@ -61,17 +61,13 @@ namespace StartingAbilityPicker
         }
 
         /// <summary>
-        /// 获得弹窗：全随机模式下只开了一侧的方向技能弹 LEFT/RIGHT 分裂弹窗；
+        /// 获得弹窗：全随机模式下只开了一侧的方向技能弹 LEFT/RIGHT 分裂弹窗，弹不出时同其余技能；
         /// 其余技能在 nativePopup 且有原生分支时弹游戏原生技能弹窗，否则弹官方物品弹窗（技能名与图标），物品弹窗不可用时回退技能弹窗。
         /// </summary>
         private static void ShowPopup(string skillField, bool nativePopup)
         {
             var sides = DirectionPatch.FullRandomMode && SplitSides.TryGetValue(skillField, out var get) ? get() : (left: false, right: false);
-            if (sides.left != sides.right)
-            {
-                DirectionPopupHelper.ShowDirectionSplit(skillField, sides.left);
-                return;
-            }
+            if (sides.left != sides.right && DirectionPopupHelper.ShowDirectionSplit(skillField, sides.left)) return;
             var power = GetPowerUpEnum(skillField);
             string itemValue = skillField.StartsWith("has") ? skillField.Substring(3) : skillField;
             if (nativePopup && power.HasValue || !UiMsgBannerHelper.Show(itemValue, GetIcon(skillField), GetDisplayName(skillField)))

@@ -93,7 +93,7 @@ namespace PharloomCore
         public void RestoreNativeSceneConnections() => Rebuild(_nativeLinks);
 
         /// <summary>
-        /// 原生连接中 "scene|gate" 被连接文件覆盖的行换成文件的行，其余保留原生，然后重建。
+        /// 原生连接中任一出口 "scene|gate" 与连接文件某行的任一出口相同的行换成文件的行，其余保留原生，然后重建。
         /// </summary>
         public void MergeSceneConnections(IEnumerable<string> lines)
         {
@@ -104,9 +104,10 @@ namespace PharloomCore
                 var key = LinkKey(line);
                 if (key == null) continue;
                 keys.Add(key);
+                keys.Add(LinkKey(line, 2) ?? key);
                 random.Add(line);
             }
-            Rebuild(_nativeLinks.Where(l => !keys.Contains(LinkKey(l) ?? string.Empty)).Concat(random).ToArray());
+            Rebuild(_nativeLinks.Where(l => !new[] { LinkKey(l), LinkKey(l, 2) }.Any(keys.Contains)).Concat(random).ToArray());
         }
 
         private void Rebuild(string[] links)
@@ -148,13 +149,13 @@ namespace PharloomCore
             }
         }
 
-        /// <summary>"scene|gate" of a link line; null for comments and short lines.</summary>
-        private static string LinkKey(string line)
+        /// <summary>"scene|gate" of the exit at field <paramref name="at"/> (0 or 2) of a link line; null for comments and short lines.</summary>
+        private static string LinkKey(string line, int at = 0)
         {
             var t = line?.Trim();
             if (string.IsNullOrEmpty(t) || t.StartsWith("#")) return null;
             var p = t.Split('|');
-            return p.Length < 3 ? null : p[0].Trim() + "|" + p[1].Trim();
+            return p.Length < Math.Max(3, at + 2) ? null : p[at].Trim() + "|" + p[at + 1].Trim();
         }
     }
 }

@@ -1225,8 +1225,9 @@ namespace NativeUIMaker
 
             if (GUILayout.Button(_locApplyChanges))
             {
-                btn.SetTitle(_editTitle);
+                // Description first: on a text-style button both are one Text, and the title edit must stick.
                 btn.SetDescription(_editDesc);
+                btn.SetTitle(_editTitle);
                 btn.SetPosition(_editPos);
                 btn.SetSize(_editSize.x, _editSize.y);
                 if (btn.HasIcon())

@@ -12,6 +12,7 @@ namespace UnityEngine
     public sealed class GUIStyle
     {
         public string name;
+        public static GUIStyle none { get; } = new GUIStyle();
         public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
 
@@ -79,6 +80,8 @@ namespace UnityEngine
             func(id);
             return clientRect;
         }
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, text);
 
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }

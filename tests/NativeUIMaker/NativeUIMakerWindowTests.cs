@@ -85,7 +85,9 @@ namespace Tests.NativeUIMaker
             Assert.False(arrows[0].IsClickable());
             host.Run("click Delete", "click \"Input 0: \"", "set Text: hello", "click Apply");
             Assert.Equal("hello", input.GetText());
-            host.Run("click Delete", "click \"Btn 0: Go\"", "click Delete", "click \"Btn 0: Go\"", "click Delete");
+            host.Run("click Delete", "click \"Btn 0: Go\"", "set Title: Renamed", "click Apply");
+            Assert.Equal("Renamed", buttons[1].GetTitle());                  // the text-style button's one Text
+            host.Run("click Delete", "click \"Btn 0: Go\"", "click Delete");
             for (int i = 1; i < 4; i++) host.Run($"click \"Arrow 0: {arrows[i].GetDirection()} pos=(0.0, 0.0)\"", "click Delete");
             Assert.All(buttons.Select(b => b.gameObject).Concat(new[] { label.gameObject, slider.gameObject, option.gameObject, input.gameObject }),
                        g => Assert.True(g == null));

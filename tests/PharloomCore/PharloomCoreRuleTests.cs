@@ -349,5 +349,20 @@ namespace Tests.Pharloom
             Assert.True(stuck.IsDead);
             Assert.Equal("区域不可达: Ra, Rb", stuck.Reason);
         }
+
+        // ---- Entry class ----
+
+        [Fact]
+        public void AMergedPairGivesTheSameAnswersInEitherOrder()
+        {
+            var cores = new[] { "Bone_11|r1|Dock_52|b1", "Dock_52|b1|Bone_11|r1" }.Select(line =>
+            {
+                var core = new global::PharloomCore.PharloomCore();
+                core.MergeSceneConnections(new[] { line });
+                return core;
+            }).ToArray();
+            Assert.Equal(cores[0].Detector.Gaps.GapRoomIds, cores[1].Detector.Gaps.GapRoomIds);
+            Assert.Equal(Enumerable.Range(1, 20).Select(s => cores[0].ScoreSeed(s, false)), Enumerable.Range(1, 20).Select(s => cores[1].ScoreSeed(s, false)));
+        }
     }
 }

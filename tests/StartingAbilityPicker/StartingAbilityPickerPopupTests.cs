@@ -81,12 +81,15 @@ namespace Tests.StartingAbilityPicker
             Play(host);
             AssetBundle.GetAllLoadedAssetBundles().Single(b => b.name == GameBundles.Prompts + ".bundle").Unload(true);
             StartingAbilityPickerAPI.GiveSkill("hasDash", false);
+            StartingAbilityPickerAPI.SetFullRandomMode(true);
+            StartingAbilityPickerAPI.SetMovementPermissions(new DirectionPermissions { FloatRight = true });
+            StartingAbilityPickerAPI.GiveSkill("hasBrolly");
             bool done = false;
             Assert.False(DirectionPopupHelper.ShowDirectionSplit("hasBrolly", true, () => done = true));
             Assert.True(done);
 
             Assert.Contains(host.Log, l => l.EndsWith("[UI Msg弹窗] 未找到官方 UI Msg prefab，回退技能弹窗"));
-            Assert.Equal("Dash", Text(Object.FindObjectOfType<PowerUpGetMsg>(), "Item Name"));
+            Assert.Equal(new[] { "Brolly", "Dash" }, Object.FindObjectsOfType<PowerUpGetMsg>().Select(m => Text(m, "Item Name")).OrderBy(t => t));
             Assert.Empty(Msgs());
         }
     }
