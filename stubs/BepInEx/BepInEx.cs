@@ -85,12 +85,6 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDescription
-    {
-        public ConfigDescription(string description) { Description = description; }
-        public string Description { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile file, string section, string key, string description) { ConfigFile = file; Section = section; Key = key; Description = description; }
@@ -98,7 +92,6 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public string Description { get; }
-        public abstract object BoxedValue { get; set; }
         internal abstract string Serialize();
         internal abstract void Parse(string text);
     }
@@ -112,7 +105,6 @@ namespace BepInEx.Configuration
             m_value = defaultValue;
         }
         public T DefaultValue { get; }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => m_value;
@@ -120,11 +112,9 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
         internal override string Serialize() => Convert.ToString(m_value, System.Globalization.CultureInfo.InvariantCulture);
         internal override void Parse(string text)
         {
@@ -163,9 +153,6 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet) Save();
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
-            => Bind(section, key, defaultValue, configDescription?.Description);
 
         internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
 

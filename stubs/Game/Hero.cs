@@ -1,9 +1,9 @@
-// Stand-in for the game's hero and what touches it: the input actions and facing (private fields that the mods
-// read by reflection), the moves that the mods lock or gate (attack, dash, harpoon dash, float, wall jump, double
-// jump, bind and heal, the cold tick), health and damage, the water controller and a water region, the umbrella's
-// horizontal float motion, and the player's health, cold cover and completion. Plain: each move logs one
-// "[Hero] ..." line or changes one value. Keys (stand-in only): arrows aim and turn, X attack, C dash,
-// V harpoon dash, F float on/off, W wall jump, Z double jump, B bind, S into the room's water.
+// Stand-in for the game's hero and what touches it: the input actions and the attack-cancel flag (private fields
+// that the mods read by reflection), the moves that the mods lock or gate (attack, dash, harpoon dash, float,
+// wall jump, double jump, bind and heal, the cold tick), health and damage, the water controller and a water
+// region, the umbrella's horizontal float motion, and the player's health, cold cover and completion. Plain: each
+// move logs one "[Hero] ..." line or changes one value. Keys (stand-in only): arrows aim and turn, X attack, C
+// dash, V harpoon dash, F float on/off, W wall jump, Z double jump, B bind, S into the room's water.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using GlobalEnums;

@@ -148,7 +148,7 @@ namespace SilksongItemRandomizer
 
         public static void PrimeAllTemplates() => Debug.Log("[ItemRandomizer] item templates primed");
 
-        /// <summary>While a seed search runs, mappings are built for candidates only.</summary>
+        /// <summary>True while a seed search runs.</summary>
         public static bool SeedValidation { get; private set; }
         public static void BeginSeedValidation() => SeedValidation = true;
         public static void EndSeedValidation() => SeedValidation = false;

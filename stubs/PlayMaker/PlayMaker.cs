@@ -1,6 +1,6 @@
 // Stand-in for the engine's visual scripting add-on: a state machine component (PlayMakerFSM) with named states,
 // each holding actions run on entry and transitions taken on events, and named variables. Also the actions the
-// code names; each does the one thing its name says.
+// code names: ConvertFloatToString and BuildString fill their string variable; the others only hold their fields.
 using System;
 using System.Collections.Generic;
 using System.Linq;

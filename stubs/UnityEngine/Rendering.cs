@@ -82,7 +82,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
     }
 
     public class SpriteRenderer : Renderer
@@ -121,7 +120,6 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public int layerCount => runtimeAnimatorController == null ? 0 : 1;
-        public float speed { get; set; } = 1f;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
             => new AnimatorStateInfo { fullPathHash = runtimeAnimatorController == null ? 0 : runtimeAnimatorController.name.GetHashCode() };
         public void Play(string stateName) { }

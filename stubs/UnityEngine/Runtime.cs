@@ -211,23 +211,16 @@ namespace UnityEngine
         {
             string level = type == LogType.Log ? "Info   " : type == LogType.Warning ? "Warning" : "Error  ";
             lock (s_gate) Console.Out.WriteLine($"[{level}: Unity Log] {message}");
-            Application.Raise(message?.ToString() ?? "Null", type);
         }
     }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
-
         /// <summary>Stand-in only: the folder that plays the game's install folder.</summary>
         public static string RootPath { get; set; } = AppContext.BaseDirectory;
         public static string dataPath => Path.Combine(RootPath, "Game_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static bool isPlaying => true;
         public static string version => "1.0";
-        public static void Quit() { }
     }
 
     public static class Screen

@@ -45,17 +45,13 @@ namespace UnityEngine.SceneManagement
         public static readonly Dictionary<string, Action> SceneContent = new Dictionary<string, Action>();
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData ActiveData => s_active;
         public static Scene GetActiveScene() => new Scene(s_active);
         public static bool SetActiveScene(Scene scene)
         {
             if (scene.m_data == null || !scene.m_data.loaded) return false;
-            var old = s_active;
             s_active = scene.m_data;
-            activeSceneChanged?.Invoke(new Scene(old), scene);
             return true;
         }
 
@@ -105,7 +101,6 @@ namespace UnityEngine.SceneManagement
             }
             var scene = new SceneData { name = name };
             s_loaded.Add(scene);
-            var previous = s_active;
             if (mode == LoadSceneMode.Single) s_active = scene;
             var target = s_active;
             s_active = scene;
@@ -115,7 +110,6 @@ namespace UnityEngine.SceneManagement
             }
             catch (Exception ex) { Debug.LogException(ex); }
             finally { s_active = target; }
-            if (mode == LoadSceneMode.Single && previous != scene) activeSceneChanged?.Invoke(new Scene(previous), new Scene(scene));
             sceneLoaded?.Invoke(new Scene(scene), mode);
         }
 
@@ -125,7 +119,6 @@ namespace UnityEngine.SceneManagement
             foreach (var g in s.roots.ToArray()) Object.DestroyImmediate(g);
             s.loaded = false;
             s_loaded.Remove(s);
-            sceneUnloaded?.Invoke(new Scene(s));
         }
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => m_runtime.Clear();
 
         protected void Add(Delegate d) => m_runtime.Add(d);
-        protected void Remove(Delegate d) => m_runtime.Remove(d);
         protected void Raise(params object[] args)
         {
             var calls = new List<Delegate>(m_persistent);
@@ -41,14 +40,12 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() => Raise();
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) => Raise(arg0);
     }
 }
@@ -98,7 +95,6 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
         public Camera worldCamera { get; set; }
         public bool overrideSorting { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     public class CanvasGroup : Behaviour

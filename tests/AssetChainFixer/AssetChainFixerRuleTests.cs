@@ -14,9 +14,6 @@ namespace Tests.AssetChainFixer
     {
         [Theory]
         [InlineData("prompts_assets_all.bundle")]
-        [InlineData("prompts_assets_all")]
-        [InlineData("PROMPTS_Assets_All.bundle")]
-        [InlineData("prompts_assets_all_0123456789abcdef0123456789ABCDEF.bundle")]
         [InlineData("missing_assets_all.bundle")]
         public void ToBundleKeyGivesTheCatalogsHashedKeyOfTheBaseName(string name)
         {

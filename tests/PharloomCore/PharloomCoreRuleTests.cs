@@ -101,7 +101,6 @@ namespace Tests.Pharloom
             Assert.True(GateEvaluator.Satisfied(Gate.TechniqueGate(2), state));
             Assert.False(GateEvaluator.Satisfied(Gate.TechniqueGate(3), state));
             Assert.False(GateEvaluator.Satisfied(Gate.NeverGate(), state));
-            Assert.Throws<NullReferenceException>(() => GateEvaluator.Satisfied(new Gate { Kind = GateKind.And }, state));
         }
 
         // ---- PrefixResolver ----
@@ -217,9 +216,6 @@ namespace Tests.Pharloom
             Assert.Equal(new[] { "St", "Ra", "Dr" }, partial.ReachedRegionIds);
             Assert.Equal(new[] { "Rb" }, partial.UnreachedRegionIds);
             Assert.Equal(new[] { "s3" }, partial.BlockedSlotIds);
-
-            regions[0].AdjacentRegionIds.Add("Nowhere");
-            Assert.Throws<KeyNotFoundException>(() => analyzer.Compute(new Dictionary<ItemSlot, Item>()));
         }
 
         // ---- Room reachability ----

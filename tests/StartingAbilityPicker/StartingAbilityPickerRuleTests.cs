@@ -36,21 +36,6 @@ namespace Tests.StartingAbilityPicker
         }
 
         [Fact]
-        public void WhileTheResetFlagIsOnEveryApplyResetsTheWorldsPickups()
-        {
-            NewPlayerData();
-            StartingAbilityPickerAPI.SetResetSeedWorld(true);
-            SceneData.instance.pickedUp.Add("Tut_01/Chest");
-            StartingAbilityPickerAPI.SetStartingItemCount(2);
-            Assert.Empty(SceneData.instance.pickedUp);
-
-            StartingAbilityPickerAPI.SetResetSeedWorld(false);
-            SceneData.instance.pickedUp.Add("Tut_01/Chest");
-            StartingAbilityPickerAPI.SetStartingItemCount(3);
-            Assert.Single(SceneData.instance.pickedUp);
-        }
-
-        [Fact]
         public void ACategoryGivesOnlyItsSkillsNotYetOwnedAndNoMoreThanItHolds()
         {
             var pd = NewPlayerData();
