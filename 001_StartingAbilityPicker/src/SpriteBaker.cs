@@ -40,6 +40,7 @@ namespace StartingAbilityPicker {
             var mesh = BuildMesh(sprite, out float scale);
             var mat = GetMaterial();
             if (mat == null) throw new Exception("无可用的烘焙 shader");
+            mat.mainTexture = sprite.texture;
 
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
             var prevActive = RenderTexture.active;

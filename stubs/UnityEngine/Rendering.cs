@@ -54,6 +54,7 @@ namespace UnityEngine
     {
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
+        public Texture mainTexture { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public bool SetPass(int pass) => true;
     }
