@@ -136,7 +136,7 @@ namespace PharloomCore.Logic
                 lines.AddRange(System.IO.File.ReadAllLines(p));
             }
             // The policy file location comes from the first path even when that file was skipped.
-            var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(paths[0]));
+            var dir = string.IsNullOrEmpty(paths[0]) ? null : System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(paths[0]));
             var policyPath = string.IsNullOrEmpty(dir) ? null : System.IO.Path.Combine(dir, "term_policy.tsv");
             return LoadLines(lines, policyPath);
         }
