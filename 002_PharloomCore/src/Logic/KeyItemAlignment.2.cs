@@ -33,7 +33,7 @@ namespace PharloomCore.Logic
         /// </summary>
         private static readonly HashSet<string> DirectionSkills = new HashSet<string>()
         {
-            "hasDash", "hasHarpoonDash", "hasBrolly", "hasWalljump", "HasSeenEvaHeal"
+            "hasDash", "hasHarpoonDash", "hasBrolly", "hasWalljump"
         };
 
         public static List<Row> Build(List<Item> pool, bool fullRandomMode)
