@@ -635,12 +635,12 @@ namespace PharloomCore.Logic
                     return mapped;
                 }
                 // A mapper: term with a difficulty suffix is answered here. ResolvePrefixed runs
-                // before IsTechnique in Resolve, so such a term gets only a technique level and
-                // never reaches the crest pairing in TechniqueGateFromTerm.
+                // before IsTechnique in Resolve, so such a term gets its technique level and
+                // crest pairing here through TechniqueGateFromTerm.
                 if (HasDifficultySuffix(body))
                 {
                     Hit("tech");
-                    return TechniqueGateBySuffix(body);
+                    return TechniqueGateFromTerm(body);
                 }
             }
 
@@ -836,7 +836,7 @@ namespace PharloomCore.Logic
             { "WINGS", () => Gate.AbilityGate(AbilityId.DoubleJump) },
             { "LEFTCLAW", () => Gate.PermissionGate("Walljump", PermissionSide.Left) },
             { "RIGHTCLAW", () => Gate.PermissionGate("Walljump", PermissionSide.Right) },
-            { "MANTISCLAW", () => Gate.PermissionGate("Walljump", PermissionSide.Left) },
+            { "MANTISCLAW", () => Gate.Or(new[] { Gate.AbilityGate(AbilityId.Walljump), Gate.And(new[] { Gate.PermissionGate("Walljump", PermissionSide.Left), Gate.PermissionGate("Walljump", PermissionSide.Right) }) }) },
             { "CLAW", () => Gate.AbilityGate(AbilityId.Walljump) },
             { "DASH", () => Gate.AbilityGate(AbilityId.Dash) },
             { "faydown-cloak", () => Gate.AbilityGate(AbilityId.Brolly) },
