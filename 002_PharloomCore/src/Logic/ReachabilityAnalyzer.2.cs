@@ -106,11 +106,12 @@ namespace PharloomCore.Logic
 
             int maxIterations = 1000;
             int iter;
-            // The loop runs at most 1001 passes; each pass that makes progress must unlock a
-            // region, so the region count bounds it in practice.
+            // The loop runs at most 1001 passes; each pass that continues must unlock a region or
+            // apply a slot, so the region and slot counts bound it in practice.
             for (iter = 0; iter <= maxIterations; iter++)
             {
                 bool progress = false;
+                bool slotPlaced = false;
 
                 // 1) Drain newly reached regions.
                 while (recheck.Count > 0)
@@ -135,6 +136,7 @@ namespace PharloomCore.Logic
                         placedSlots.Add(slot);
                         ApplyItem(state, entry.Value);
                         progress = true;
+                        slotPlaced = true;
                     }
                 }
 
@@ -160,10 +162,9 @@ namespace PharloomCore.Logic
                     AddFrontier(r, pending, state);
                 }
 
-                // Stopping when no region unlocks also ends the loop even if slots in reached
-                // regions would have opened with more passes; the blocked-slot scan below reports
-                // those.
-                if (toUnlock.Count == 0)
+                // Stop only when no region unlocks and no slot was applied this pass; otherwise
+                // another pass may open slots whose gates are now met.
+                if (toUnlock.Count == 0 && !slotPlaced)
                     break;
             }
 
