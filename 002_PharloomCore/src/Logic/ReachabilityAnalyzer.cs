@@ -160,7 +160,7 @@ namespace PharloomCore.Logic
                     AddFrontier(r, frontier, state);
                 }
 
-                if (unlocked.Count == 0) break;
+                if (unlocked.Count == 0) continue;
                 // Counts only rounds that unlocked at least one region.
                 step++;
             } while (step <= 1000);
