@@ -72,14 +72,23 @@ namespace PharloomCore.Logic
             // gate-free, so grants cannot open rooms here.
             if (grants != null) foreach (var g in grants) ReachabilityAnalyzer.ApplyItem(state, g);
 
-            foreach (var kv in assignment)
+            var applied = new HashSet<ItemSlot>();
+            bool changed = true;
+            while (changed)
             {
-                var slot = kv.Key;
-                // Slot items are applied in dictionary order. Each slot gate is tested against
-                // what has been applied so far.
-                if (!IsSlotReachable(slot, roomGraph, topo)) continue;
-                if (slot.AccessGate != null && !GateEvaluator.Satisfied(slot.AccessGate, state)) continue;
-                ReachabilityAnalyzer.ApplyItem(state, kv.Value);
+                changed = false;
+                foreach (var kv in assignment)
+                {
+                    var slot = kv.Key;
+                    // Passes repeat until no further slot is applied. Each slot gate is tested
+                    // against what has been applied so far.
+                    if (applied.Contains(slot)) continue;
+                    if (!IsSlotReachable(slot, roomGraph, topo)) continue;
+                    if (slot.AccessGate != null && !GateEvaluator.Satisfied(slot.AccessGate, state)) continue;
+                    applied.Add(slot);
+                    ReachabilityAnalyzer.ApplyItem(state, kv.Value);
+                    changed = true;
+                }
             }
 
             // After all items are in, report slots in reachable rooms whose gate still fails.
@@ -325,6 +334,7 @@ namespace PharloomCore.Logic
                     {
                         // Add returns false for rooms already seen, so each room enters a frontier
                         // at most once.
+                        if (n == null) continue;
                         if (roomReachable.Add(n)) next.Add(n);
                     }
                 }
