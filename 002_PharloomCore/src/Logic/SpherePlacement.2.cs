@@ -143,9 +143,9 @@ namespace PharloomCore.Logic
                 {
                     // 每个授予物须落在不依赖自身授权的槽上
                     var rest = new List<Item>();
-                    foreach (var g in minimal) if (!ReferenceEquals(g, grant)) rest.Add(g);
-                    // Reachability is computed with every other grant but not this one, so the
-                    // item is never put behind a lock that only it can open.
+                    foreach (var g in minimal) if (!ReferenceEquals(g, grant) && unplaced.Contains(g)) rest.Add(g);
+                    // Reachability is computed with every other grant not yet placed but not this
+                    // one, so the item is never put behind a lock that only it can open.
                     var restSt = _analyzer.Compute(working, fullRandomMode, rest).State;
                     var restOpen = AvailableSlots(open, working, restSt, RoomPrecision);
                     var feasible = new List<ItemSlot>();
