@@ -264,9 +264,14 @@ namespace MenuChanger {
                 string[] lp = key.Split(':');
                 if (lp.Length >= 2) scene = lp[1];                 // lore:<scene>:<key>
             } else if (key.StartsWith("shop:")) {
-                // The scene is the part before the first underscore, so a scene name that itself
-                // contains '_' is truncated here.
-                scene = key.Substring("shop:".Length).Split('_')[0];
+                // The scene is the longest '_'-delimited prefix that the resolver recognises, so
+                // scene names that themselves contain '_' stay whole.
+                string sp = key.Substring("shop:".Length);
+                for (int us = sp.Length; us > 0; us = sp.LastIndexOf('_', us - 1)) {
+                    Region r = _core.Resolver.Resolve(sp.Substring(0, us));
+                    if (r != null) return r;
+                }
+                return null;
             } else if (key.StartsWith("check:")) {
                 PreGeneratedMap.CheckSceneMap.TryGetValue(key, out scene);
             } else if (key.StartsWith("heart:") || key.StartsWith("spool:") || key.StartsWith("moss:")
