@@ -455,7 +455,7 @@ namespace MenuChanger
         {
             // The blackout is shown first for this button. The Confirm call that starts the game
             // comes at the end of this method.
-            if (args.ControlName == "CalcStartGameBtn")
+            if (args.ControlName == "CalcStartGameBtn" && !_seedRolling)
             {
                 SilksongItemRandomizer.Plugin.BlackoutShow();
             }
