@@ -2507,7 +2507,7 @@ namespace NativeUIMaker
                 _showWindow = !_showWindow;
 
             // Fires once per key press, not once per frame while the key is held.
-            if (Input.GetKeyDown(KeyCode.LeftControl))
+            if (Input.GetKeyDown(KeyCode.LeftControl) && GUIUtility.keyboardControl == 0)
             {
 
                 if (_selectedControl != null)

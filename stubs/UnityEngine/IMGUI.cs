@@ -1,7 +1,8 @@
 // Stand-in for the engine's immediate-mode GUI: nothing is drawn. GUI.Window calls its function; a button (or a
 // toolbar / selection-grid entry, or a toggle) returns true in the pass after the host clicked its label; a text
 // field returns the value the host set for the label shown before it ("label", or "label#2" for the second
-// field after that label); every other control returns its input.
+// field after that label) and takes the keyboard focus, which a click takes away again; every other control
+// returns its input.
 using System;
 using System.Collections.Generic;
 
@@ -63,6 +64,7 @@ namespace UnityEngine
             if (s_activeClick == null || label != s_activeClick) return false;
             s_activeClick = null;
             LastClickUsed = true;
+            GUIUtility.keyboardControl = 0;
             return true;
         }
 
@@ -117,7 +119,9 @@ namespace UnityEngine
         {
             GUI.s_fieldIndex++;
             string key = GUI.s_fieldIndex == 1 ? GUI.s_lastLabel : GUI.s_lastLabel + "#" + GUI.s_fieldIndex;
-            return GUI.TakeSet(key, out var value) ? value : text;
+            if (!GUI.TakeSet(key, out var value)) return text;
+            GUIUtility.keyboardControl = GUI.s_fieldIndex;
+            return value;
         }
 
         public static void Space(float pixels) { }
@@ -128,5 +132,11 @@ namespace UnityEngine
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
+    }
+
+    public static class GUIUtility
+    {
+        /// <summary>The id of the control with the keyboard focus, 0 when none has it.</summary>
+        public static int keyboardControl { get; set; }
     }
 }
