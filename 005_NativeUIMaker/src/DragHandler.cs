@@ -14,6 +14,9 @@ namespace NativeUIMaker
         private Vector2 originalAnchoredPosition;
         private MenuButton menuButton;
         private CanvasGroup canvasGroup;
+        private bool dragStarted;
+        private bool previousInteractable;
+        private bool previousBlocksRaycasts;
 
         private void Awake()
         {
@@ -30,17 +33,20 @@ namespace NativeUIMaker
             
             if (!enabled) return;
             originalAnchoredPosition = rectTransform.anchoredPosition;
+            dragStarted = true;
             if (menuButton != null)
             {
                 // The button stays non-interactive for the whole drag, so the drag does not also
                 // act on it as a press.
+                previousInteractable = menuButton.interactable;
                 menuButton.interactable = false;
             }
             // 禁用 blocksRaycasts 让鼠标可以穿透
             if (canvasGroup != null)
             {
                 // With raycasts off, the pointer reaches whatever is under the dragged control.
-                // OnEndDrag turns them back on.
+                // OnEndDrag restores the previous setting.
+                previousBlocksRaycasts = canvasGroup.blocksRaycasts;
                 canvasGroup.blocksRaycasts = false;
             }
         }
@@ -80,15 +86,16 @@ namespace NativeUIMaker
             // 输出当前位置信息，便于调试
             ModLog.Info($"[DragHandler] 控件 {gameObject.name} 移动到: {rectTransform.anchoredPosition}");
             
-            if (menuButton != null)
+            if (menuButton != null && dragStarted)
             {
-                menuButton.interactable = true;
+                menuButton.interactable = previousInteractable;
             }
             // 恢复 blocksRaycasts
-            if (canvasGroup != null)
+            if (canvasGroup != null && dragStarted)
             {
-                canvasGroup.blocksRaycasts = true;
+                canvasGroup.blocksRaycasts = previousBlocksRaycasts;
             }
+            dragStarted = false;
             
             // 刷新右侧操作区中的坐标显示
             if (DebugWindow.Instance != null)
