@@ -467,9 +467,8 @@ namespace NativeUIMaker
         
         /// <summary>
         /// Replaces the GameObject with one built from the new style's template and copies over the
-        /// position, size, texts, offsets, icon, toggle state and draggable flag. Ordinary OnClick
-        /// listeners stay on this instance, but the new object's submit invokes newBtn.OnClick, so
-        /// they no longer fire from clicks.
+        /// position, size, texts, offsets, icon, toggle state and draggable flag. OnClick listeners
+        /// stay on this instance, and the new object's submit invokes this instance's OnClick.
         /// </summary>
         public void SetStyle(ButtonStyle newStyle)
         {
@@ -484,6 +483,7 @@ namespace NativeUIMaker
             string currentDesc = GetDescription();
             bool wasDraggable = IsDraggable();
             Vector2 iconOffset = GetIconOffset();
+            bool hadIcon = HasIcon();
             Vector2 titleOffset = GetTitleOffset();
             Vector2 descOffset = GetDescOffset();
             Sprite currentSprite = HasIcon() ? iconImage.sprite : null;
@@ -504,7 +504,10 @@ namespace NativeUIMaker
                 newBtn.SetTitle(currentTitle);
                 newBtn.SetDescription(currentDesc);
                 newBtn.SetDraggable(wasDraggable);
-                newBtn.SetIconOffset(iconOffset);
+                if (hadIcon)
+                {
+                    newBtn.SetIconOffset(iconOffset);
+                }
                 newBtn.SetTitleOffset(titleOffset);
                 newBtn.SetDescOffset(descOffset);
                 
@@ -534,6 +537,11 @@ namespace NativeUIMaker
                 this.toggleTexts = newBtn.toggleTexts;
                 this.currentToggleIndex = newBtn.currentToggleIndex;
                 this._dragHandler = newBtn._dragHandler;
+                this.menuButton.OnSubmitPressed.RemoveAllListeners();
+                this.menuButton.OnSubmitPressed.AddListener(() =>
+                {
+                    OnClick?.Invoke();
+                });
             }
         }
         
