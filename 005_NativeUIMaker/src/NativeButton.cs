@@ -578,6 +578,10 @@ namespace NativeUIMaker
                 this.toggleTexts = newBtn.toggleTexts;
                 this.currentToggleIndex = newBtn.currentToggleIndex;
                 this._dragHandler = newBtn._dragHandler;
+                this.menuButton.OnSubmitPressed.RemoveAllListeners();
+                this.menuButton.OnSubmitPressed.AddListener(() => OnClick?.Invoke());
+                AllInstances.Remove(newBtn);
+                AllInstances.Add(this);
             }
         }
         #endregion
