@@ -299,6 +299,7 @@ namespace NativeUIMaker
                 {
                     sliderRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, originalSliderWidth);
                 }
+                sliderRect.anchoredPosition = originalSliderPos + new Vector2(sliderXOffset, 0f);
             }
             
             if (labelRect != null)
