@@ -325,8 +325,9 @@ namespace PharloomCore.Logic
                 // 其余强迫物品持有时该物品可落的槽
                 var others = new List<Item>();
                 // Each item must land where it is reachable while holding only the other forced
-                // items, never itself. ReferenceEquals keeps equal-looking duplicate items apart.
-                foreach (var a in allForced) if (!ReferenceEquals(a, item)) others.Add(a);
+                // items not yet placed, never itself. ReferenceEquals keeps equal-looking duplicate
+                // items apart.
+                foreach (var a in remaining) if (!ReferenceEquals(a, item)) others.Add(a);
                 var tmp = new List<ItemSlot>();
                 if (_analyzer.ProbeAvailableCount(others, placePool, working, tmp) < 0)
                 {
