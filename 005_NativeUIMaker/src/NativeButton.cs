@@ -522,6 +522,7 @@ namespace NativeUIMaker
             string description = GetDescription();
             bool draggable = IsDraggable();
             Vector2 iconOffset = GetIconOffset();
+            bool hadIcon = HasIcon();
             Vector2 titleOffset = GetTitleOffset();
             Vector2 descOffset = GetDescOffset();
             Sprite iconSprite = HasIcon() ? iconImage.sprite : null;
@@ -545,7 +546,10 @@ namespace NativeUIMaker
                 newBtn.SetTitle(title);
                 newBtn.SetDescription(description);
                 newBtn.SetDraggable(draggable);
-                newBtn.SetIconOffset(iconOffset);
+                if (hadIcon)
+                {
+                    newBtn.SetIconOffset(iconOffset);
+                }
                 newBtn.SetTitleOffset(titleOffset);
                 newBtn.SetDescOffset(descOffset);
 
