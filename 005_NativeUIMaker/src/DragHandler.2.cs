@@ -17,6 +17,9 @@ namespace NativeUIMaker
         private Vector2 originalAnchoredPosition;
         private MenuButton menuButton;
         private CanvasGroup canvasGroup;
+        private bool dragStarted;
+        private bool previousInteractable;
+        private bool previousBlocksRaycasts;
 
         private void Awake()
         {
@@ -46,17 +49,20 @@ namespace NativeUIMaker
             
             // 记录起始位置
             originalAnchoredPosition = rectTransform.anchoredPosition;
+            dragStarted = true;
             
             if (menuButton != null)
             {
                 // Turning off interactable and raycast blocking for the drag keeps the button from
                 // firing a submit and keeps it from catching its own pointer events while it moves
                 // under the cursor.
+                previousInteractable = menuButton.interactable;
                 menuButton.interactable = false;
             }
             
             if (canvasGroup != null)
             {
+                previousBlocksRaycasts = canvasGroup.blocksRaycasts;
                 canvasGroup.blocksRaycasts = false;
             }
         }
@@ -103,17 +109,17 @@ namespace NativeUIMaker
         {
             Debug.Log($"[DragHandler] 控件 {name} 移动到: {rectTransform.anchoredPosition}");
             
-            // This restores what OnBeginDrag switched off. It also runs when the drag ended early
-            // on the selection check, so those flags become true in that case too.
-            if (menuButton != null)
+            // This restores what OnBeginDrag switched off, and only when it did.
+            if (menuButton != null && dragStarted)
             {
-                menuButton.interactable = true;
+                menuButton.interactable = previousInteractable;
             }
             
-            if (canvasGroup != null)
+            if (canvasGroup != null && dragStarted)
             {
-                canvasGroup.blocksRaycasts = true;
+                canvasGroup.blocksRaycasts = previousBlocksRaycasts;
             }
+            dragStarted = false;
             
             // 拖动结束后重新刷新输入框位置
             if (DebugWindow.Instance != null)

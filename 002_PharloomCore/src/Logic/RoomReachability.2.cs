@@ -61,20 +61,28 @@ namespace PharloomCore.Logic
                 }
             }
 
-            // One pass only: an item unlocked here does not retry gates already skipped earlier in
-            // this loop.
-            foreach (KeyValuePair<ItemSlot, Item> kv in assignment)
+            // Passes repeat until no further slot is applied, so an item unlocked here also opens
+            // gates skipped earlier.
+            var applied = new HashSet<ItemSlot>();
+            bool changed = true;
+            while (changed)
             {
-                ItemSlot slot = kv.Key;
-                if (!IsSlotReachable(slot, roomGraph, topo))
+                changed = false;
+                foreach (KeyValuePair<ItemSlot, Item> kv in assignment)
                 {
-                    continue;
+                    ItemSlot slot = kv.Key;
+                    if (applied.Contains(slot) || !IsSlotReachable(slot, roomGraph, topo))
+                    {
+                        continue;
+                    }
+                    if (slot.AccessGate != null && !GateEvaluator.Satisfied(slot.AccessGate, state))
+                    {
+                        continue;
+                    }
+                    applied.Add(slot);
+                    ReachabilityAnalyzer.ApplyItem(state, kv.Value);
+                    changed = true;
                 }
-                if (slot.AccessGate != null && !GateEvaluator.Satisfied(slot.AccessGate, state))
-                {
-                    continue;
-                }
-                ReachabilityAnalyzer.ApplyItem(state, kv.Value);
             }
 
             // After all items are applied, reachable slots whose gate still fails are reported as
@@ -147,7 +155,7 @@ namespace PharloomCore.Logic
                     {
                         // Add returns false for rooms already seen, so each room enters the
                         // frontier at most once.
-                        if (reachableRooms.Add(neighbor))
+                        if (neighbor != null && reachableRooms.Add(neighbor))
                         {
                             next.Add(neighbor);
                         }
