@@ -139,6 +139,7 @@ namespace Tests.MenuChanger
         [InlineData("lore:Bone_11:tablet", "Bone")]
         [InlineData("event:Greymoor_22:lever", "Greymoor")]
         [InlineData("shop:Belltown_31_0", "Belltown")]
+        [InlineData("shop:Bone_East_05_0", "BoneEast")]
         [InlineData("check:bell_shrine", "Belltown")]
         [InlineData("check:unknown", null)]
         [InlineData("heart:Dock_51", "Dock")]

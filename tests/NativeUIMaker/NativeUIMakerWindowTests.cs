@@ -110,12 +110,18 @@ namespace Tests.NativeUIMaker
 
             // Changed after the save, the button even rebuilt in another style: the load finds it again by name.
             var btn = Named(NativeButton.AllInstances, c => c.gameObject, "Btn");
+            int clicks = 0;
+            btn.AddClickListener(() => clicks++);
             btn.SetStyle(ButtonStyle.IconButton);
+            Assert.Equal(new Vector2(-400f, -20f), btn.GetIconOffset());
             btn.SetTitle("X");
             sld.SetValueWithoutNotify(1);
             host.Run("click \"Load Config\"");
             btn = Named(NativeButton.AllInstances, c => c.gameObject, "Btn");
             Assert.Equal((ButtonStyle.TextButton, "On", 4f), (btn.Style, btn.GetTitle(), sld.Value));
+            NativeUIMakerAPI.ShowPage("PageA");
+            host.Run("click Btn");
+            Assert.Equal(1, clicks);
 
             host.Run("click \"Page Mgmt\"", "click \"Page 0: PageA\"", "click \"Save Page\"");
             Assert.True(File.Exists(Path.Combine(NativeUIMakerMod.PluginDirectory, "PageConfigs", "PageConfig_PageA.json")));

@@ -132,6 +132,8 @@ namespace Tests.Pharloom
         [InlineData("Capability: Glide", "Brolly")]
         [InlineData("mine:v2&cold", "V2 + COLD")]
         [InlineData("Technique: wall-kick:hard", "Technique")]
+        [InlineData("mapper:beast-crest:hard", "CrestBeast + Technique")]
+        [InlineData("MANTISCLAW", "Walljump | perm:Walljump_L + perm:Walljump_R")]
         [InlineData("mapper:unheard-of", "NEVER")]
         public void TermsResolveToGates(string term, string formatted)
         {
@@ -216,6 +218,12 @@ namespace Tests.Pharloom
             Assert.Equal(new[] { "St", "Ra", "Dr" }, partial.ReachedRegionIds);
             Assert.Equal(new[] { "Rb" }, partial.UnreachedRegionIds);
             Assert.Equal(new[] { "s3" }, partial.BlockedSlotIds);
+
+            // A slot whose gate opens on an item found later in the same round, with no region left to open.
+            var alone = Reg("St", start: true);
+            var gated = new ItemSlot { Id = "g", Region = alone, AccessGate = Gate.AbilityGate(AbilityId.Dash) };
+            var later = new Dictionary<ItemSlot, Item> { [gated] = Ability(AbilityId.Swim), [new ItemSlot { Id = "d", Region = alone }] = Ability(AbilityId.Dash) };
+            Assert.True(new ReachabilityAnalyzer(new[] { alone }).Compute(later).State.HasAbility(AbilityId.Swim));
         }
 
         // ---- Room reachability ----
@@ -258,6 +266,8 @@ namespace Tests.Pharloom
             Assert.Contains("Bone", open.ReachedRegionIds);
             Assert.Equal(new[] { "m" }, open.BlockedSlotIds);
             Assert.True(open.State.HasAbility(AbilityId.Dash));
+            var swimLater = new Dictionary<ItemSlot, Item> { [swim] = Ability(AbilityId.NeedleThrow), [new ItemSlot { Id = "w", RoomId = "Tut_01" }] = Ability(AbilityId.Swim) };
+            Assert.True(RoomReachability.Compute(swimLater, null, graph, regions, false).State.HasAbility(AbilityId.NeedleThrow));
 
             var gates = RoomGateIndex.Build(graph, new List<ItemSlot> { inBone });
             Assert.Same(bone.EntryGate, gates.GateOf("Bone_11"));
