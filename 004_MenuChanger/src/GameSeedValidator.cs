@@ -113,15 +113,15 @@ namespace MenuChanger {
                     assignment[new ItemSlot { Id = kv.Key, Region = region, AccessGate = _core.FindPointGate(kv.Key) }] = item;
                 }
 
-                SeedVerdict v = _core.Detector.Evaluate(assignment, IsFullRandomEnabled());
-                if (v.IsDead) {
+                SeedVerdict verdict = _core.Detector.Evaluate(assignment, IsFullRandomEnabled());
+                if (verdict.IsDead) {
                     int total = mappings.Count;
                     var sb = new StringBuilder();
                     sb.Append("[GameSeedValidator] 种子 ").Append(seed).Append(" 真实映射判定为死种。总键="
                         ).Append(total).Append(", 区域解析忽略=").Append(unresolvedRegion
                         ).Append(", 奖励解析失败=").Append(nullReward).Append(", 入assignment=").Append(assignment.Count
-                        ).Append(", 死因=").Append(v.Reason ?? "(无)").Append(", 未达区域=").Append(v.UnreachedRegions.Count
-                        ).Append(" -> ").Append(string.Join(",", v.UnreachedRegions)).Append(", 阻塞点位=").Append(v.BlockedSlotIds.Count);
+                        ).Append(", 死因=").Append(verdict.Reason ?? "(无)").Append(", 未达区域=").Append(verdict.UnreachedRegions.Count
+                        ).Append(" -> ").Append(string.Join(",", verdict.UnreachedRegions)).Append(", 阻塞点位=").Append(verdict.BlockedSlotIds.Count);
 
                     // 诊断：拣出"被忽略的能力/权限奖励"样本——它们正是可能撑起路径的候选
                     var ignoredAbility = new List<string>();
@@ -158,7 +158,7 @@ namespace MenuChanger {
                     }
                     Debug.LogWarning(sb.ToString());
                 }
-                return !v.IsDead;
+                return !verdict.IsDead;
             }
             catch (Exception ex) {
                 _lastError = ex.Message;
@@ -261,14 +261,14 @@ namespace MenuChanger {
             // Splitting on ':' takes the second field as the scene, e.g. "lore:Bone_01:x" gives
             // "Bone_01".
             if (key.StartsWith("lore:") || key.StartsWith("event:")) {
-                string[] lp = key.Split(':');
-                if (lp.Length >= 2) scene = lp[1];                 // lore:<scene>:<key>
+                string[] fields = key.Split(':');
+                if (fields.Length >= 2) scene = fields[1];                 // lore:<scene>:<key>
             } else if (key.StartsWith("shop:")) {
                 // The scene is the longest '_'-delimited prefix that the resolver recognises, so
                 // scene names that themselves contain '_' stay whole.
-                string sp = key.Substring("shop:".Length);
-                for (int us = sp.Length; us > 0; us = sp.LastIndexOf('_', us - 1)) {
-                    Region r = _core.Resolver.Resolve(sp.Substring(0, us));
+                string shopPart = key.Substring("shop:".Length);
+                for (int prefixEnd = shopPart.Length; prefixEnd > 0; prefixEnd = shopPart.LastIndexOf('_', prefixEnd - 1)) {
+                    Region r = _core.Resolver.Resolve(shopPart.Substring(0, prefixEnd));
                     if (r != null) return r;
                 }
                 return null;
@@ -300,31 +300,31 @@ namespace MenuChanger {
         /// </summary>
         private static Item ParseGameItem(string reward) {
             if (string.IsNullOrEmpty(reward) || !reward.StartsWith("reward:")) return null;
-            string rp = reward.Substring("reward:".Length);
+            string rewardBody = reward.Substring("reward:".Length);
 
-            if (rp.StartsWith("perm:")) {
-                string name = rp.Substring("perm:".Length);
+            if (rewardBody.StartsWith("perm:")) {
+                string name = rewardBody.Substring("perm:".Length);
                 // The two-character side suffix is removed first, e.g. "hasDash_R" becomes
                 // "hasDash" with the Right side.
                 if (name.EndsWith("_R")) return BuildPermission(name.Substring(0, name.Length - 2), PermissionSide.Right);
                 if (name.EndsWith("_L")) return BuildPermission(name.Substring(0, name.Length - 2), PermissionSide.Left);
                 // The full "perm:..." text, prefix included, is compared against ability keys
                 // here.
-                return BuildAttackAbility(rp);                 // 其余 perm: 按能力键反查
+                return BuildAttackAbility(rewardBody);                 // 其余 perm: 按能力键反查
             }
-            if (rp.StartsWith("virt:")) return new Item { Kind = ItemKind.Virtual, ItemName = rp.Substring("virt:".Length) }; // 虚拟物品
+            if (rewardBody.StartsWith("virt:")) return new Item { Kind = ItemKind.Virtual, ItemName = rewardBody.Substring("virt:".Length) }; // 虚拟物品
 
             // 奖励名与某个能力键相同 → 能力
             foreach (var ab in AbilitiesData.All.Values)
-                if (ab.Key == rp) return new Item { Kind = ItemKind.Ability, AbilityId = ab.Id };
+                if (ab.Key == rewardBody) return new Item { Kind = ItemKind.Ability, AbilityId = ab.Id };
             // 其余按真实物品处理
-            return new Item { Kind = ItemKind.NamedItem, ItemName = rp };
+            return new Item { Kind = ItemKind.NamedItem, ItemName = rewardBody };
         }
 
         /// <summary>按能力键在 AbilitiesData 中反查能力；找不到返回 null。</summary>
-        private static Item BuildAttackAbility(string id) {
+        private static Item BuildAttackAbility(string abilityKey) {
             foreach (var ab in AbilitiesData.All.Values)
-                if (ab.Key == id) return new Item { Kind = ItemKind.Ability, AbilityId = ab.Id };
+                if (ab.Key == abilityKey) return new Item { Kind = ItemKind.Ability, AbilityId = ab.Id };
             return null;
         }
 

@@ -581,16 +581,16 @@ public class NativeConfigPanel
                     bool lCur = StartingAbilityPicker.SharedRuntimeSettings.AttackLeft;
                     bool lNew = !lCur;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackLeft = lNew;
-                    var l2 = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
-                    StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(l2.Item1, lNew, l2.Item3);
+                    var attackPermsL = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
+                    StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(attackPermsL.Item1, lNew, attackPermsL.Item3);
                     UpdateCategoryButtonStates();
                     break;
                 case "RightBtn":
                     bool rCur = StartingAbilityPicker.SharedRuntimeSettings.AttackRight;
                     bool rNew = !rCur;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackRight = rNew;
-                    var r2 = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
-                    StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(r2.Item1, r2.Item2, rNew);
+                    var attackPermsR = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
+                    StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(attackPermsR.Item1, attackPermsR.Item2, rNew);
                     UpdateCategoryButtonStates();
                     break;
                 case "ShowRoomNameBtn":
@@ -1362,8 +1362,8 @@ public class NativeConfigPanel
         var silkPityInput = GetCachedInput("SilkSpearPityInput");
         if (silkPityInput != null) silkPityInput.SetText(StartingAbilityPicker.SharedRuntimeSettings.SilkSpearPityCount.ToString());
 
-        var seedLabel2 = GetCachedLabel("CurrentSeedValue");
-        if (seedLabel2 != null) seedLabel2.SetText(StartingAbilityPicker.SharedRuntimeSettings.Seed.ToString());
+        var currentSeedLabel = GetCachedLabel("CurrentSeedValue");
+        if (currentSeedLabel != null) currentSeedLabel.SetText(StartingAbilityPicker.SharedRuntimeSettings.Seed.ToString());
 
         var trapBtn = GetCachedButton("TrapDifficultyBtn");
         if (trapBtn != null)

@@ -24,12 +24,12 @@ public static class SkipToFirstAct
     {
         // Field lookups are cached per type and redone only when a different manager type is seen.
         if (type == _csmCachedType) return;
-        var b = BindingFlags.NonPublic | BindingFlags.Instance;
-        CsmFields[0] = type.GetField("musicCue", b);
-        CsmFields[1] = type.GetField("musicSnapshot", b);
-        CsmFields[2] = type.GetField("musicDelayTime", b);
-        CsmFields[3] = type.GetField("musicTransitionTime", b);
-        CsmFields[4] = type.GetField("atmosCue", b);
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        CsmFields[0] = type.GetField("musicCue", flags);
+        CsmFields[1] = type.GetField("musicSnapshot", flags);
+        CsmFields[2] = type.GetField("musicDelayTime", flags);
+        CsmFields[3] = type.GetField("musicTransitionTime", flags);
+        CsmFields[4] = type.GetField("atmosCue", flags);
         _csmCachedType = type;
     }
 
@@ -428,11 +428,11 @@ public static class SkipToFirstAct
         //### 3. 清除可能残留的黑幕
         try
         {
-            var blackColor = ScreenFaderUtils.GetColour();
+            var currentColor = ScreenFaderUtils.GetColour();
             var clearColor = new Color(0f, 0f, 0f, 0f);
             // Fades from whatever colour the fader now has to fully clear black over 0.5 s, so a
             // partial fade is also cleared.
-            ScreenFaderUtils.Fade(blackColor, clearColor, 0.5f);
+            ScreenFaderUtils.Fade(currentColor, clearColor, 0.5f);
             SilksongItemRandomizer.Plugin.BlackoutHide();
         }
         catch (Exception fadeEx)
