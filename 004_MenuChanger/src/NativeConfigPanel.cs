@@ -330,8 +330,7 @@ public class NativeConfigPanel
 
             // Seeds each input from the current limit. If SetText calls the listener, the old and
             // new values are equal, so nothing is regenerated.
-            int val = GetLimitValue(inputName);
-            input.SetText(val.ToString());
+            input.SetText(GetLimitValue(inputName).ToString());
         }
     }
 
@@ -386,8 +385,7 @@ public class NativeConfigPanel
     {
         foreach (var input in _repeatLimitInputs)
         {
-            int val = GetLimitValue(input.gameObject.name);
-            input.SetText(val.ToString());
+            input.SetText(GetLimitValue(input.gameObject.name).ToString());
         }
     }
 
@@ -444,8 +442,7 @@ public class NativeConfigPanel
             // coroutine sees it before its next candidate. The seed already applied stays as it
             // is.
             _seedRollCanceled = true;   // 计算进行中返回：中断计算，种子保持不变，不重开
-            var cancelStatus = GetCachedLabel("SeedCalcStatus");
-            cancelStatus?.SetText(UILocale.Get("计算已取消，返回设置页"));
+            GetCachedLabel("SeedCalcStatus")?.SetText(UILocale.Get("计算已取消，返回设置页"));
             SeedCalcResetDynamic();
             ShowPage("Main");
             return;
@@ -568,8 +565,7 @@ public class NativeConfigPanel
                     SilksongItemRandomizerAPI.SetSilkRandomEnabled(newSilkRandom);
                     break;
                 case "UpBtn":
-                    bool upCur = StartingAbilityPicker.SharedRuntimeSettings.AttackUp;
-                    bool upNew = !upCur;
+                    bool upNew = !StartingAbilityPicker.SharedRuntimeSettings.AttackUp;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackUp = upNew;
                     // Only the up flag changes. The left and right values are read back from the
                     // API so they are passed through unchanged.
@@ -578,30 +574,26 @@ public class NativeConfigPanel
                     UpdateCategoryButtonStates();
                     break;
                 case "LeftBtn":
-                    bool lCur = StartingAbilityPicker.SharedRuntimeSettings.AttackLeft;
-                    bool lNew = !lCur;
+                    bool lNew = !StartingAbilityPicker.SharedRuntimeSettings.AttackLeft;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackLeft = lNew;
                     var attackPermsL = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
                     StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(attackPermsL.Item1, lNew, attackPermsL.Item3);
                     UpdateCategoryButtonStates();
                     break;
                 case "RightBtn":
-                    bool rCur = StartingAbilityPicker.SharedRuntimeSettings.AttackRight;
-                    bool rNew = !rCur;
+                    bool rNew = !StartingAbilityPicker.SharedRuntimeSettings.AttackRight;
                     StartingAbilityPicker.SharedRuntimeSettings.AttackRight = rNew;
                     var attackPermsR = StartingAbilityPicker.StartingAbilityPickerAPI.GetAttackPermissions();
                     StartingAbilityPicker.StartingAbilityPickerAPI.SetAttackPermissions(attackPermsR.Item1, attackPermsR.Item2, rNew);
                     UpdateCategoryButtonStates();
                     break;
                 case "ShowRoomNameBtn":
-                    bool showSceneCur = StartingAbilityPicker.SharedRuntimeSettings.ShowSceneLabel;
-                    bool showSceneNew = !showSceneCur;
+                    bool showSceneNew = !StartingAbilityPicker.SharedRuntimeSettings.ShowSceneLabel;
                     StartingAbilityPicker.SharedRuntimeSettings.ShowSceneLabel = showSceneNew;
                     HKSilksong_RandomizerAPI.SetShowSceneLabel(showSceneNew);
                     break;
                 case "ShowRoomSeedBtn":
-                    bool showSeedCur = StartingAbilityPicker.SharedRuntimeSettings.ShowSeedLabel;
-                    bool showSeedNew = !showSeedCur;
+                    bool showSeedNew = !StartingAbilityPicker.SharedRuntimeSettings.ShowSeedLabel;
                     StartingAbilityPicker.SharedRuntimeSettings.ShowSeedLabel = showSeedNew;
                     HKSilksong_RandomizerAPI.SetShowSeedOnScreen(showSeedNew);
                     break;
@@ -1797,8 +1789,7 @@ public class NativeConfigPanel
 
     private void SetCalcStatus(string text)
     {
-        var status = GetCachedLabel("SeedCalcStatus");
-        status?.SetText(UILocale.Get(text));
+        GetCachedLabel("SeedCalcStatus")?.SetText(UILocale.Get(text));
     }
 
     public void Hide()
