@@ -731,8 +731,8 @@ namespace AssetChainFixer
             {
                 // Detection works by loading every asset, so a Normal bundle is fully loaded as a
                 // side effect. ProbeBundleAssets then loads all assets a second time.
-                var names = bundle.LoadAllAssets();
-                Plugin.Log?.LogInfo($"[{logTag}] bundle '{bundle.name}' 是普通 bundle，LoadAllAssets={names.Length} 个资产");
+                var assets = bundle.LoadAllAssets();
+                Plugin.Log?.LogInfo($"[{logTag}] bundle '{bundle.name}' 是普通 bundle，LoadAllAssets={assets.Length} 个资产");
                 return BundleType.Normal;
             }
             catch (InvalidOperationException)
@@ -1213,7 +1213,7 @@ namespace AssetChainFixer
             var singleSlotSprite = FindLoadedSprite("UI_tool_slot_extra_sockets_single");
             var tinyFilledSprite = FindLoadedSprite("UI_tool_slot_extra_sockets_0000_filled_tiny");
             var glowFilledSprite = FindLoadedSprite("UI_tool_slot_extra_sockets_0000_filled_glow");
-            var mossCrestSprite = FindLoadedSprite("hornet_prompts_tool_sockets_0001_explorer_socket");
+            var iconSprite = FindLoadedSprite("hornet_prompts_tool_sockets_0001_explorer_socket");
             // The sprite already on the renderer wins over the sprite found in memory. singleSlot
             // and tinyFilled both fall back to the Crest renderer's sprite, so when Crest already
             // has one, every Crest swap shows that same sprite.
@@ -1222,8 +1222,8 @@ namespace AssetChainFixer
             // The glow sprite is taken from Crest_Glow but is later also put on Crest at the burst
             // step.
             glowFilledSprite = SpriteOrFallback(crestGlowSR, glowFilledSprite);
-            mossCrestSprite = SpriteOrFallback(iconSR, mossCrestSprite);
-            Plugin.Log?.LogInfo($"[{logTag}] sprite: single={singleSlotSprite?.name ?? "null"} tiny={tinyFilledSprite?.name ?? "null"} glow={glowFilledSprite?.name ?? "null"} icon={mossCrestSprite?.name ?? "null"} bg={bgSR?.sprite?.name ?? "null"}");
+            iconSprite = SpriteOrFallback(iconSR, iconSprite);
+            Plugin.Log?.LogInfo($"[{logTag}] sprite: single={singleSlotSprite?.name ?? "null"} tiny={tinyFilledSprite?.name ?? "null"} glow={glowFilledSprite?.name ?? "null"} icon={iconSprite?.name ?? "null"} bg={bgSR?.sprite?.name ?? "null"}");
 
             var burstPS = burstTr != null ? burstTr.GetComponent<ParticleSystem>() : null;
             var loopPS = loopTr != null ? loopTr.GetComponent<ParticleSystem>() : null;
@@ -1247,7 +1247,7 @@ namespace AssetChainFixer
             if (bgSR != null) { bgSR.color = new Color(0f, 0f, 0f, 0f); bgTr.SetAsFirstSibling(); }
 
             // 初始全部透明
-            if (iconSR != null) { iconSR.sprite = mossCrestSprite; iconSR.color = new Color(1f, 1f, 1f, 0f); }
+            if (iconSR != null) { iconSR.sprite = iconSprite; iconSR.color = new Color(1f, 1f, 1f, 0f); }
             if (glowSR != null) { glowSR.color = new Color(1f, 1f, 1f, 0f); }
             if (crestSR != null) { crestSR.sprite = singleSlotSprite; crestSR.color = new Color(1f, 1f, 1f, 0f); }
             if (crestGlowSR != null) { crestGlowSR.sprite = glowFilledSprite; crestGlowSR.color = new Color(1f, 1f, 1f, 0f); }
@@ -1404,23 +1404,23 @@ namespace AssetChainFixer
             var ctrl = animator.runtimeAnimatorController;
 
             // 取 runtimeAnimatorController.animationClips[0]
-            AnimationClip loopClip = null;
-            string eventSummary = "";
+            AnimationClip clip = null;
+            string clipInfo = "";
             try
             {
                 var clips = ctrl.animationClips;
                 Plugin.Log?.LogInfo($"[{logTag}] controller={ctrl.name} clips={(clips != null ? clips.Length.ToString() : "null")}");
                 if (clips != null && clips.Length > 0)
                 {
-                    loopClip = clips[0];
-                    eventSummary = loopClip != null ? $"{loopClip.name} len={loopClip.length}" : "null";
+                    clip = clips[0];
+                    clipInfo = clip != null ? $"{clip.name} len={clip.length}" : "null";
                 }
             }
             catch (Exception ex)
             {
                 Plugin.Log?.LogError($"[{logTag}] 取 clip 异常: {ex.Message}");
             }
-            Plugin.Log?.LogInfo($"[{logTag}] clip0 = {eventSummary}");
+            Plugin.Log?.LogInfo($"[{logTag}] clip0 = {clipInfo}");
 
             // === 定位图标 SpriteRenderer（"Tool_Socket_Evolve_lvl1/Pivot/Icon"）===
             var lvlObj = go.transform.Find("Tool_Socket_Evolve_lvl1");
@@ -1432,7 +1432,7 @@ namespace AssetChainFixer
             var iconTr = lvlObj.Find("Pivot/Icon");
             var iconSR = iconTr != null ? iconTr.GetComponent<SpriteRenderer>() : null;
 
-            if (loopClip == null)
+            if (clip == null)
             {
                 // 回退：clip 为空，走手动演出
                 Plugin.Log?.LogWarning($"[{logTag}] clip 为空，回退手动演出");
@@ -1443,7 +1443,7 @@ namespace AssetChainFixer
             }
 
             // === Step 3：按时间排序事件表，采样时到点触发 SendMessage ===
-            var events = loopClip.events;
+            var events = clip.events;
             if (events != null && events.Length > 0)
             {
                 // Sorting lets evtIdx advance as a single forward cursor; events with equal time
@@ -1455,7 +1455,7 @@ namespace AssetChainFixer
             float t = 0f;
             // A clip of zero or tiny length is still run for 0.1 s, so the loop takes at least one
             // frame.
-            float dur = Mathf.Max(0.1f, loopClip.length);
+            float dur = Mathf.Max(0.1f, clip.length);
             int evtIdx = 0;
 
             // 采样主循环：每帧采样一次 clip，并触发已到时间的事件
@@ -1463,7 +1463,7 @@ namespace AssetChainFixer
             {
                 // The clip is sampled at the current t before t advances, so the first frame shows
                 // t = 0.
-                loopClip.SampleAnimation(animator.gameObject, t);
+                clip.SampleAnimation(animator.gameObject, t);
 
                 if (events != null)
                 {
@@ -1490,7 +1490,7 @@ namespace AssetChainFixer
             }
 
             // 终帧：采样 clip 结束状态
-            loopClip.SampleAnimation(animator.gameObject, dur - 0.001f);
+            clip.SampleAnimation(animator.gameObject, dur - 0.001f);
             var lastIcon = iconSR != null && iconSR.sprite != null ? iconSR.sprite.name : "nullSprite";
             Plugin.Log?.LogInfo($"[{logTag}] 采样完成 dur={dur:F2} 终帧Icon={lastIcon}");
 
