@@ -158,8 +158,7 @@ namespace AssetChainFixer
             {
                 // When assetPath misses, the first asset of type T in the bundle is returned,
                 // which may be unrelated to assetPath.
-                var all = bundle.LoadAllAssets<T>();
-                asset = all.FirstOrDefault();
+                asset = bundle.LoadAllAssets<T>().FirstOrDefault();
             }
             if (asset != null)
                 Plugin.Log?.LogInfo($"[{logTag}] 数据集命中: key={key} asset={assetPath} → {asset.name}");
@@ -796,8 +795,7 @@ namespace AssetChainFixer
                         }
                         if (sceneHandle.Status == AsyncOperationStatus.Succeeded)
                         {
-                            var sceneInst = sceneHandle.Result;
-                            var scene = sceneInst.Scene;
+                            var scene = sceneHandle.Result.Scene;
                             Plugin.Log?.LogInfo($"[{logTag}] 场景加载成功: '{scene.name}' rootObjects={scene.rootCount}");
                             var roots = scene.GetRootGameObjects();
                             int totalObjs = 0;
