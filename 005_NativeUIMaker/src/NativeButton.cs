@@ -48,11 +48,11 @@ namespace NativeUIMaker
 
             // The prefab is looked up by the enum member's name, so ButtonStyle names must match
             // the PrefabMenuObjects keys.
-            string properBName = style.ToString();
-            GameObject prefab = PrefabMenuObjects.Get(properBName);
+            string prefabName = style.ToString();
+            GameObject prefab = PrefabMenuObjects.Get(prefabName);
             if (prefab == null)
             {
-                ModLog.Error($"[NativeButton] 无法获取 {properBName} 预制体");
+                ModLog.Error($"[NativeButton] 无法获取 {prefabName} 预制体");
                 return null;
             }
 
@@ -74,7 +74,7 @@ namespace NativeUIMaker
             // 检查 MenuButton 是否存在，不存在则销毁返回 null
             if (btn.menuButton == null)
             {
-                ModLog.Error($"[NativeButton] 预制体 {properBName} 缺少 MenuButton 组件！按钮 {buttonObj.name} 将不可用，已销毁。");
+                ModLog.Error($"[NativeButton] 预制体 {prefabName} 缺少 MenuButton 组件！按钮 {buttonObj.name} 将不可用，已销毁。");
                 UnityEngine.Object.Destroy(buttonObj);
                 return null;
             }
