@@ -263,11 +263,11 @@ namespace NativeUIMaker
             // Example: card 600, label 100, value 30, gap 14 give availAround 372 and availValue
             // 512. The bar is 372 unless the prefab width (or 300 when none was recorded) is
             // smaller. The 120 floor holds even on narrow cards.
-            float sliderW2 = Mathf.Min(Mathf.Min(availAround, availValue),
+            float barWidth = Mathf.Min(Mathf.Min(availAround, availValue),
                                        originalSliderWidth > 0 ? originalSliderWidth : 300f);
             // A positive override replaces the computed width, skipping both the 120 floor and the
             // prefab cap. A value of 0 or less keeps automatic width.
-            if (sliderWidthOverride > 0f) sliderW2 = sliderWidthOverride;
+            if (sliderWidthOverride > 0f) barWidth = sliderWidthOverride;
             float sliderCenterX = sliderXOffset;
 
             foreach (Transform child in rectTransform)
@@ -286,11 +286,11 @@ namespace NativeUIMaker
                 {
                     // Width is the anchor span times the parent width plus sizeDelta. With anchors
                     // 0 to 1 on a 600 card and a 372 bar, sizeDelta becomes -228.
-                    rt.sizeDelta = new Vector2(sliderW2 - cardW, rt.sizeDelta.y);
+                    rt.sizeDelta = new Vector2(barWidth - cardW, rt.sizeDelta.y);
                 }
                 else
                 {
-                    rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, sliderW2);
+                    rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, barWidth);
                 }
                 Vector2 pos = rt.anchoredPosition;
                 // Only x moves. Each part keeps its own y.
@@ -299,8 +299,8 @@ namespace NativeUIMaker
 
             // Offsets are added after edge placement, so they shift the text without changing the
             // bar.
-            ReflowTextRect(labelRect, labelText, sliderCenterX - sliderW2 / 2f - gap + labelXOffset, true, originalLabelPos.y);
-            ReflowTextRect(valueRect, valueText, sliderCenterX + sliderW2 / 2f + gap + valueXOffset, false, originalValuePos.y);
+            ReflowTextRect(labelRect, labelText, sliderCenterX - barWidth / 2f - gap + labelXOffset, true, originalLabelPos.y);
+            ReflowTextRect(valueRect, valueText, sliderCenterX + barWidth / 2f + gap + valueXOffset, false, originalValuePos.y);
         }
 
         private static void ReflowTextRect(RectTransform rt, Text txt, float targetX, bool leftSide, float yPos)
