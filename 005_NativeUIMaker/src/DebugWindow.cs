@@ -1108,18 +1108,18 @@ namespace NativeUIMaker
 
             GUILayout.BeginVertical("box");
 
-            if (_selectedControl is NativeButton btn2)
-                DrawButtonEditor(btn2);
-            else if (_selectedControl is NativeLabel lbl2)
-                DrawLabelEditor(lbl2);
-            else if (_selectedControl is NativeSlider sld2)
-                DrawSliderEditor(sld2);
-            else if (_selectedControl is NativeOption opt2)
-                DrawOptionEditor(opt2);
-            else if (_selectedControl is NativeArrow arr2)
-                DrawArrowEditor(arr2);
-            else if (_selectedControl is NativeInput inp2)
-                DrawInputEditor(inp2);
+            if (_selectedControl is NativeButton button)
+                DrawButtonEditor(button);
+            else if (_selectedControl is NativeLabel label)
+                DrawLabelEditor(label);
+            else if (_selectedControl is NativeSlider slider)
+                DrawSliderEditor(slider);
+            else if (_selectedControl is NativeOption option)
+                DrawOptionEditor(option);
+            else if (_selectedControl is NativeArrow arrow)
+                DrawArrowEditor(arrow);
+            else if (_selectedControl is NativeInput input)
+                DrawInputEditor(input);
 
             GUILayout.Space(10);
             GUILayout.BeginHorizontal();
