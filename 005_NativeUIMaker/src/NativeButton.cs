@@ -99,8 +99,7 @@ namespace NativeUIMaker
                 if (btn.iconImage != null)
                 {
                     // Default places the icon 400 units left of and 20 below the button's anchor.
-                    Vector2 iconPos = new Vector2(-400f, -20f);
-                    btn.SetIconOffset(iconPos);
+                    btn.SetIconOffset(new Vector2(-400f, -20f));
                 }
             }
 
@@ -155,8 +154,7 @@ namespace NativeUIMaker
             btn.menuButton.cancelAction = GlobalEnums.CancelAction.DoNothing;
             btn.menuButton.playSubmitSound = false;
             // 设置导航模式
-            var nav = new Navigation { mode = Navigation.Mode.Automatic };
-            btn.menuButton.navigation = nav;
+            btn.menuButton.navigation = new Navigation { mode = Navigation.Mode.Automatic };
             // The lambda reads btn.OnClick when the button is clicked, so listeners added after
             // Create still fire.
             btn.menuButton.OnSubmitPressed.AddListener(() => btn.OnClick?.Invoke());

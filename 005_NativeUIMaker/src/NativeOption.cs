@@ -98,8 +98,7 @@ namespace NativeUIMaker
                     // Skips null entries that GetComponents can return for missing scripts.
                     if (c == null) continue;
 
-                    Type t = c.GetType();
-                    if (!keepTypes.Contains(t))
+                    if (!keepTypes.Contains(c.GetType()))
                     {
                         UnityEngine.Object.DestroyImmediate(c);
                     }
