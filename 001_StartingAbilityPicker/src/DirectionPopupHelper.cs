@@ -94,14 +94,14 @@ public static class DirectionPopupHelper
         if (prefab == null) { onDone?.Invoke(); return false; }
 
         // 左右方向通过 Prompt_Art 的 SpriteRenderer.flipX 反转朝向
-        bool hasStacked = skillField == "hasHarpoonDash";
+        bool isHarpoonDash = skillField == "hasHarpoonDash";
         // Set before Spawn so the Setup postfix can find it. Flip for harpoon dash is true for
         // left and false for right; for every other skill it is false for left and true for right.
         DirectionPopupHelper._pendingSplit = new DirectionPopupHelper.PendingSplit
         {
             SkillField = skillField,
             IsLeft = isLeft,
-            Flip = isLeft == hasStacked,
+            Flip = isLeft == isHarpoonDash,
         };
         // HUDIn runs before onDone. With a null onDone no wrapper is built, and HUDIn is not
         // called here.
