@@ -68,10 +68,10 @@ public static class HeartMsgHelper
 
             if (File.Exists(bundlePath))
             {
-                var b = AssetBundle.LoadFromFile(bundlePath);
-                if (b != null)
+                var bundle = AssetBundle.LoadFromFile(bundlePath);
+                if (bundle != null)
                 {
-                    var prefab = b.LoadAsset<GameObject>(AssetPath);
+                    var prefab = bundle.LoadAsset<GameObject>(AssetPath);
                     if (prefab != null)
                     {
                         _cachedPrefab = prefab;

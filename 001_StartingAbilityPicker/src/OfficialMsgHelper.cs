@@ -81,10 +81,10 @@ public static class OfficialMsgHelper
 
             if (System.IO.File.Exists(bundlePath))
             {
-                var b = AssetBundle.LoadFromFile(bundlePath);
-                if (b != null)
+                var bundle = AssetBundle.LoadFromFile(bundlePath);
+                if (bundle != null)
                 {
-                    var prefab = b.LoadAsset<GameObject>(assetPath);
+                    var prefab = bundle.LoadAsset<GameObject>(assetPath);
                     if (prefab != null)
                     {
                         _prefabCache[cacheKey] = prefab;
