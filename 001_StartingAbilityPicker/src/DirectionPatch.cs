@@ -105,16 +105,16 @@ namespace StartingAbilityPicker
             if (inputHandlerField != null)
             {
                 var inputHandlerType = inputHandlerField.FieldType;
-                var getInputActions = inputHandlerType.GetField("inputActions", BindingFlags.Public | BindingFlags.Instance);
-                _inputActionsGetter = BuildGetter(inputHandlerType, getInputActions);
-                if (getInputActions != null)
+                var inputActionsField = inputHandlerType.GetField("inputActions", BindingFlags.Public | BindingFlags.Instance);
+                _inputActionsGetter = BuildGetter(inputHandlerType, inputActionsField);
+                if (inputActionsField != null)
                 {
-                    var actionsType = getInputActions.FieldType;
-                    var getMoveVector = actionsType.GetField("MoveVector", BindingFlags.Public | BindingFlags.Instance);
-                    _moveVectorGetter = BuildGetter(actionsType, getMoveVector);
-                    if (getMoveVector != null)
+                    var actionsType = inputActionsField.FieldType;
+                    var moveVectorField = actionsType.GetField("MoveVector", BindingFlags.Public | BindingFlags.Instance);
+                    _moveVectorGetter = BuildGetter(actionsType, moveVectorField);
+                    if (moveVectorField != null)
                     {
-                        _moveVectorPropertyGetter = BuildGetter(getMoveVector.FieldType, getMoveVector.FieldType.GetProperty("Vector", BindingFlags.Public | BindingFlags.Instance));
+                        _moveVectorPropertyGetter = BuildGetter(moveVectorField.FieldType, moveVectorField.FieldType.GetProperty("Vector", BindingFlags.Public | BindingFlags.Instance));
                     }
                 }
             }
