@@ -150,9 +150,9 @@ namespace StartingAbilityPicker
                     // entered that state.
                     try
                     {
-                        var imf = instance.GetComponentsInChildren<PlayMakerFSM>(true)
+                        var msgFsm = instance.GetComponentsInChildren<PlayMakerFSM>(true)
                             .FirstOrDefault(f => f.FsmName.Equals("Msg Control", StringComparison.OrdinalIgnoreCase));
-                        var setSilkHeartState = imf?.Fsm?.GetState("Set Silk Heart");
+                        var setSilkHeartState = msgFsm?.Fsm?.GetState("Set Silk Heart");
                         if (setSilkHeartState != null)
                         {
                             int removed = 0;

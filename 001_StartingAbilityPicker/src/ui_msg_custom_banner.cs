@@ -98,9 +98,9 @@ namespace StartingAbilityPicker
                     // Added while the instance is inactive, so the watcher has never been enabled
                     // and its OnDisable cannot fire before the popup shows. An existing watcher
                     // has its callback replaced.
-                    var w = instance.GetComponent<PopupCloseWatcher>();
-                    if (w == null) w = instance.AddComponent<PopupCloseWatcher>();
-                    w.OnClosed = onClosed;
+                    var watcher = instance.GetComponent<PopupCloseWatcher>();
+                    if (watcher == null) watcher = instance.AddComponent<PopupCloseWatcher>();
+                    watcher.OnClosed = onClosed;
                 }
 
                 instance.SetActive(true);
@@ -264,12 +264,12 @@ namespace StartingAbilityPicker
             foreach (var c in comps)
             {
                 if (c == null) continue;
-                string tn = c.GetType().Name;
+                string typeName = c.GetType().Name;
                 // Matching is by type name. An exact TextMeshPro type returns at once; otherwise
                 // the first type containing Text is kept, except TextContainer and input types.
-                if (tn == "TextMeshPro" || tn == "TextMeshProUGUI") return c;
-                if (fallback == null && tn.IndexOf("Text", StringComparison.OrdinalIgnoreCase) >= 0
-                    && tn != "TextContainer" && tn.IndexOf("Input", StringComparison.OrdinalIgnoreCase) < 0)
+                if (typeName == "TextMeshPro" || typeName == "TextMeshProUGUI") return c;
+                if (fallback == null && typeName.IndexOf("Text", StringComparison.OrdinalIgnoreCase) >= 0
+                    && typeName != "TextContainer" && typeName.IndexOf("Input", StringComparison.OrdinalIgnoreCase) < 0)
                     fallback = c;
             }
             if (fallback != null) return fallback;
