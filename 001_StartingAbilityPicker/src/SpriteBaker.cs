@@ -76,26 +76,26 @@ namespace StartingAbilityPicker {
             var verts = sprite.vertices;
             var uvs = sprite.uv;
             var tris = sprite.triangles;
-            var b = sprite.bounds;
+            var bounds = sprite.bounds;
 
             // A zero-size side falls back to 1 so the scale division cannot give infinity.
-            float boundW = Mathf.Abs(b.size.x) > 1e-5f ? b.size.x : 1f;
-            float boundH = Mathf.Abs(b.size.y) > 1e-5f ? b.size.y : 1f;
+            float boundW = Mathf.Abs(bounds.size.x) > 1e-5f ? bounds.size.x : 1f;
+            float boundH = Mathf.Abs(bounds.size.y) > 1e-5f ? bounds.size.y : 1f;
             // 均匀缩放以保长宽比。
             scale = Mathf.Min(sprite.rect.width / boundW, sprite.rect.height / boundH);
 
-            var center = (Vector2)b.center;
+            var center = (Vector2)bounds.center;
             var mesh = new Mesh();
             mesh.name = "Bake_" + sprite.name;
-            var v3 = new Vector3[verts.Length];
+            var centeredVerts = new Vector3[verts.Length];
             for (int i = 0; i < verts.Length; i++)
-                v3[i] = new Vector3(verts[i].x - center.x, verts[i].y - center.y, 0f);
-            mesh.vertices = v3;
+                centeredVerts[i] = new Vector3(verts[i].x - center.x, verts[i].y - center.y, 0f);
+            mesh.vertices = centeredVerts;
             mesh.uv = uvs;
-            var ti = new int[tris.Length];
+            var triangleIndices = new int[tris.Length];
             // Copies ushort indices into the int array that Mesh.triangles needs.
-            for (int i = 0; i < tris.Length; i++) ti[i] = tris[i];
-            mesh.triangles = ti;
+            for (int i = 0; i < tris.Length; i++) triangleIndices[i] = tris[i];
+            mesh.triangles = triangleIndices;
             mesh.RecalculateBounds();
             return mesh;
         }
