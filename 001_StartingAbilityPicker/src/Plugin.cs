@@ -152,21 +152,21 @@ namespace StartingAbilityPicker
             Grant(opening);
         }
 
-        private static void Grant(StartingSettings s)
+        private static void Grant(StartingSettings opening)
         {
-            if (s.UseTypeMode)
+            if (opening.UseTypeMode)
             {
-                GiveFromCategory(SkillRandomizer.VerticalSkills, s.SkillVertical);
-                GiveFromCategory(SkillRandomizer.HorizontalSkills, s.SkillHorizontal);
-                GiveFromCategory(SkillRandomizer.SpecialSkills, s.SkillSpecial);
-                GiveFromCategory(SkillRandomizer.AttackSkills, s.SkillAttack);
+                GiveFromCategory(SkillRandomizer.VerticalSkills, opening.SkillVertical);
+                GiveFromCategory(SkillRandomizer.HorizontalSkills, opening.SkillHorizontal);
+                GiveFromCategory(SkillRandomizer.SpecialSkills, opening.SkillSpecial);
+                GiveFromCategory(SkillRandomizer.AttackSkills, opening.SkillAttack);
             }
             else
             {
-                for (int i = 0; i < s.SkillTotal; i++) SkillRandomizer.GiveRandomSkill();
+                for (int i = 0; i < opening.SkillTotal; i++) SkillRandomizer.GiveRandomSkill();
             }
 
-            for (int i = 0; i < s.StartingItemCount; i++)
+            for (int i = 0; i < opening.StartingItemCount; i++)
             {
                 var item = ItemRandomizer.GetRandomItem();
                 if (item == null)
@@ -216,7 +216,7 @@ namespace StartingAbilityPicker
         private static int IntField(string label, int value)
         {
             GUILayout.Label(label);
-            return int.TryParse(GUILayout.TextField(value.ToString()), out int v) ? v : value;
+            return int.TryParse(GUILayout.TextField(value.ToString()), out int parsed) ? parsed : value;
         }
 
         /// <summary>把窗口里的设置交给 API（同步、应用，并发放起始技能与物品）。</summary>
