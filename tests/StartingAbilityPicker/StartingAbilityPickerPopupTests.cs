@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.StartingAbilityPicker
 {
-    /// <summary>S9 through the host: granted abilities show the game's pop-ups, and a missing pop-up bundle falls back.</summary>
+    /// <summary>Through the host: granted abilities show the game's pop-ups, and a missing pop-up bundle falls back.</summary>
     public class StartingAbilityPickerPopupTests
     {
         /// <summary>A new game, past the opening, until the plug-in has seen it playing (the pop-up bundles load with the room).</summary>
