@@ -46,8 +46,8 @@ namespace PharloomCore.Logic
             if (lines == null) return null;
             var graph = new DoorLogicGraph();
             // pass 1：读起点，收集 N/D/E/C 行
-            var nodeTextByKey = new List<string[]>();
-            var itemNames = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var rows = new List<string[]>();
+            var roomNames = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             var eventKeys = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var raw in lines)
             {
@@ -66,34 +66,34 @@ namespace PharloomCore.Logic
                         else if (f.Length >= 3 && f[1] == "startNode") graph.StartNodes.Add(f[2]);
                         break;
                     case "N": case "D": case "E": case "C":
-                        nodeTextByKey.Add(f);
+                        rows.Add(f);
                         if (f.Length >= 2)
                         {
                             var r = RoomOfNode(f[1]);
                             // The resolver receives room names, not node names. For example, "A#x"
                             // and "A@2" both contribute "A".
-                            if (r != null) itemNames.Add(r);   // 先收录房间名，再建 resolver
+                            if (r != null) roomNames.Add(r);   // 先收录房间名，再建 resolver
                             if (f[0] == "E") eventKeys.Add(f[1]);
                         }
                         break;
                 }
             }
-            if (!string.IsNullOrEmpty(graph.StartRoom)) itemNames.Add(graph.StartRoom);
+            if (!string.IsNullOrEmpty(graph.StartRoom)) roomNames.Add(graph.StartRoom);
             foreach (var sn in graph.StartNodes)
             {
                 var sr = RoomOfNode(sn);
-                if (sr != null) itemNames.Add(sr);
+                if (sr != null) roomNames.Add(sr);
             }
             // The resolver is built only after every row is read, so a gate may name a room or
             // event whose row appears later in the input.
-            graph._resolver = new LogicTermResolver(itemNames);
+            graph._resolver = new LogicTermResolver(roomNames);
             graph._resolver.SetKnownEvents(eventKeys);
             if (!string.IsNullOrEmpty(policyPath)) graph._resolver.LoadPolicy(policyPath);
             else if (policyLines != null) graph._resolver.LoadPolicyLines(policyLines);
             // This runs on the collected rows before any gate is parsed.
-            TravelUnlocks.Apply(nodeTextByKey);
+            TravelUnlocks.Apply(rows);
             // pass 2：解析 gate
-            foreach (var f in nodeTextByKey)
+            foreach (var f in rows)
             {
                 switch (f[0])
                 {
@@ -176,11 +176,11 @@ namespace PharloomCore.Logic
             if (string.IsNullOrWhiteSpace(logic) || logic == "TRUE") return Gate.And();
             if (logic == "NEVER") return Gate.NeverGate();
             // _resolver is set in LoadLines before pass 2, which is the only caller of ParseGate.
-            var wide = DnfExpression.TryParse(logic, _resolver.Resolve, out var err);
+            var gate = DnfExpression.TryParse(logic, _resolver.Resolve, out var err);
             // Unparseable text becomes a never-satisfied gate, so a malformed row closes the edge
             // instead of opening it, and the failure is counted.
-            if (wide == null) { ParseFailures++; return Gate.NeverGate(); }
-            return wide;
+            if (gate == null) { ParseFailures++; return Gate.NeverGate(); }
+            return gate;
         }
 
         /// <summary>node 名首个 # 之前是房间（无 # 时取 @ 之前）。</summary>

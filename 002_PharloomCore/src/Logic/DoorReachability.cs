@@ -141,26 +141,26 @@ namespace PharloomCore.Logic
 
             var nodeSet = new HashSet<string>(StringComparer.Ordinal);
             var roomSet = new HashSet<string>(StringComparer.Ordinal);
-            var kindsUsed = new HashSet<int>();
+            var mentionedTerms = new HashSet<int>();
 
             // 1) 枚举 + 收集术语
             foreach (var kv in graph.Nodes)
             {
                 nodeSet.Add(kv.Key);
-                GateTerms.Collect(kv.Value, table, kindsUsed);
+                GateTerms.Collect(kv.Value, table, mentionedTerms);
                 if (!graph.NodeRoom.TryGetValue(kv.Key, out var nr)) nr = DoorLogicGraph.RoomOfNode(kv.Key);
                 if (!string.IsNullOrEmpty(nr)) roomSet.Add(nr);
             }
             foreach (var d in graph.Doors.Values)
             {
-                GateTerms.Collect(d.Gate, table, kindsUsed);
+                GateTerms.Collect(d.Gate, table, mentionedTerms);
                 if (!string.IsNullOrEmpty(d.From)) { nodeSet.Add(d.From); table.GetOrAdd(GateTerms.OfNode(d.From)); }
                 if (!string.IsNullOrEmpty(d.ToPort)) nodeSet.Add(d.ToPort);
                 if (!string.IsNullOrEmpty(d.ToRoom)) roomSet.Add(d.ToRoom);
             }
             foreach (var ev in graph.Events.Values)
             {
-                GateTerms.Collect(ev.Gate, table, kindsUsed);
+                GateTerms.Collect(ev.Gate, table, mentionedTerms);
                 // Event keys become node terms so other gates can require an event the same way
                 // they require a node.
                 nodeSet.Add(ev.Key);   // 事件也作为节点
@@ -170,7 +170,7 @@ namespace PharloomCore.Logic
             }
             foreach (var ch in graph.Checks.Values)
             {
-                GateTerms.Collect(ch.Gate, table, kindsUsed);
+                GateTerms.Collect(ch.Gate, table, mentionedTerms);
                 if (!string.IsNullOrEmpty(ch.Node)) table.GetOrAdd(GateTerms.OfNode(ch.Node));
                 var cr = DoorLogicGraph.RoomOfNode(ch.Node);
                 if (!string.IsNullOrEmpty(cr)) roomSet.Add(cr);
@@ -181,7 +181,7 @@ namespace PharloomCore.Logic
             if (assignment != null)
                 foreach (var kv in assignment)
                 {
-                    GateTerms.Collect(kv.Key.AccessGate, table, kindsUsed);
+                    GateTerms.Collect(kv.Key.AccessGate, table, mentionedTerms);
                     var rid = !string.IsNullOrEmpty(kv.Key.RoomId) ? kv.Key.RoomId : (kv.Key.Region != null ? kv.Key.Region.Id : null);
                     if (!string.IsNullOrEmpty(rid)) roomSet.Add(rid);
                 }

@@ -122,12 +122,12 @@ namespace PharloomCore.Logic
             {
                 // The arrival port term is set even when no node or door of that name exists.
                 pm.Set(_t.GetOrAdd(GateTerms.OfNode(_door.ToPort)), 1);
-                DoorLogicEntry targetState;
+                DoorLogicEntry targetDoor;
                 // When ToPort names a door, that door's From node is marked. Otherwise the key
                 // with '@' replaced by '#' is tried as a node name and is set only if that node
                 // exists.
-                if (_g.Doors.TryGetValue(_door.ToPort, out targetState) && targetState.From != null)
-                    GateTerms.MarkNode(pm, _t, _g, targetState.From);
+                if (_g.Doors.TryGetValue(_door.ToPort, out targetDoor) && targetDoor.From != null)
+                    GateTerms.MarkNode(pm, _t, _g, targetDoor.From);
                 else
                 {
                     string direct = _door.ToPort.Replace('@', '#');

@@ -316,24 +316,24 @@ namespace PharloomCore.Logic
                     result.UnreachedRoomIds.Add(rm);
             result.UnreachedRoomIds.Sort(StringComparer.Ordinal);
 
-            foreach (CheckLogicEntry ev in _graph.Checks.Values)
+            foreach (CheckLogicEntry ck in _graph.Checks.Values)
             {
-                // Cross-check: term is the engine's verdict, and sr re-derives it from PlayerState
-                // through GateEvaluator. In both, a "#room" node also counts as reached through
-                // its room.
-                bool term = DoorEntries.NodeReached(ev.Node, _pm, _table)
-                            && GateTerms.Satisfied(ev.Gate, _pm, _table, _tier);
-                bool sr = (ev.Node == null || state.ReachedNodes.Contains(ev.Node)
-                           || (ev.Node.EndsWith("#room", StringComparison.Ordinal)
-                               && state.ReachableRooms.Contains(DoorLogicGraph.RoomOfNode(ev.Node))))
-                          && (ev.Gate == null || GateEvaluator.Satisfied(ev.Gate, state));
-                if (term)
+                // Cross-check: termView is the engine's verdict, and stateView re-derives it from
+                // PlayerState through GateEvaluator. In both, a "#room" node also counts as reached
+                // through its room.
+                bool termView = DoorEntries.NodeReached(ck.Node, _pm, _table)
+                                && GateTerms.Satisfied(ck.Gate, _pm, _table, _tier);
+                bool stateView = (ck.Node == null || state.ReachedNodes.Contains(ck.Node)
+                                  || (ck.Node.EndsWith("#room", StringComparison.Ordinal)
+                                      && state.ReachableRooms.Contains(DoorLogicGraph.RoomOfNode(ck.Node))))
+                                 && (ck.Gate == null || GateEvaluator.Satisfied(ck.Gate, state));
+                if (termView)
                     result.CheckTermTrue++;
                 // Only the first 8 disagreements are kept. CheckTermTrue counts every check the
                 // engine holds true.
-                if (term != sr && result.CheckMismatch.Count < 8)
-                    result.CheckMismatch.Add("[" + (term ? "term-only" : "state-only") + "] " + ev.Key
-                                             + " | node=" + ev.Node + " | gate=" + (ev.Gate == null ? "null" : ev.Gate.Kind.ToString()));
+                if (termView != stateView && result.CheckMismatch.Count < 8)
+                    result.CheckMismatch.Add("[" + (termView ? "term-only" : "state-only") + "] " + ck.Key
+                                             + " | node=" + ck.Node + " | gate=" + (ck.Gate == null ? "null" : ck.Gate.Kind.ToString()));
             }
 
             // --- blocked slots in reached rooms ---
