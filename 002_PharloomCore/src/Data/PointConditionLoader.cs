@@ -200,14 +200,14 @@ namespace PharloomCore.Data
 
             if (!string.IsNullOrWhiteSpace(p.AbilityRequirement))
             {
-                var rawA = p.AbilityRequirement.Trim();
+                var rawAbility = p.AbilityRequirement.Trim();
                 // This word is read as the cold requirement, not an ability, so it adds a cold
                 // gate as the Cold flag does.
-                if (rawA == "抗寒")
+                if (rawAbility == "抗寒")
                 {
                     parts.Add(Gate.ColdGate());
                 }
-                else if (AbilityAlias.TryResolve(rawA, out var a))
+                else if (AbilityAlias.TryResolve(rawAbility, out var a))
                 {
                     parts.Add(Gate.AbilityGate(a));
                 }

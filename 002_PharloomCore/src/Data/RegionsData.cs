@@ -14,12 +14,12 @@ namespace PharloomCore.Data
         /// </summary>
         public static readonly Region[] All = Build();
 
-        private static Region R(string id, string name, params string[] prefixes)
+        private static Region NewRegion(string id, string name, params string[] prefixes)
         {
-            return R(id, name, false, prefixes);
+            return NewRegion(id, name, false, prefixes);
         }
 
-        private static Region R(string id, string name, bool isStart, params string[] prefixes)
+        private static Region NewRegion(string id, string name, bool isStart, params string[] prefixes)
         {
             var r = new Region { Id = id, DisplayName = name, IsStart = isStart };
             r.ScenePrefixes.AddRange(prefixes);
@@ -47,13 +47,13 @@ namespace PharloomCore.Data
             // can set isStart.
             Func<string, string, string[], Region> add = (id, name, prefixes) =>
             {
-                var r = R(id, name, prefixes);
+                var r = NewRegion(id, name, prefixes);
                 list.Add(r);
                 return r;
             };
 
             // The only region with isStart true; it has no entry gate.
-            var tut = R("Tut", "苔藓洞穴(起点)", true, "Tut", "Mosstown");
+            var tut = NewRegion("Tut", "苔藓洞穴(起点)", true, "Tut", "Mosstown");
             list.Add(tut);
             var bone = add("Bone", "骸底镇", new[] { "Bone", "Bonetown", "Bonegrave" });
             var boneEast = add("BoneEast", "骸底镇东区", new[] { "Bone_East" });

@@ -237,15 +237,15 @@ namespace PharloomCore.Logic
             }
             // A bare node reference ('Room#Transition_Bottom').
             if (t.IndexOf('#') > 0) return Gate.NodeGate(t);
-            int gs = t.IndexOf('[');
+            int bracket = t.IndexOf('[');
             // The bracket must follow at least one character and close the term. "RoomA[DoorA]"
             // becomes node "RoomA@DoorA". An empty room or label falls through.
-            if (gs > 0 && t.EndsWith("]", StringComparison.Ordinal))
+            if (bracket > 0 && t.EndsWith("]", StringComparison.Ordinal))
             {
                 // 'RoomA[DoorA]' resolves as 'RoomA@DoorA'.
-                var rm = t.Substring(0, gs).Trim(); var lb = t.Substring(gs + 1, t.Length - gs - 2).Trim();
-                if (rm.Length > 0 && lb.Length > 0)
-                    return Gate.NodeGate(rm + "@" + lb);
+                var room = t.Substring(0, bracket).Trim(); var label = t.Substring(bracket + 1, t.Length - bracket - 2).Trim();
+                if (room.Length > 0 && label.Length > 0)
+                    return Gate.NodeGate(room + "@" + label);
             }
             // Order matters. A known room name, an event, a '#' node or a bracket node is settled
             // before the policy table is consulted, so a policy line for such a term is never
@@ -264,8 +264,8 @@ namespace PharloomCore.Logic
                 return exact() ?? Gate.NeverGate();
             }
 
-            var g2 = ResolvePrefixed(t);
-            if (g2 != null) return g2;
+            var prefixed = ResolvePrefixed(t);
+            if (prefixed != null) return prefixed;
 
             if (IsTechnique(t)) { Hit("tech"); return TechniqueGateFromTerm(t); }
 

@@ -30,17 +30,17 @@ namespace PharloomCore.Logic
                 // Rows into the menu hubs are skipped. A menu is not a station room, and those
                 // rows feed BuildTravelNetworks.
                 if (string.IsNullOrEmpty(toArea) || HubRooms.Contains(toArea)) continue;
-                string tok = r[5];
+                string cond = r[5];
                 foreach (string prefix in UnlockPrefixes)
                 {
                     // Only the first occurrence of each prefix in a condition is read.
-                    int k = tok.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
+                    int k = cond.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
                     if (k < 0) continue;
                     int start = k + prefix.Length;
                     int end = start;
                     // 令牌名止于逻辑分隔符 [+|()]。
-                    while (end < tok.Length && "+|()".IndexOf(tok[end]) < 0) end++;
-                    string token = tok.Substring(start, end - start).Trim();
+                    while (end < cond.Length && "+|()".IndexOf(cond[end]) < 0) end++;
+                    string token = cond.Substring(start, end - start).Trim();
                     if (token.Length == 0) continue;
                     // Prefix "received:Bellway:" and token "X" give the key "received:Bellway: X".
                     string key = prefix + " " + token;
