@@ -104,10 +104,10 @@ namespace PharloomCore.Logic
             var reachable = new HashSet<Region>();
             var collected = new HashSet<ItemSlot>();
             var frontier = new HashSet<Region>();
-            var pq = new Queue<Region>();
-            pq.Enqueue(start);
+            var queue = new Queue<Region>();
+            queue.Enqueue(start);
             foreach (var r in _regions)
-                if (r.IsDream) pq.Enqueue(r);
+                if (r.IsDream) queue.Enqueue(r);
 
             AddFrontier(start, frontier, state);
             foreach (var r in _regions)
@@ -121,9 +121,9 @@ namespace PharloomCore.Logic
             {
                 bool progress = false;
 
-                while (pq.Count > 0)
+                while (queue.Count > 0)
                 {
-                    var region = pq.Dequeue();
+                    var region = queue.Dequeue();
                     if (reachable.Add(region)) progress = true;
                 }
 
@@ -156,7 +156,7 @@ namespace PharloomCore.Logic
                 {
                     state.ReachableRegions.Add(r);
                     frontier.Remove(r);
-                    pq.Enqueue(r);
+                    queue.Enqueue(r);
                     AddFrontier(r, frontier, state);
                 }
 

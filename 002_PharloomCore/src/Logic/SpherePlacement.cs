@@ -252,8 +252,8 @@ namespace PharloomCore.Logic
                 // holding the forced set is used instead.
                 if (_analyzer.ProbeAvailableCount(forcedOrder, open, working, probed) < 0)
                 {
-                    var state2 = _analyzer.Compute(working, fullRandomMode, forcedOrder).State;
-                    probed = AvailableSlots(open, working, state2, RoomPrecision);
+                    var forcedState = _analyzer.Compute(working, fullRandomMode, forcedOrder).State;
+                    probed = AvailableSlots(open, working, forcedState, RoomPrecision);
                 }
                 var placeable = new List<ItemSlot>(probed);
                 foreach (var s in placeable)
@@ -262,10 +262,10 @@ namespace PharloomCore.Logic
                     if (!slotSphere.ContainsKey(s)) slotSphere[s] = sphere + 1;
                 }
 
-                bool printAll = PlaceForced(forcedOrder, placeable,
+                bool placed = PlaceForced(forcedOrder, placeable,
                     working, open, remaining, rng, fullRandomMode, slotSphere, sphere + 1,
                     out Item stuck);
-                if (!printAll)
+                if (!placed)
                 {
                     assignment = working;
                     string cause = placeable.Count == 0
@@ -328,32 +328,32 @@ namespace PharloomCore.Logic
                 // items not yet placed, never itself. ReferenceEquals keeps equal-looking duplicate
                 // items apart.
                 foreach (var a in remaining) if (!ReferenceEquals(a, item)) others.Add(a);
-                var tmp = new List<ItemSlot>();
-                if (_analyzer.ProbeAvailableCount(others, placePool, working, tmp) < 0)
+                var usable = new List<ItemSlot>();
+                if (_analyzer.ProbeAvailableCount(others, placePool, working, usable) < 0)
                 {
                     var state = _analyzer.Compute(working, fullRandomMode, others).State;
                     var avail = AvailableSlots(open, working, state, RoomPrecision);
                     // 维持与 placePool 相同顺序的交集
-                    tmp = new List<ItemSlot>();
+                    usable = new List<ItemSlot>();
                     // Keep placePool order so the candidate order stays the same for a given rng.
-                    foreach (var s in placePool) if (avail.Contains(s)) tmp.Add(s);
+                    foreach (var s in placePool) if (avail.Contains(s)) usable.Add(s);
                 }
-                if (tmp.Count == 0)
+                if (usable.Count == 0)
                 {
                     // Remembered for the failure message; the loop still tries the remaining items
                     // in another order.
                     stuckItem = item;
                     continue;
                 }
-                foreach (var slot in OrderedSlotCandidates(tmp, rng, item, slotSphere, maxSphere))
+                foreach (var slot in OrderedSlotCandidates(usable, rng, item, slotSphere, maxSphere))
                 {
                     if (--_dfsBudget < 0) return false;
                     working[slot] = item;
                     placePool.Remove(slot);
                     // 剩余强迫物品 = remaining 去掉当前物品
-                    var remaining2 = new List<Item>();
-                    foreach (var r in remaining) if (!ReferenceEquals(r, item)) remaining2.Add(r);
-                    if (PlaceForcedDfs(allForced, remaining2, placePool,
+                    var rest = new List<Item>();
+                    foreach (var r in remaining) if (!ReferenceEquals(r, item)) rest.Add(r);
+                    if (PlaceForcedDfs(allForced, rest, placePool,
                         working, open, unplaced, rng, fullRandomMode, slotSphere, maxSphere, ref stuckItem))
                     {
                         // Remove the item from the pool only after the whole subtree succeeded, so
