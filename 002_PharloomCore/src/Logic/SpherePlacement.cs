@@ -205,10 +205,9 @@ namespace PharloomCore.Logic
                         assignment = working;
                         // An empty working means no fixed assignments and nothing placed yet, so
                         // the shortage is at the start.
-                        string reason = working.Count == 0
+                        LastFailureReason = working.Count == 0
                             ? $"起步槽位不足：起点可取 {available.Count}，池子 {remaining.Count}（全随机模式没拿到 SAP 实际发放的起始能力时就会出现）"
                             : $"收尾槽位不足：剩余 {remaining.Count} > 可取 {available.Count}";
-                        LastFailureReason = reason;
                         return false;
                     }
 
