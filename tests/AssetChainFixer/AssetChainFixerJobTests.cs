@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.AssetChainFixer
 {
-    /// <summary>A1 through the host: F5 spawns the pop-up through the bundle chain, F6 picks how the spawn plays.</summary>
+    /// <summary>Through the host: F5 spawns the pop-up through the bundle chain, F6 picks how the spawn plays.</summary>
     public class AssetChainFixerJobTests
     {
         /// <summary>The plug-in's file log, written out (its logger closes as it would when the game ends).</summary>

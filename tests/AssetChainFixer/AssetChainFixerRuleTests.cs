@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.AssetChainFixer
 {
-    /// <summary>The rules A1 rests on: catalog keys by base name, controllers filled by name, the missing bundle or prefab.</summary>
+    /// <summary>The rules the asset-chain job rests on: catalog keys by base name, controllers filled by name, the missing bundle or prefab.</summary>
     public class AssetChainFixerRuleTests
     {
         [Theory]

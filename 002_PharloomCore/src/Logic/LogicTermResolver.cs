@@ -207,7 +207,7 @@ namespace PharloomCore.Logic
         public Gate Resolve(string term)
         {
             // A blank term is impossible but is not recorded as unknown. An empty "Room Node:"
-            // body at 213 behaves the same way.
+            // body below behaves the same way.
             if (string.IsNullOrWhiteSpace(term)) return Gate.NeverGate();
             var t = term.Trim();
 
