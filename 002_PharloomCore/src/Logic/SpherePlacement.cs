@@ -296,7 +296,7 @@ namespace PharloomCore.Logic
 
             // Fresh budget for each forced round.
             _dfsBudget = 200;
-            return PlaceForcedDfs(forced, forced, placePool, working, open,
+            return PlaceForcedDfs(forced, placePool, working, open,
                 unplaced, rng, fullRandomMode, slotSphere, maxSphere, ref stuckItem);
         }
 
@@ -307,7 +307,7 @@ namespace PharloomCore.Logic
         /// 带预算回溯的强迫物品放置：每层从剩余强迫物品里挑一个，放进其余强迫物品持有时
         /// 可落的任一槽，再递归放其余物品；子树失败则撤销并换下一个槽或物品。
         /// </summary>
-        private bool PlaceForcedDfs(List<Item> allForced, List<Item> remaining, List<ItemSlot> placePool,
+        private bool PlaceForcedDfs(List<Item> remaining, List<ItemSlot> placePool,
             Dictionary<ItemSlot, Item> working, List<ItemSlot> open, List<Item> unplaced,
             Random rng, bool fullRandomMode, Dictionary<ItemSlot, int> slotSphere, int maxSphere,
             ref Item stuckItem)
@@ -352,7 +352,7 @@ namespace PharloomCore.Logic
                     // 剩余强迫物品 = remaining 去掉当前物品
                     var rest = new List<Item>();
                     foreach (var r in remaining) if (!ReferenceEquals(r, item)) rest.Add(r);
-                    if (PlaceForcedDfs(allForced, rest, placePool,
+                    if (PlaceForcedDfs(rest, placePool,
                         working, open, unplaced, rng, fullRandomMode, slotSphere, maxSphere, ref stuckItem))
                     {
                         // Remove the item from the pool only after the whole subtree succeeded, so
