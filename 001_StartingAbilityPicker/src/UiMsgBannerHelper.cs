@@ -190,9 +190,6 @@ namespace StartingAbilityPicker
         /// </summary>
         private static IEnumerator OverrideItemName(GameObject go, string nameOverride)
         {
-            // 让 FSM 的初始化先执行一帧，再开始搜索文本组件
-            yield return null;
-
             var nameRoot = FindDescendant(go.transform, "Item Name") ?? FindDescendant(go.transform, "Name");
             var target = nameRoot != null ? nameRoot.GetComponentInChildren<TMP_Text>(true) : null;
             if (target == null)
@@ -201,9 +198,11 @@ namespace StartingAbilityPicker
                 yield break;
             }
 
-            // This snapshot is taken one frame after activation. The override waits until the text
-            // differs from it, which marks the FSM's own write.
+            // This snapshot is taken at activation, before the FSM starts. The override waits until
+            // the text differs from it, which marks the FSM's own write.
             string initial = target.text;
+            // 让 FSM 的初始化先执行一帧，再开始比对文本
+            yield return null;
             // Unscaled time keeps the limit running while the game is paused. Started at 12.0, the
             // loop ends at 17.0.
             float deadline = Time.unscaledTime + 5f;

@@ -244,6 +244,7 @@ namespace NativeUIMaker
 
       private static void CreateFallbackButton(string key)
       {
+         if (_prefabs.ContainsKey(key)) return;
          var go = new GameObject("Fallback" + key);
          go.SetActive(false);
 

@@ -188,6 +188,7 @@ namespace NativeUIMaker
 
         private static void CreateFallbackButton(string key)
         {
+            if (_prefabs.ContainsKey(key)) return;
             // The source stays inactive and is never marked DontDestroyOnLoad. Only the clone made
             // by RegisterPrefab outlives the scene.
             GameObject go = new GameObject("Fallback" + key);

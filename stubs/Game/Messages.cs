@@ -68,15 +68,14 @@ public class ToolCrestUIMsg : MonoBehaviour
 }
 
 /// <summary>
-/// What a got-item message's "Msg Control" FSM plays: a moment after the message shows, the FSM takes its Item as an
-/// event (an item with a state of its own, such as the silk heart, goes there) and the Item is written as the name
-/// with two message lines; then the message closes.
+/// What a got-item message's "Msg Control" FSM plays: as the FSM starts, in the first frame the message shows, it takes
+/// its Item as an event (an item with a state of its own, such as the silk heart, goes there) and the Item is written
+/// as the name with two message lines; then the message closes.
 /// </summary>
 public class UIMsgDisplay : MonoBehaviour
 {
     private IEnumerator Start()
     {
-        yield return new WaitForSeconds(0.2f);
         var fsm = GetComponent<PlayMakerFSM>();
         string item = fsm.FsmVariables.GetFsmString("Item")?.Value;
         Debug.Log($"[Game] message {name}: {item}");

@@ -30,7 +30,25 @@ namespace Tests.NativeUIMaker
         }
 
         [Fact]
-        public void TitleStartClonesTheMenuTemplatesAndMakesTheWindow() => Scenario.Run(TitleStart);
+        public void TitleStartClonesTheMenuTemplatesAndMakesTheWindow()
+        {
+            Scenario.Run(TitleStart);
+            Scenario.Run(NoModeButtons, HideModeButtons, "MenuChanger.dll");
+        }
+
+        /// <summary>A title whose play-mode menu holds none of the mode buttons that the icon button is cloned from.</summary>
+        private static void HideModeButtons() => UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            foreach (Transform button in UIManager.instance.playModeMenuScreen.transform.Find("Content")) button.name += "Hidden";
+        };
+
+        /// <summary>Only the missing icon button falls back; the text and small buttons stay the menu's clones.</summary>
+        private static void NoModeButtons(HostSession host)
+        {
+            Assert.Null(PrefabMenuObjects.Get("IconButton").GetComponent<StartGameEventTrigger>());
+            Assert.NotNull(PrefabMenuObjects.Get("TextButton").GetComponent<ChangeTextFontScaleOnHandHeld>());
+            Assert.NotNull(PrefabMenuObjects.Get("SmallButton").transform.Find("CursorLeft"));
+        }
 
         private static void TitleStart(HostSession host)
         {

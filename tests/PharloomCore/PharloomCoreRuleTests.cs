@@ -127,6 +127,7 @@ namespace Tests.Pharloom
         [InlineData("Aa_01#top", "Aa_01#top")]
         [InlineData("Aa_01[door]", "Aa_01[door]")]
         [InlineData("二段跳", "DoubleJump")]
+        [InlineData("上劈", "AttackUp")]
         [InlineData("mapper:dash-direction:left", "perm:Dash_L")]
         [InlineData("mapper:attack:up", "AttackUp")]
         [InlineData("Capability: Glide", "Brolly")]

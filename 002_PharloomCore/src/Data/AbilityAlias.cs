@@ -10,15 +10,14 @@ namespace PharloomCore.Data
     public static class AbilityAlias
     {
         /// <summary>
-        /// Lookup is case-insensitive, which matters only for Latin tokens. Note that "上劈" maps to
-        /// SuperJump and not to AttackUp.
+        /// Lookup is case-insensitive, which matters only for Latin tokens.
         /// </summary>
         private static readonly Dictionary<string, AbilityId> Map =
             new Dictionary<string, AbilityId>(StringComparer.OrdinalIgnoreCase)
             {
                 { "二段跳", AbilityId.DoubleJump }, { "二段", AbilityId.DoubleJump },
                 { "爬墙", AbilityId.Walljump },
-                { "上冲", AbilityId.SuperJump }, { "上劈", AbilityId.SuperJump },
+                { "上冲", AbilityId.SuperJump }, { "上劈", AbilityId.AttackUp },
                 { "冲刺", AbilityId.Dash }, { "疾跑", AbilityId.Dash }, { "疾风步", AbilityId.Dash },
                 { "斗篷", AbilityId.Brolly }, { "披风", AbilityId.Brolly },
                 { "飞针", AbilityId.HarpoonDash }, { "丝冲", AbilityId.SilkDash },
